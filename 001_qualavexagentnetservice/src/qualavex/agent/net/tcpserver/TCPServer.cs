@@ -1,0 +1,862 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Configuration;
+using Newtonsoft;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using qualavex.agent.net.service.logging;
+using qualavex.agent.net.service.config;
+using qualavex.agent.net.service.helper;
+using qualavex.agent.net.service.dataAccess;
+
+
+
+namespace qualavex.agent.net.tcpserver
+{
+    public class TCPServer
+    {
+        private qualavex.agent.net.Communication.Scs.Server.IScsServer server = null;
+        private Dictionary<string, object> clientList = null;
+
+        public TCPServer()
+        {
+            int port = 0;
+            try
+            {
+                port = int.Parse(ConfigurationManager.AppSettings["TCPConnectPort"].ToString());
+            }
+            catch (Exception ex)
+            {
+                EventLoggingClass.LogMsg("Error parsing port no from app.config " + ex.Message, "E", "S");
+                port = 62500;
+            }
+
+            server = qualavex.agent.net.Communication.Scs.Server.ScsServerFactory.CreateServer(new qualavex.agent.net.Communication.Scs.Communication.EndPoints.Tcp.ScsTcpEndPoint(port));
+            server.ClientConnected += new EventHandler<qualavex.agent.net.Communication.Scs.Server.ServerClientEventArgs>(Server_ClientConnected);
+            server.ClientDisconnected += new EventHandler<qualavex.agent.net.Communication.Scs.Server.ServerClientEventArgs>(Server_ClientDisconnected);
+            clientList = new Dictionary<string, object>();
+        }
+
+        void Server_ClientConnected(object sender, qualavex.agent.net.Communication.Scs.Server.ServerClientEventArgs e)
+        {
+            Console.WriteLine("A new client is connected. Client Id = " + e.Client.ClientId);
+            e.Client.MessageReceived += new EventHandler<qualavex.agent.net.Communication.Scs.Communication.Messages.MessageEventArgs>(Client_MessageReceived);
+        }
+
+        private void Server_ClientDisconnected(object sender, qualavex.agent.net.Communication.Scs.Server.ServerClientEventArgs e)
+        {
+            Console.WriteLine("A client is disconnected! Client Id = " + e.Client.ClientId);
+            if (clientList.ContainsKey(e.Client.ClientId.ToString()))
+            {
+                clientList.Remove(e.Client.ClientId.ToString());
+            }
+        }
+
+        private void Client_MessageReceived(object sender, qualavex.agent.net.Communication.Scs.Communication.Messages.MessageEventArgs e)
+        {
+            qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage message = e.Message as qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage;
+            if (message == null)
+            {
+                return;
+            }
+
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            Console.WriteLine("Client sent a message (Cliend Id = " + client.ClientId + ")");
+
+            Dictionary<string, object> receivedObj = new Dictionary<string, object>();
+            try
+            {
+               
+                receivedObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(message.Text);
+
+                if (!receivedObj.ContainsKey("id") || !receivedObj.ContainsKey("type") || !receivedObj.ContainsKey("data"))
+                {
+                    throw new Exception("Error parsing json object");
+                }
+            }
+            catch (Exception ex)
+            {
+               
+                Console.WriteLine("[Client]::Contains no key. Discard invalid message (bad format) " + ex.Message);
+                return;
+            }
+
+            switch (receivedObj["type"].ToString())
+            {
+                case "[ACK]":
+                    clientList.Add(client.ClientId.ToString(), sender);
+                    break;
+
+                case "Setup":
+                    var objSetUp = new Dictionary<string, object>();
+                    objSetUp.Add("id", receivedObj["id"].ToString());
+                    objSetUp.Add("type", "Setup");
+                    objSetUp.Add("data", ConfigClass.isSetup);
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objSetUp), receivedObj["id"].ToString()));
+                    break;
+                
+                case "GetConfig":
+                    this.GetConfig(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "DownloadFiles":
+                    this.DownloadFiles(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "CheckInternet":
+                    this.checkInternetServerStatus(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+
+                case "HasConfig":
+                    var objHasConfig = new Dictionary<string, object>();
+                    objHasConfig.Add("id", receivedObj["id"].ToString());
+                    objHasConfig.Add("type", "HasConfig");
+                    objHasConfig.Add("data", ConfigClass.hasConfig);
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objHasConfig), receivedObj["id"].ToString()));
+                    break;
+                case "GetConfigKeyValue":
+                    this.getConfigKeyValue(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "SetConfigKeyValue":
+                    this.setConfigKeyValue(sender, receivedObj["id"].ToString(), JsonConvert.DeserializeObject<Dictionary<string, string>>(receivedObj["data"].ToString()), message.MessageId);
+                    break;
+                case "SaveConfig":
+                    this.SaveConfig(sender, receivedObj["id"].ToString(), JsonConvert.DeserializeObject<Dictionary<string, object>>(receivedObj["data"].ToString()), message.MessageId);
+                    break;
+                case "GetListOfFiles":
+                    this.getListOfFiles(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "LogMsg":
+                    this.logMsg(sender, receivedObj["id"].ToString(), JsonConvert.DeserializeObject<Dictionary<string, object>>(receivedObj["data"].ToString()), message.MessageId);
+                    break;
+                case "GetListOfDirectories":
+                    this.getListOfDirectories(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "GetLog":
+                    this.getLog(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "GetLogLists":
+                    this.getLogLists(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "DeleteLog":
+                    this.deleteLog(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "SendLog":
+                    this.sendLog(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "SavePathOK":
+                    this.checkSavePath(sender, receivedObj["id"].ToString(), receivedObj["data"], message.MessageId);
+                    break;
+                case "SaveCredentials":
+                    this.saveCredentials(sender, receivedObj["id"].ToString(), JsonConvert.DeserializeObject<Dictionary<string, string>>(receivedObj["data"].ToString()), message.MessageId);
+                    break;
+                case "FinishSetup":
+                    ConfigClass.hasConfig = true;
+                    ConfigClass.isSetup = false;
+                    Helper.writeToAppConfig("sSetup", "false");
+                    break;
+                case "GenerateKeyPair":
+                    this.generateKeyPair(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "SendPublicKey":
+                    this.sendPublicKey(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetResultText":
+                    this.getResultText(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetMessageText":
+                    this.getMessageText(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetAllResultsByPatient":
+                    this.getAllResultsByPatient(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetAllDeletedMessages":
+                    this.getAllDeletedMessages(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetAllMessages":
+                    this.getAllMessages(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetMessageCount":
+                    this.getMessageCount(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetTotalCount":
+                    this.getTotalCount(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "MarkResultAsRead":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markResultAsRead(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "MarkMessageAsRead":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markMessageAsRead(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "MarkResultAsDeleted":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markResultAsDeleted(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "MarkMessageAsDeleted":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markMessageAsDeleted(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "MarkResultAsUnDeleted":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markResultAsUnDeleted(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "MarkMessageAsUnDeleted":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markMessageAsUnDeleted(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "MarkResultAsUnRead":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markResultAsUnRead(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "MarkMessageAsUnRead":
+                    qualavex.agent.net.service.dataAccess.DBUtil.markMessageAsUnRead(int.Parse(receivedObj["data"].ToString()));
+                    break;
+                case "GetAllSearchMessages":
+                    this.getAllSearchMessages(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "MaxDisplay":
+                    ConfigClass.maxDisplay = int.Parse(receivedObj["data"].ToString());
+                    break;
+                case "GetPageCount":
+                    this.getPageCount(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetSearchPageCount":
+                    this.getSearchPageCount(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetTotalResults":
+                    this.getTotalNumbers(sender, receivedObj["id"].ToString(), "Results");
+                    break;
+                case "GetTotalPatients":
+                    this.getTotalNumbers(sender, receivedObj["id"].ToString(), "Patients");
+                    break;
+                case "GetTotalMessages":
+                    this.getTotalNumbers(sender, receivedObj["id"].ToString(), "Messages");
+                    break;
+                case "GetDBStorage":
+                    this.getDBStorage(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetDBStorageLimit":
+                    this.getDBStorageLimit(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetDBDaysToKeep":
+                    this.getDBDaysToKeep(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetStorageOn":
+                    this.getStorageOn(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "BackupDatabase":
+                    this.backup(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "GetGPGKeyId":
+                    this.getGpgKeyId(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "CheckPassword":
+                    this.checkPassword(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "SaveDBSettings":
+                    string[] saveSettings = receivedObj["data"].ToString().Split('|');
+                    bool storage = bool.Parse(saveSettings[0]);
+                    if (storage)
+                    {
+                        DBUtil.StorageOn = true;
+                        Helper.writeToAppConfig("Storage", "true");
+
+                        DBUtil.DaysToKeepResults = int.Parse(saveSettings[1]);
+                        Helper.writeToAppConfig("DaysToKeepResults", saveSettings[1]);
+                    }
+                    else
+                    {
+                        DBUtil.StorageOn = false;
+                        Helper.writeToAppConfig("Storage", "false");
+                    }
+                    break;
+
+                case "ImportFiles":
+                    Helper.ImportFilesFromSavePath();
+                    break;
+                case "CheckPathExist":
+                    bool CheckFolder = Helper.checkPathExist(receivedObj["data"].ToString());
+                    var objCheckFolder = new Dictionary<string, object>();
+                    objCheckFolder.Add("id", receivedObj["id"].ToString());
+                    objCheckFolder.Add("type", "CheckPathExist");
+                    objCheckFolder.Add("data", CheckFolder.ToString());
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objCheckFolder), receivedObj["id"].ToString()));
+                    break;
+                case "DownloadTestFile":
+                    this.DownloadTestFile(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                case "BroadcastSettings":
+                    BroadcastConfig(sender, receivedObj["id"].ToString(), receivedObj["data"].ToString(), message.MessageId);
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        internal void stopServer()
+        {
+            server.Stop();
+            Console.WriteLine("TCP Server is stopped successfully ...");
+        }
+
+        internal void startServer()
+        {
+            server.Start();
+            Console.WriteLine("TCP Server is started successfully ...");
+        }
+
+
+        /// <summary>
+        /// sending message to all the connected clients
+        /// </summary>
+        /// <param name="textMessage"></param>
+        public void sendAll(string textMessage, string type)
+        {
+            var text = JsonConvert.SerializeObject(new Dictionary<string, object>
+			{
+				{"id", DateTime.Now.Ticks},
+				{"type", type},
+				{"data", textMessage}
+			})
+            ;
+
+            qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage message = new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(text);
+
+            foreach (string key in clientList.Keys)
+            {
+                var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)clientList[key];
+                client.SendMessage(message);
+            }
+        }
+
+        /// <summary>
+        /// sending a dictionary to all the connected clients
+        /// </summary>
+        /// <param name="dict"></param>
+        public void sendAll(Dictionary<string, string> dict, string type)
+        {
+            var text = JsonConvert.SerializeObject(new Dictionary<string, object>
+			{
+				{"id", DateTime.Now.Ticks},
+				{"type", type},
+				{"data", dict}
+			})
+            ;
+
+            qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage message = new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(text);
+
+            foreach (string key in clientList.Keys)
+            {
+                var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)clientList[key];
+                client.SendMessage(message);
+            }
+        }
+
+        /// <summary>
+        /// Getting broker config from the server then send it to the client
+        /// </summary>
+        /// <param name="sender"></param>
+        private void GetConfig(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            try
+            {
+
+                Dictionary<string, string> credentials = JsonConvert.DeserializeObject<Dictionary<string, string>>(data.ToString());
+
+                Dictionary<string, string> config = new Dictionary<string, string>();
+
+                config = qualavex.agent.net.service.EDI_Service.broker.getConfig(false);
+                var objConfig = new Dictionary<string, object>();
+                objConfig.Add("id", requestID);
+                objConfig.Add("type", "GetConfig");
+                objConfig.Add("data", config);
+
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+
+  
+                objConfig["type"] = "BroadCastSettings";
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Exception caught in TCPSErver GetConfig() " + e.Message);
+                var objConfig = new Dictionary<string, object>();
+                objConfig.Add("id", requestID);
+                objConfig.Add("type", "GetConfig");
+                objConfig.Add("data", "-1");
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                objConfig = new Dictionary<string, object>();
+                objConfig.Add("id", DateTime.Now.Ticks);
+                objConfig.Add("type", "ServerError");
+                objConfig.Add("data", "Invalid siteCode or password please check your settings.");
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+            }
+        }
+        private void DownloadFiles(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            Dictionary<string, string> moduleDetail = new Dictionary<string, string>();
+            try
+            {
+                 moduleDetail = JsonConvert.DeserializeObject<Dictionary<string, string>>(data.ToString());
+            }
+            catch (Exception)
+            {
+                moduleDetail = null;
+            }
+
+            qualavex.agent.net.service.EDI_Service.downloadTimer.Stop();
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "DownloadFiles");
+
+            bool status = false;
+
+            if (ConfigClass.isPasswordOKay && ConfigClass.internetStatus)
+            {
+                if (moduleDetail != null)
+                {
+                    status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFile(moduleDetail["filename"], moduleDetail["fileId"],"download_file");
+                }
+                else
+                {
+                    status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFiles();
+                }
+                objConfig.Add("data", status);
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            }
+            else
+            {
+                objConfig.Add("data", status);
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                objConfig = new Dictionary<string, object>();
+                objConfig.Add("id", DateTime.Now.Ticks);
+                objConfig.Add("type", "ServerError");
+                objConfig.Add("data", "Invalid SiteCode and Password please check your settings.");
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+            }
+            qualavex.agent.net.service.EDI_Service.downloadTimer.Start();
+        }
+
+
+
+        private void DownloadTestFile(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "DownloadTestFile");
+            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.downloadFileTest().ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+          
+        }
+
+
+        private void checkInternetServerStatus(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "CheckInternet");
+            bool status = qualavex.agent.net.service.helper.Helper.checkServerStatus();
+            if (!status)
+            {
+                EventLoggingClass.LogMsg("Time out occurred while checking internet server status.", "W", "S");
+            }
+            objConfig.Add("data", ConfigClass.internetStatus);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+          
+        }
+
+       
+
+        private void getConfigKeyValue(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetConfigKeyValue");
+            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.getConfigValue(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void setConfigKeyValue(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            Dictionary<string, string> tempData = (Dictionary<string, string>)data;
+            foreach (KeyValuePair<string, string> keyValue in tempData)
+            {
+                qualavex.agent.net.service.EDI_Service.broker.setConfigValue(keyValue.Key, keyValue.Value, false);
+            }
+
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "SetConfigKeyValue");
+            objConfig.Add("data", true);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void SaveConfig(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            qualavex.agent.net.service.helper.Helper.checkServerStatus();
+
+            bool status = qualavex.agent.net.service.EDI_Service.broker.saveBrokerConfig();
+
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "SaveConfig");
+            objConfig.Add("data", status);
+
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            if (!status)
+            {
+                this.sendAll("Unable to submit save changes to the Contoso Diagnostics Server. Please try again later.", "ServerError");
+                EventLoggingClass.LogMsg("User tried to save settings: Unable to submit save changes to the Contoso Diagnostics Server.", "E", "C");
+            }
+        }
+
+        private void getListOfFiles(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            bool status = qualavex.agent.net.service.helper.Helper.checkServerStatus();
+
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetListOfFiles");
+            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.listFiles("list"));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void logMsg(object sender, string requestID, object data, string messageId)
+        {
+            Dictionary<string, object> tempData = (Dictionary<string, object>)data;
+            EventLoggingClass.LogMsg(tempData["logDetails"].ToString(), tempData["logLevel"].ToString(), "C");
+        }
+
+        private void getListOfDirectories(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetListOfDirectories");
+            objConfig.Add("data", qualavex.agent.net.service.helper.Helper.getServerPath(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getLog(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetLog");
+            objConfig.Add("data", qualavex.agent.net.service.logging.EventLoggingClass.readLog(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getLogLists(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetLogLists");
+            objConfig.Add("data", qualavex.agent.net.service.logging.EventLoggingClass.getListOfLogs());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void deleteLog(object sender, string requestID, object data, string messageId)
+        {
+            qualavex.agent.net.service.logging.EventLoggingClass.deleteLog(data.ToString());
+        }
+
+        private void sendLog(object sender, string requestID, object data, string messageId)
+        {
+            bool res = false;
+            res = qualavex.agent.net.service.EDI_Service.broker.sendLog(data.ToString());
+            if (!res)
+            {
+                this.sendAll("Could not send log file " + data.ToString(), "ServerError");
+            }
+        }
+
+        private void checkSavePath(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "SavePathOK");
+            objConfig.Add("data", qualavex.agent.net.service.helper.Helper.CheckSavePath(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void saveCredentials(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            Dictionary<string, string> tempData = (Dictionary<string, string>)data;
+            qualavex.agent.net.service.EDI_Service.broker.saveCredentials(tempData["siteCode"], tempData["password"]);
+            ConfigClass.proxyHost = tempData["proxyHost"];
+            ConfigClass.proxyPort = tempData["proxyPort"];
+
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "SaveCredentials");
+            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.getConfig(true));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void generateKeyPair(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GenerateKeyPair");
+            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.gpg.generateKeyPair(ConfigClass.siteCode));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void sendPublicKey(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "SendPublicKey");
+            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.sendPublicKey());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getResultText(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetResultText");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getResultText(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getMessageText(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetMessageText");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getMessageText(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getAllResultsByPatient(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetAllResultsByPatient");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllResultsByPage(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getAllDeletedMessages(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetAllDeletedMessages");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllDeletedByPage(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getAllMessages(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetAllMessages");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllMessagesByPage(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getMessageCount(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetMessageCount");
+            switch (data.ToString())
+            {
+                case "GetDeletedCount":
+                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getDeletedRecords());
+                    break;
+                case "GetResultUnreadCount":
+                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getResultCountOfUnread());
+                    break;
+                case "GetMessageUnreadCount":
+                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getMessageCountOfUnread());
+                    break;
+                default:
+                    break;
+            }
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getTotalCount(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetTotalCount");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalCount());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getAllSearchMessages(object sender, string requestID, object data, string messageId)
+        {
+            List<string> tempList = new List<string>();
+            tempList = (List<string>)JsonConvert.DeserializeObject<List<string>>(data.ToString());
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetAllSearchMessages");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchMessages(tempList));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getPageCount(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetPageCount");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getPageCount(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getSearchPageCount(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            List<string> filters = new List<string>();
+            filters = JsonConvert.DeserializeObject<List<string>>(data.ToString());
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetSearchPageCount");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchCount(filters).ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getDBStorage(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetDBStorage");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getDBStorage().ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getDBStorageLimit(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetDBStorageLimit");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.StorageLimit.ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getStorageOn(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetStorageOn");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.StorageOn.ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void backup(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "BackupDatabase");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.backupDatabase().ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getGpgKeyId(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetGPGKeyId");
+            objConfig.Add("data", ConfigClass.GPGKeyId);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getDBDaysToKeep(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "GetDBDaysToKeep");
+            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.DaysToKeepResults.ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void checkPassword(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            string testPassword = data.ToString();
+            bool isOkay = false;
+            if (ConfigClass.password == testPassword)
+            {
+                isOkay = true;
+            }
+            var objConfig = new Dictionary<string, object>();
+            objConfig.Add("id", requestID);
+            objConfig.Add("type", "CheckPassword");
+            objConfig.Add("data", isOkay);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void getTotalNumbers(object sender, string requestID, string type)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            var objConfig = new Dictionary<string, object>();
+
+            objConfig.Add("id", requestID);
+            switch (type)
+            {
+                case "Results":
+                    objConfig.Add("type", "GetTotalResults");
+                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalResults());
+                    break;
+                case "Messages":
+                    objConfig.Add("type", "GetTotalMessages");
+                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalMessages());
+                    break;
+                case "Patients":
+                    objConfig.Add("type", "GetTotalPatients");
+                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalPatients());
+                    break;
+                default:
+                    objConfig.Add("type", "GetTotalResults");
+                    objConfig.Add("type", "GetTotalPatients");
+                    objConfig.Add("type", "GetTotalMessages");
+                    objConfig.Add("data", "0");
+                    break;
+            }
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+        }
+
+        private void BroadcastConfig(object sender, string requestID, object data, string messageId)
+        {
+            var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
+            try
+            {
+                Dictionary<string, string> credentials = JsonConvert.DeserializeObject<Dictionary<string, string>>(data.ToString());
+                Dictionary<string, string> config = new Dictionary<string, string>();
+                config = qualavex.agent.net.service.EDI_Service.broker.getConfig(false);
+                sendAll(config, "BroadCastSettings");
+            }
+            catch
+            {
+            }
+    
+        }
+    }
+}

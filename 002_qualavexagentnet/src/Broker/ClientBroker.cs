@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using qualavex.agent.net.config;
+using qualavex.agent.net.logging;
+using Newtonsoft.Json;
+
+
+namespace qualavex.agent.net.Broker
+{
+    /// <summary>
+    /// Static front for config and download requests sent through ConfigClass.client. Replies are
+    /// read through their text.
+    /// </summary>
+    public static class ClientBroker
+    {
+        public static Dictionary<String, String> config { get; set; }
+
+        public static void initialiseBroker()
+        {
+            // Replaces any existing dictionary with every key set to an empty string. config stays
+            // null until this runs.
+            config = new Dictionary<String, String>
+                                        {
+                                            {"siteCode", ""},
+                                            {"keyId", ""},
+                                            {"surgeryName", ""},
+                                            {"firstName", ""},
+                                            {"lastName", ""},
+                                            {"address1", ""},
+                                            {"address2", ""},
+                                            {"suburb", ""},
+                                            {"postcode", ""},
+                                            {"state", ""},
+                                            {"phone", ""},
+                                            {"adminEmail", ""},
+                                            {"statusReportWeekly", ""},
+                                            {"downloadInterval", ""},
+                                            {"destinationDir", ""},
+                                            {"notifyDownloadWithIcon",""},
+                                            {"notifyDownloadWithAlert", ""}                                         
+                                        };
+        }
+
+        public static String getConfigValue(String type)
+        {
+            // A null reply throws here, since ToString is called on it.
+            return ConfigClass.client.requestReplyMessage("GetConfigValue", type).ToString();
+        }
+
+        /// <summary>
+        /// Sends one key/value pair. A reply other than "True" or "False" (case and surrounding
+        /// spaces ignored) is logged and gives false. With saveToBroker set, the set reply is
+        /// discarded and the save result returned, so a "False" reply can still end in true.
+        /// </summary>
+        public static Boolean setConfigValue(String type, String sValue,Boolean saveToBroker)
+        {
+            try
+            {
+                Dictionary<String, String> dic = new Dictionary<string, string>();
+                dic.Add(type, sValue);
+
+                Boolean actReply; 
+                string returnType = ConfigClass.client.requestReplyMessage("SetConfigKeyValue", dic).ToString();
+
+                actReply = Boolean.Parse(returnType);
+
+                if (saveToBroker)
+                {
+                    return saveBrokerConfig();
+                }
+
+                return actReply;
+            }
+            catch (Exception ex)
+            {
+                EventLoggingClass.LogMsg("Error at saving data setConfigValue: " + ex.StackTrace.ToString(), "E");
+                return false;
+            }
+        }
+
+        public static Boolean setAllConfigValue(Dictionary<String, String> allConfig, Boolean saveToBroker)
+        {
+            try
+            {
+                // The reply is not checked. The method returns true whenever the request does not
+                // throw.
+                string statusQ = ConfigClass.client.requestReplyMessage("SetConfigKeyValue", allConfig).ToString();
+
+                if (saveToBroker)
+                {
+                    return saveBrokerConfig();
+                }
+
+                return true;
+            }
+            catch (Exception e)
+            {
+                EventLoggingClass.LogMsg("Error at saving data setAllConfigValue: " + e.StackTrace.ToString(), "E");
+                return false;
+            }
+
+        }
+
+        /// <summary>
+        /// There is no catch here. A reply that fails to parse propagates, unless the call comes
+        /// through a set method, which catches it.
+        /// </summary>
+        public static Boolean saveBrokerConfig()
+        {
+            Boolean result;
+            
+            string resM = ConfigClass.client.requestReplyMessage("SaveConfig", "").ToString();
+            result = Boolean.Parse(resM);
+
+            return result;
+        }
+        public static Boolean downloadResultFile(String filename, string fileId)
+        {
+            Dictionary<string, string> dic = new Dictionary<string, string>();
+            dic.Add("filename", filename);
+            dic.Add("fileId", fileId);
+            object result = ConfigClass.client.requestReplyMessage("DownloadFiles", dic);
+            return Boolean.Parse(result.ToString());
+        }
+
+        /// <summary>
+        /// Same "DownloadFiles" command as downloadResultFile, with no payload.
+        /// </summary>
+        public static Boolean downloadResultFiles()
+        {
+            object result = ConfigClass.client.requestReplyMessage("DownloadFiles", null);
+            return Boolean.Parse(result.ToString());
+        }
+
+        public static Dictionary<String, Object> getListOfFiles()
+        {
+            try
+            {
+                // Any request or JSON failure gives an empty dictionary, the same as having no
+                // files. A JSON null reply returns null.
+                Dictionary<string, object> obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(ConfigClass.client.requestReplyMessage("GetListOfFiles", null).ToString());
+                return obj as Dictionary<string, object>;
+            }
+            catch (Exception)
+            {
+                return new Dictionary<string, object>();
+            }
+        }
+    }
+}
