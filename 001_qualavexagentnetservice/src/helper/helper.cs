@@ -11,7 +11,6 @@ using qualavex.agent.net.service.logging;
 using qualavex.agent.net.service.dataAccess;
 using qualavex.agent.net.service.messaging.hl7parser;
 using qualavex.agent.net.service.messaging.PITParser;
-using qualavex.agent.net.service.messaging.sql;
 using qualavex.agent.net.service.config;
 using System.Security.AccessControl;
 using System.Security.Cryptography;

@@ -7,8 +7,6 @@ using qualavex.agent.net.service.Model;
 using qualavex.agent.net.service.logging;
 using qualavex.agent.net.service.dataAccess;
 using qualavex.agent.net.service.config;
-using qualavex.agent.net.service.globals;
-using qualavex.broker.service;
 using qualavex.agent.net.service.helper;
 
 

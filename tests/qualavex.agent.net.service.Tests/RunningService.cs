@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using qualavex.agent.net.Communication.Scs.Client;
+using qualavex.agent.net.Communication.Scs.Communication.EndPoints.Tcp;
+using qualavex.agent.net.Communication.Scs.Communication.Messages;
+
+namespace qualavex.agent.net.service.Tests
+{
+    /// <summary>
+    /// The service started as the README starts it (mono-service, MONO_IOMAP=all) from a copy of its
+    /// build output in a folder of its own, on free ports, with a client of the Communication library.
+    /// </summary>
+    public sealed class RunningService : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "edi-service-" + Guid.NewGuid().ToString("N"));
+        public readonly int TcpPort = FreeTcpPort();
+        private readonly Process process;
+        private IScsClient client;
+        private readonly Dictionary<string, JObject> replies = new Dictionary<string, JObject>();
+        public readonly List<JObject> Pushes = new List<JObject>();
+
+        public static string BuildFolder
+        {
+            get { return Path.GetDirectoryName(new Uri(typeof(RunningService).Assembly.CodeBase).LocalPath); }
+        }
+
+        public RunningService(Dictionary<string, string> settings = null)
+        {
+            CopyFolder(BuildFolder, Folder);
+            Dictionary<string, string> all = new Dictionary<string, string> { { "TCPConnectPort", TcpPort.ToString() } };
+            foreach (KeyValuePair<string, string> setting in settings ?? new Dictionary<string, string>())
+            {
+                all[setting.Key] = setting.Value;
+            }
+            SetSettings(all);
+
+            ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:service.lock qualavex.agent.net.service.exe");
+            start.WorkingDirectory = Folder;
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            process = Process.Start(start);
+            process.OutputDataReceived += (sender, e) => { };
+            process.BeginOutputReadLine();
+            DateTime until = DateTime.Now.AddSeconds(60);
+            while (!Accepts(TcpPort))
+            {
+                if (process.HasExited || DateTime.Now > until)
+                {
+                    throw new Exception("The service did not start: " + Log);
+                }
+                Thread.Sleep(200);
+            }
+        }
+
+        public string Log
+        {
+            get
+            {
+                string logs = Path.Combine(Folder, "Logs");
+                return Directory.Exists(logs) ? string.Concat(Directory.GetFiles(logs).Select(File.ReadAllText)) : "";
+            }
+        }
+
+        public void SetSettings(Dictionary<string, string> settings)
+        {
+            string configPath = Path.Combine(Folder, "qualavex.agent.net.service.exe.config");
+            XDocument config = XDocument.Load(configPath);
+            foreach (KeyValuePair<string, string> setting in settings)
+            {
+                config.Descendants("add").Single(e => (string)e.Attribute("key") == setting.Key).SetAttributeValue("value", setting.Value);
+            }
+            config.Save(configPath);
+        }
+
+        public string Setting(string key)
+        {
+            XDocument config = XDocument.Load(Path.Combine(Folder, "qualavex.agent.net.service.exe.config"));
+            return (string)config.Descendants("add").Single(e => (string)e.Attribute("key") == key).Attribute("value");
+        }
+
+        /// <summary>
+        /// Sends a request packet as the client does and waits for the reply carrying its id; null when
+        /// none comes within the timeout.
+        /// </summary>
+        public JToken Request(string type, object data, int timeoutSeconds = 30)
+        {
+            JObject reply = Send(type, data, timeoutSeconds);
+            return reply == null ? null : reply["data"];
+        }
+
+        public JObject Send(string type, object data, int timeoutSeconds = 30)
+        {
+            string id = Guid.NewGuid().ToString("N");
+            Client.SendMessage(new ScsTextMessage(JsonConvert.SerializeObject(new Dictionary<string, object> { { "id", id }, { "type", type }, { "data", data } })));
+            lock (replies)
+            {
+                DateTime until = DateTime.Now.AddSeconds(timeoutSeconds);
+                while (!replies.ContainsKey(id) && DateTime.Now < until)
+                {
+                    Monitor.Wait(replies, 100);
+                }
+                JObject reply;
+                replies.TryGetValue(id, out reply);
+                return reply;
+            }
+        }
+
+        public IScsClient Client
+        {
+            get
+            {
+                if (client == null)
+                {
+                    client = ScsClientFactory.CreateClient(new ScsTcpEndPoint("127.0.0.1", TcpPort));
+                    client.MessageReceived += (sender, e) =>
+                    {
+                        JObject packet = JObject.Parse(((ScsTextMessage)e.Message).Text);
+                        lock (replies)
+                        {
+                            replies[packet["id"].ToString()] = packet;
+                            Pushes.Add(packet);
+                            Monitor.PulseAll(replies);
+                        }
+                    };
+                    client.Connect();
+                }
+                return client;
+            }
+        }
+
+        /// <summary>
+        /// SIGTERM, as a service manager stops the service; true when it exited within the time.
+        /// </summary>
+        public bool Terminate()
+        {
+            if (client != null)
+            {
+                client.Disconnect();
+            }
+            if (!process.HasExited)
+            {
+                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+            }
+            return process.WaitForExit(30000);
+        }
+
+        public void Dispose()
+        {
+            if (!Terminate())
+            {
+                process.Kill();
+            }
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        public static int FreeTcpPort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static bool Accepts(int port)
+        {
+            try
+            {
+                using (TcpClient probe = new TcpClient())
+                {
+                    probe.Connect(IPAddress.Loopback, port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            }
+            foreach (string folder in Directory.GetDirectories(from))
+            {
+                CopyFolder(folder, Path.Combine(to, Path.GetFileName(folder)));
+            }
+        }
+    }
+}
