@@ -24,6 +24,11 @@ namespace qualavex.agent.net.service
         public static DownloadTimer downloadTimer;
         public static volatile bool ProcessMessage;
 
+        private static FileSystemWatcher resultWatcher;
+        private static Timer resultScanTimer;
+        private static Timer housekeepingTimer;
+        private static readonly object resultScanLock = new object();
+
         public EDI_Service()
         {
             ServiceName = serviceName;
@@ -44,17 +49,61 @@ namespace qualavex.agent.net.service
             {
                 broker.getConfig(false);
             }
-            tcpServer.startServer();
             downloadTimer = new DownloadTimer(downloadTick);
             downloadTimer.Start();
+            startResultProcessing();
+            housekeeping(null, null);
+            housekeepingTimer = new Timer(TimeSpan.FromDays(1).TotalMilliseconds);
+            housekeepingTimer.Elapsed += housekeeping;
+            housekeepingTimer.Start();
+            tcpServer.startServer();
             EventLoggingClass.LogMsg("Service started.", "I", "S");
         }
 
         protected override void OnStop()
         {
             downloadTimer.Stop();
+            housekeepingTimer.Stop();
+            resultScanTimer.Stop();
+            resultWatcher.EnableRaisingEvents = false;
             tcpServer.stopServer();
             EventLoggingClass.LogMsg("Service stopped.", "I", "S");
+        }
+
+        /// <summary>
+        /// Files arriving in the Results folder are filed into the database (when Storage is on) as
+        /// soon as the watcher sees them, and by a scan every minute for any that it missed.
+        /// </summary>
+        private static void startResultProcessing()
+        {
+            string resultDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Results");
+            Directory.CreateDirectory(resultDirectory);
+            resultWatcher = new FileSystemWatcher(resultDirectory);
+            resultWatcher.Created += (sender, e) => scanResults();
+            resultWatcher.Renamed += (sender, e) => scanResults();
+            resultWatcher.EnableRaisingEvents = true;
+            resultScanTimer = new Timer(TimeSpan.FromMinutes(1).TotalMilliseconds);
+            resultScanTimer.Elapsed += (sender, e) => scanResults();
+            resultScanTimer.Start();
+            scanResults();
+        }
+
+        /// <summary>
+        /// One scan at a time: the ProcessMessage flag alone lets two scans through, and a parser that
+        /// fails clears it while its scan is still running.
+        /// </summary>
+        private static void scanResults()
+        {
+            lock (resultScanLock)
+            {
+                Helper.checkResultDirectory();
+            }
+        }
+
+        private static void housekeeping(object sender, ElapsedEventArgs e)
+        {
+            DBUtil.DeleteOldRecords();
+            DBUtil.deleteMarkAsDeleted();
         }
 
         private static void downloadTick(object sender, ElapsedEventArgs e)

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Reflection;
 using System.ServiceProcess;
 using qualavex.agent.net.service.Common;
 
@@ -19,8 +22,24 @@ namespace qualavex.agent.net.service
             {
                 return SelfInstaller.UninstallMe() ? 0 : 1;
             }
+            endBaseDirectoryWithSeparator();
             ServiceBase.Run(new EDI_Service());
             return 0;
+        }
+
+        /// <summary>
+        /// The service joins folder names such as "Results\" straight onto BaseDirectory, which ends in
+        /// a separator when Windows starts the service. Mono's mono-service gives the service's domain the
+        /// working folder as its base, without the separator; the domain's own setup is mended here.
+        /// </summary>
+        private static void endBaseDirectoryWithSeparator()
+        {
+            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            PropertyInfo liveSetup = typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()) && liveSetup != null)
+            {
+                ((AppDomainSetup)liveSetup.GetValue(AppDomain.CurrentDomain, null)).ApplicationBase = baseDirectory + Path.DirectorySeparatorChar;
+            }
         }
     }
 }

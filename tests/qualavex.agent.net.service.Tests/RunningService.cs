@@ -9,6 +9,7 @@ using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Xunit;
 using qualavex.agent.net.Communication.Scs.Client;
 using qualavex.agent.net.Communication.Scs.Communication.EndPoints.Tcp;
 using qualavex.agent.net.Communication.Scs.Communication.Messages;
@@ -23,7 +24,7 @@ namespace qualavex.agent.net.service.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "edi-service-" + Guid.NewGuid().ToString("N"));
         public readonly int TcpPort = FreeTcpPort();
-        private readonly Process process;
+        private Process process;
         private IScsClient client;
         private readonly Dictionary<string, JObject> replies = new Dictionary<string, JObject>();
         public readonly List<JObject> Pushes = new List<JObject>();
@@ -42,22 +43,57 @@ namespace qualavex.agent.net.service.Tests
                 all[setting.Key] = setting.Value;
             }
             SetSettings(all);
+            process = Start();
+        }
 
+        /// <summary>
+        /// Stops the service with SIGTERM and starts it again on the same folder.
+        /// </summary>
+        public void Restart()
+        {
+            Assert.True(Terminate());
+            client = null;
+            process = Start();
+        }
+
+        private Process Start()
+        {
             ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:service.lock qualavex.agent.net.service.exe");
             start.WorkingDirectory = Folder;
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            process = Process.Start(start);
-            process.OutputDataReceived += (sender, e) => { };
-            process.BeginOutputReadLine();
+            Process started = Process.Start(start);
+            started.OutputDataReceived += (sender, e) => { };
+            started.BeginOutputReadLine();
             DateTime until = DateTime.Now.AddSeconds(60);
             while (!Accepts(TcpPort))
             {
-                if (process.HasExited || DateTime.Now > until)
+                if (started.HasExited || DateTime.Now > until)
                 {
                     throw new Exception("The service did not start: " + Log);
                 }
+                Thread.Sleep(200);
+            }
+            return started;
+        }
+
+        /// <summary>
+        /// Puts a result file into the service's Results folder in one step, as a finished download.
+        /// </summary>
+        public void Drop(string name, string content)
+        {
+            string written = Path.Combine(Folder, name + ".part");
+            File.WriteAllText(written, content);
+            File.Move(written, Path.Combine(Folder, "Results", name));
+        }
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            DateTime until = DateTime.Now.AddSeconds(60);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "Timed out waiting for " + what);
                 Thread.Sleep(200);
             }
         }
@@ -96,6 +132,14 @@ namespace qualavex.agent.net.service.Tests
         {
             JObject reply = Send(type, data, timeoutSeconds);
             return reply == null ? null : reply["data"];
+        }
+
+        /// <summary>
+        /// Sends a packet that gets no reply, as the client's sendMessage does.
+        /// </summary>
+        public void Tell(string type, object data)
+        {
+            Client.SendMessage(new ScsTextMessage(JsonConvert.SerializeObject(new Dictionary<string, object> { { "id", Guid.NewGuid().ToString("N") }, { "type", type }, { "data", data } })));
         }
 
         public JObject Send(string type, object data, int timeoutSeconds = 30)

@@ -27,8 +27,7 @@ namespace qualavex.agent.net.service.Tests
         {
             using (RunningService service = new RunningService())
             {
-                service.Client.SendMessage(new Communication.Scs.Communication.Messages.ScsTextMessage(
-                    "{\"id\":\"1\",\"type\":\"LogMsg\",\"data\":{\"logDetails\":\"client line\",\"logLevel\":\"W\"}}"));
+                service.Tell("LogMsg", new Dictionary<string, string> { { "logDetails", "client line" }, { "logLevel", "W" } });
                 string logName = "Log_" + DateTime.Now.ToString("yyMM") + ".Log";
                 Assert.Equal(new[] { logName }, service.Request("GetLogLists", "").ToObject<string[]>());
 
@@ -41,10 +40,8 @@ namespace qualavex.agent.net.service.Tests
                 Assert.StartsWith("Can't read log", service.Request("GetLog", "../qualavex.agent.net.service.exe.config").ToString());
                 Assert.StartsWith("Can't read log", service.Request("GetLog", "..\\qualavex.agent.net.service.exe.config").ToString());
 
-                service.Client.SendMessage(new Communication.Scs.Communication.Messages.ScsTextMessage(
-                    "{\"id\":\"2\",\"type\":\"DeleteLog\",\"data\":\"../qualavex.agent.net.service.exe.config\"}"));
-                service.Client.SendMessage(new Communication.Scs.Communication.Messages.ScsTextMessage(
-                    "{\"id\":\"3\",\"type\":\"DeleteLog\",\"data\":\"" + logName + "\"}"));
+                service.Tell("DeleteLog", "../qualavex.agent.net.service.exe.config");
+                service.Tell("DeleteLog", logName);
                 Assert.Empty(service.Request("GetLogLists", "").ToObject<string[]>());
                 Assert.True(System.IO.File.Exists(System.IO.Path.Combine(service.Folder, "qualavex.agent.net.service.exe.config")));
             }

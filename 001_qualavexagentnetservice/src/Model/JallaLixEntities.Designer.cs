@@ -11,6 +11,9 @@ using System.ComponentModel;
 using System.Data.Objects.DataClasses;
 using System.Xml.Serialization;
 
+[assembly: EdmSchemaAttribute()]
+[assembly: EdmRelationshipAttribute("JallaLixModel", "PatientResult", "Patient", System.Data.Metadata.Edm.RelationshipMultiplicity.One, typeof(qualavex.agent.net.service.Model.Patient), "Result", System.Data.Metadata.Edm.RelationshipMultiplicity.Many, typeof(qualavex.agent.net.service.Model.Result), true)]
+
 namespace qualavex.agent.net.service.Model
 {
     [Serializable()]

@@ -53,9 +53,8 @@ namespace qualavex.agent.net.service.messaging.PITParser
                     fileSize = Math.Round(Helper.ConvertBytesToKiloBytes(tempFileInfo.Length), 0).ToString();
                     getAllPITMessages();
 
-                    // Fields are not reset between records, and result is appended to rather than
-                    // replaced, so each later record's text also contains every earlier record's
-                    // result lines.
+                    // Fields other than result are not reset between records; result starts empty
+                    // for each record, so its text holds only that record's result lines.
                     foreach (string message in PITMessages)
                     {
                         processMessage(message);
@@ -173,7 +172,7 @@ namespace qualavex.agent.net.service.messaging.PITParser
         public void processMessage(string message)
         {
             string[] pitFileLines = message.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
-            
+            result = "";
 
             foreach (string h in pitFileLines)
             {
@@ -188,9 +187,8 @@ namespace qualavex.agent.net.service.messaging.PITParser
 
                     if (tmp.Length > 1)
                     {
-                        // Cuts from the second token's length, not the first's, so the middle name
-                        // is right only when the first and second tokens are the same length.
-                        middleName = tmp2[1].Substring(tmp[1].Length).Trim();
+                        // Everything after the first name is the middle name.
+                        middleName = tmp2[1].Trim().Substring(tmp[0].Length).Trim();
                     }
                     else
                     {
