@@ -587,9 +587,9 @@ namespace qualavex.agent.net.service
                 ackResult["siteCode"] = ConfigClass.siteCode;
                 ackResult["password"] = ConfigClass.password;
                 ackResult["agentType"] = "su";
-                dResult["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                dResult["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                dResult["platform"] = Environment.OSVersion.ToString();
+                ackResult["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                ackResult["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                ackResult["platform"] = Environment.OSVersion.ToString();
                 ackResult["keyId"] = getConfigValue("keyId");
                 foreach (KeyValuePair<string, string> entry in fileSummary)
                 {

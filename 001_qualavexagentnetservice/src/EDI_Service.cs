@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.ServiceProcess;
 using System.Timers;
@@ -37,6 +38,8 @@ namespace qualavex.agent.net.service
         protected override void OnStart(string[] args)
         {
             EventLoggingClass.LogMsg("Service starting.", "I", "S");
+            ConfigClass.downloadUrl = ConfigurationManager.AppSettings["downloadUrl"] ?? ConfigClass.downloadUrl;
+            ConfigClass.internetCheckUrl = ConfigurationManager.AppSettings["internetCheckUrl"] ?? ConfigClass.internetCheckUrl;
             // DBUtil, Broker and the parsers report through tcpServer, even from their catch blocks.
             tcpServer = new TCPServer();
             DBUtil.InitializeConnection();
@@ -106,8 +109,31 @@ namespace qualavex.agent.net.service
             DBUtil.deleteMarkAsDeleted();
         }
 
+        /// <summary>
+        /// A timed check: the clients show it running, it downloads every waiting file when the site's
+        /// password is good and the internet is up, and the clients show when it ended. A tick that
+        /// comes while the last one still runs is skipped.
+        /// </summary>
         private static void downloadTick(object sender, ElapsedEventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(downloadTimer))
+            {
+                return;
+            }
+            try
+            {
+                tcpServer.sendAll("Checking", "InitiateDownloads");
+                Helper.checkServerStatus();
+                if (ConfigClass.isPasswordOKay && ConfigClass.internetStatus)
+                {
+                    broker.downloadResultFiles();
+                }
+                tcpServer.sendAll("Done", "FinaliseDownloadCheck");
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(downloadTimer);
+            }
         }
     }
 }

@@ -27,7 +27,7 @@ namespace qualavex.agent.net.service.Tests
                 Assert.Equal("5", service.Request("GetTotalResults", "").ToString());
                 Assert.Equal("4", service.Request("GetTotalPatients", "").ToString());
                 Assert.Equal("1", service.Request("GetTotalMessages", "").ToString());
-                RunningService.WaitFor(() => service.Pushes.Count(p => (string)p["type"] == "DownloadCount") == 6, "a DownloadCount push per row");
+                RunningService.WaitFor(() => service.Received("DownloadCount").Count == 6, "a DownloadCount push per row");
             }
         }
 

@@ -27,7 +27,7 @@ namespace qualavex.agent.net.service.Tests
         private Process process;
         private IScsClient client;
         private readonly Dictionary<string, JObject> replies = new Dictionary<string, JObject>();
-        public readonly List<JObject> Pushes = new List<JObject>();
+        private readonly List<JObject> packets = new List<JObject>();
 
         public static string BuildFolder
         {
@@ -159,6 +159,17 @@ namespace qualavex.agent.net.service.Tests
             }
         }
 
+        /// <summary>
+        /// The data of every packet of that type received so far, replies and pushes.
+        /// </summary>
+        public List<string> Received(string type)
+        {
+            lock (replies)
+            {
+                return packets.Where(p => (string)p["type"] == type).Select(p => p["data"].ToString()).ToList();
+            }
+        }
+
         public IScsClient Client
         {
             get
@@ -172,7 +183,7 @@ namespace qualavex.agent.net.service.Tests
                         lock (replies)
                         {
                             replies[packet["id"].ToString()] = packet;
-                            Pushes.Add(packet);
+                            packets.Add(packet);
                             Monitor.PulseAll(replies);
                         }
                     };

@@ -21,6 +21,7 @@ namespace qualavex.agent.net.service.config
         public static bool internetStatus { get; set; }
         public static bool hasConfig { get; set; }
         public static string downloadUrl = "https://broker.qualavex.example/download.php";
+        public static string internetCheckUrl = "http://edi.results-server.example/public/";
         public static string GPGKeyId { get; set; }
 
         public static string proxyHost { get; set; }

@@ -40,7 +40,7 @@ namespace qualavex.agent.net.service.helper
             // the catch and reports the server as unreachable.
             try
             {
-                webRequest = (HttpWebRequest)WebRequest.Create("http://edi.results-server.example/public/");  //using specific qualavex server for check
+                webRequest = (HttpWebRequest)WebRequest.Create(ConfigClass.internetCheckUrl);  //using specific qualavex server for check
                 // Four seconds, in milliseconds; Timeout covers GetResponse and so bounds how long
                 // a status check can block the caller.
                 webRequest.Timeout = 4000;
