@@ -28,6 +28,7 @@ namespace qualavex.agent.net.service
         private static FileSystemWatcher resultWatcher;
         private static Timer resultScanTimer;
         private static Timer housekeepingTimer;
+        private static DiscoveryResponder discoveryResponder;
         private static readonly object resultScanLock = new object();
 
         public EDI_Service()
@@ -60,6 +61,7 @@ namespace qualavex.agent.net.service
             housekeepingTimer.Elapsed += housekeeping;
             housekeepingTimer.Start();
             tcpServer.startServer();
+            startDiscoveryResponder();
             EventLoggingClass.LogMsg("Service started.", "I", "S");
         }
 
@@ -70,6 +72,10 @@ namespace qualavex.agent.net.service
             resultScanTimer.Stop();
             resultWatcher.EnableRaisingEvents = false;
             tcpServer.stopServer();
+            if (discoveryResponder != null)
+            {
+                discoveryResponder.Stop();
+            }
             EventLoggingClass.LogMsg("Service stopped.", "I", "S");
         }
 
@@ -100,6 +106,33 @@ namespace qualavex.agent.net.service
             lock (resultScanLock)
             {
                 Helper.checkResultDirectory();
+            }
+        }
+
+        /// <summary>
+        /// The ports fall back to 62501 (UDP) and 62500 (TCP) when their settings are missing or not a
+        /// number, as the client's and the TCP server's do. Without its port the service runs on,
+        /// found by its address only.
+        /// </summary>
+        private static void startDiscoveryResponder()
+        {
+            int udpPort, tcpPort;
+            if (!int.TryParse(ConfigurationManager.AppSettings["UDPConnectPort"], out udpPort))
+            {
+                udpPort = 62501;
+            }
+            if (!int.TryParse(ConfigurationManager.AppSettings["TCPConnectPort"], out tcpPort))
+            {
+                tcpPort = 62500;
+            }
+            try
+            {
+                discoveryResponder = new DiscoveryResponder(udpPort, tcpPort);
+                discoveryResponder.Start();
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                EventLoggingClass.LogMsg("Auto-discovery is off: UDP port " + udpPort + " cannot be used: " + e.Message, "E", "S");
             }
         }
 

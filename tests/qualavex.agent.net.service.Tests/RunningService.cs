@@ -24,6 +24,7 @@ namespace qualavex.agent.net.service.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "edi-service-" + Guid.NewGuid().ToString("N"));
         public readonly int TcpPort = FreeTcpPort();
+        public readonly int UdpPort = FreeUdpPort();
         private Process process;
         private IScsClient client;
         private readonly Dictionary<string, JObject> replies = new Dictionary<string, JObject>();
@@ -37,7 +38,7 @@ namespace qualavex.agent.net.service.Tests
         public RunningService(Dictionary<string, string> settings = null)
         {
             CopyFolder(BuildFolder, Folder);
-            Dictionary<string, string> all = new Dictionary<string, string> { { "TCPConnectPort", TcpPort.ToString() } };
+            Dictionary<string, string> all = new Dictionary<string, string> { { "TCPConnectPort", TcpPort.ToString() }, { "UDPConnectPort", UdpPort.ToString() } };
             foreach (KeyValuePair<string, string> setting in settings ?? new Dictionary<string, string>())
             {
                 all[setting.Key] = setting.Value;
@@ -231,6 +232,14 @@ namespace qualavex.agent.net.service.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        public static int FreeUdpPort()
+        {
+            using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+            {
+                return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+            }
         }
 
         public static bool Accepts(int port)
