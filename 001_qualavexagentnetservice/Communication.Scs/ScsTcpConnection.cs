@@ -113,7 +113,10 @@ namespace qualavex.agent.net.Communication.Scs.Communication
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Connection closed: " + ex.Message);
+                if (closed == 0)
+                {
+                    Console.WriteLine("Connection closed: " + ex.Message);
+                }
             }
             Disconnect();
         }

@@ -20,6 +20,7 @@ namespace qualavex.agent.net.service.Tests
             using (RunningService service = new RunningService())
             {
                 service.Tell("[ACK]", "");
+                Assert.True(service.Request("Setup", "").Value<bool>());
                 ResultFiles.DropAll(service);
 
                 Assert.True(File.Exists(Path.Combine(service.Folder, "Results", "Errors", "broken.hl7")));
