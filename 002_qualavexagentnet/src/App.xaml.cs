@@ -21,7 +21,6 @@ using qualavex.agent.net.Views;
 using System.Windows.Markup;
 using qualavex.agent.net.WindowsIntefaces;
 using qualavex.agent.net.AutoDiscovery;
-using qualavex.agent.net.Common.nonWin8;
 using System.Configuration;
 using qualavex.agent.net.debug;
 using System.Threading.Tasks;
@@ -84,7 +83,7 @@ namespace qualavex.agent.net
             // Must be registered before any window is created, so XAML that looks up "Locator"
             // finds it.
             Application.Current.Resources.Add("Locator", new ViewModelLocator());
-            Splasher.Splash = new SplashScreen();
+            Splasher.Splash = new qualavex.agent.net.splasher.SplashScreen();
             Splasher.ShowSplash();
             // Loading runs on a worker so the splash keeps repainting while the steps below sleep
             // and poll.

@@ -7,7 +7,6 @@ using GalaSoft.MvvmLight.Messaging;
 using qualavex.agent.net.messaging;
 using qualavex.agent.net.settings;
 using MahApps.Metro.Controls;
-using qualavex.agent.net.pages;
 
 
 namespace qualavex.agent.net

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.Controls;
-using MahApps.Metro;
 using System.IO.Packaging;
 using Microsoft.Win32;
 using System.Windows.Xps;

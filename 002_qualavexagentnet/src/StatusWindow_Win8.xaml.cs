@@ -2,17 +2,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Timers;
 using qualavex.agent.net.settings;
-using qualavex.agent.net.util;
 using System.ServiceProcess;
 using qualavex.agent.net.controls;
 using Hardcodet.Wpf.TaskbarNotification;
 using GalaSoft.MvvmLight.Messaging;
 using qualavex.agent.net.messaging;
-using qualavex.agent.net.pages;
 using MahApps.Metro.Controls;
 using System.Windows.Threading;
 using qualavex.agent.net.WindowsIntefaces;
-using qualavex.agent.net.services;
 
 namespace qualavex.agent.net
 {   

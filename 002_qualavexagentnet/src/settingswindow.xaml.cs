@@ -1,9 +1,7 @@
 using System.Windows;
 using System.Windows.Documents;
-using qualavex.agent.net.data;
 using qualavex.agent.net.messaging;
 using qualavex.agent.net.settings;
-using qualavex.agent.net.utility;
 
 namespace qualavex.agent.net
 {

@@ -2,10 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using qualavex.agent.net.WindowsIntefaces;
 using qualavex.agent.net.controls;
-using qualavex.agent.net.data;
-using qualavex.agent.net.services;
 using qualavex.agent.net.settings;
-using qualavex.agent.net.utility;
 
 namespace qualavex.agent.net
 {

@@ -65,7 +65,7 @@ namespace qualavex.agent.net.Common
                     ConfigClass.client.connect();
                     // bool.Parse accepts only "true" or "false" in any case. Any other reply
                     // throws and lands in the retry path below.
-                    ConfigClass.isSetup = bool.Parse(ConfigClass.client.requestReplyMessage("Setup").ToString().ToLower());
+                    ConfigClass.isSetup = bool.Parse(ConfigClass.client.requestReplyMessage("Setup", "").ToString().ToLower());
 
                     if (ConfigClass.client.checkConnectionStat() == true)
                     {

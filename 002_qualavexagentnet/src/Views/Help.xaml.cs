@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.Controls;
-using MahApps.Metro;
 using System.Security.Principal;
 namespace qualavex.agent.net.Views
 {

@@ -8,7 +8,6 @@ using qualavex.agent.net.Broker;
 using qualavex.agent.net.logging;
 using qualavex.agent.net.messaging;
 using qualavex.agent.net.tcpclient;
-using qualavex.agent.net.Users;
 using System.Collections.Concurrent;
 using Hardcodet.Wpf.TaskbarNotification;
 using System.Windows.Media.Imaging;
@@ -18,8 +17,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using qualavex.agent.net.BrowserHelper;
 using System.Diagnostics;
-using qualavex.agent.net.Tasks;
-using qualavex.agent.net.Windows;
 using System.Threading.Tasks;
 
 namespace qualavex.agent.net.config

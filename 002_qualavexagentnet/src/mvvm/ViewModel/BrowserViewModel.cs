@@ -11,7 +11,6 @@ using Hardcodet.Wpf.TaskbarNotification;
 using qualavex.agent.net.Common;
 using qualavex.agent.net.config;
 using qualavex.agent.net.helper;
-using qualavex.agent.net.Model;
 using qualavex.agent.net.settings;
 using System.Windows.Threading;
 using qualavex.agent.net.messaging;

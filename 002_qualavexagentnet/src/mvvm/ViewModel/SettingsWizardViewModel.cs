@@ -6,7 +6,7 @@ using System.Windows;
 using System.ComponentModel;
 using qualavex.agent.net.SettingsWizard;
 using System.Diagnostics;
-using WpfPageTransitions;
+using qualavex.agent.net.WpfPageTransitions;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -23,7 +23,6 @@ using qualavex.agent.net.Views;
 using System.ServiceProcess;
 using Newtonsoft.Json;
 using qualavex.agent.net.logging;
-using qualavex.agent.net.Commands.Generic;
 
 namespace qualavex.agent.net.mvvm.ViewModel
 {
