@@ -14,7 +14,7 @@ namespace MahApps.Metro.Controls
     /// </summary>
     public class MetroWindow : Window
     {
-        public ObservableCollection<Flyout> Flyouts { get; private set; }
+        public ObservableCollection<Flyout> Flyouts { get; }
 
         public MetroWindow()
         {
