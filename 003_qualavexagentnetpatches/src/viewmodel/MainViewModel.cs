@@ -187,9 +187,9 @@ namespace qualavex.agent.net.patches.viewmodel
         private void ProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             int perc = 0;
+            App.mainWindow.progressBar1.Value = e.ProgressPercentage;
             perc = (int)(App.mainWindow.progressBar1.Value / App.mainWindow.progressBar1.Maximum * 100);
             App.mainWindow.label1.Content = perc.ToString() + "%";
-            App.mainWindow.progressBar1.Value = e.ProgressPercentage;
         }
 
         /// <summary>
