@@ -610,7 +610,10 @@ namespace qualavex.agent.net.service
                         ackResult["filename"] = filename;
                     }
                     
-                    result = responseData(dResult, "GET");
+                    lock (EDI_Service.resultScanLock)
+                    {
+                        result = responseData(dResult, "GET");
+                    }
                     //new notify the tcp listener on the ui.
                     if (result != "-1")
                     {
@@ -663,7 +666,10 @@ namespace qualavex.agent.net.service
                     dResult["filename"] = filename;
                 }
                 //update the form status.
-                result = responseData(dResult, "GET");
+                lock (EDI_Service.resultScanLock)
+                {
+                    result = responseData(dResult, "GET");
+                }
                 //we want to delete the file off the server to save bytes and never download again.
                 if (result != "-1")
                 {

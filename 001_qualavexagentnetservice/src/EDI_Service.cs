@@ -25,11 +25,14 @@ namespace qualavex.agent.net.service
         public static DownloadTimer downloadTimer;
         public static volatile bool ProcessMessage;
 
-        private static FileSystemWatcher resultWatcher;
         private static Timer resultScanTimer;
         private static Timer housekeepingTimer;
         private static DiscoveryResponder discoveryResponder;
-        private static readonly object resultScanLock = new object();
+        /// <summary>
+        /// Held by a scan of the Results folder and by each download and import into it, so that no
+        /// scan reads a file that is still being written, decrypted or copied.
+        /// </summary>
+        public static readonly object resultScanLock = new object();
 
         public EDI_Service()
         {
@@ -70,7 +73,6 @@ namespace qualavex.agent.net.service
             downloadTimer.Stop();
             housekeepingTimer.Stop();
             resultScanTimer.Stop();
-            resultWatcher.EnableRaisingEvents = false;
             tcpServer.stopServer();
             if (discoveryResponder != null)
             {
@@ -80,17 +82,13 @@ namespace qualavex.agent.net.service
         }
 
         /// <summary>
-        /// Files arriving in the Results folder are filed into the database (when Storage is on) as
-        /// soon as the watcher sees them, and by a scan every minute for any that it missed.
+        /// Files in the Results folder are filed into the database (when Storage is on) by a scan at
+        /// start and every minute; the Broker files each download itself.
         /// </summary>
         private static void startResultProcessing()
         {
             string resultDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Results");
             Directory.CreateDirectory(resultDirectory);
-            resultWatcher = new FileSystemWatcher(resultDirectory);
-            resultWatcher.Created += (sender, e) => scanResults();
-            resultWatcher.Renamed += (sender, e) => scanResults();
-            resultWatcher.EnableRaisingEvents = true;
             resultScanTimer = new Timer(TimeSpan.FromMinutes(1).TotalMilliseconds);
             resultScanTimer.Elapsed += (sender, e) => scanResults();
             resultScanTimer.Start();

@@ -124,17 +124,81 @@ namespace qualavex.agent.net.service.Tests
             }
         }
 
+        /// <summary>
+        /// Nine HL7 results and nine messages, each with a text of its own.
+        /// </summary>
+        private static Dictionary<string, string> ManyFiles()
+        {
+            Dictionary<string, string> files = new Dictionary<string, string>();
+            for (int i = 0; i < 9; i++)
+            {
+                files["result" + i + ".hl7"] = ResultFiles.Hl7Message("2026120" + (i + 1) + "093000", "Family" + i, "Given", "M", "19800305", "FBC^Full blood count", "Text " + i);
+                files["message" + i + ".txt"] = "Message " + i;
+            }
+            return files;
+        }
+
+        /// <summary>
+        /// Every message row of the first page, as filename and text.
+        /// </summary>
+        private static Dictionary<string, string> MessageTexts(RunningService service)
+        {
+            return service.Request("GetAllMessages", "1").ToObject<string[]>().Select(r => r.Split('|'))
+                .ToDictionary(row => row[3], row => service.Request("GetMessageText", row[10]).ToString());
+        }
+
         [Fact]
-        public void ImportsTheFilesOfTheDestinationFolderIntoTheDatabase()
+        public void DownloadsManyFilesAtOnceEachDecryptedCopiedAcknowledgedAndFiledWhole()
+        {
+            using (RunningBroker broker = new RunningBroker())
+            using (RunningService service = KeyedService(broker))
+            {
+                Dictionary<string, string> files = ManyFiles();
+                foreach (KeyValuePair<string, string> file in files)
+                {
+                    File.WriteAllText(Path.Combine(broker.SiteFolder, "waiting", file.Key), file.Value);
+                }
+                service.Tell("[ACK]", "");
+
+                Assert.True(service.Request("DownloadFiles", "").Value<bool>());
+                foreach (KeyValuePair<string, string> file in files)
+                {
+                    Assert.Equal(file.Value, File.ReadAllText(Path.Combine(broker.DestinationDir, file.Key)));
+                    Assert.True(File.Exists(Path.Combine(broker.SiteFolder, "acked", file.Key)), file.Key + " acknowledged");
+                }
+                Assert.False(Directory.Exists(Path.Combine(service.Folder, "Results", "Errors")));
+                Assert.Equal("9", service.Request("GetTotalResults", "").ToString());
+                Assert.Equal(files.Where(f => f.Key.EndsWith(".txt")), MessageTexts(service).OrderBy(m => m.Key));
+                RunningService.WaitFor(() => service.Received("DownloadCount").Count == 18, "a DownloadCount push per row");
+            }
+        }
+
+        [Fact]
+        public void ImportsTheFilesOfTheDestinationFolderWholeAndFilesThemOnTheNextScan()
         {
             using (RunningBroker broker = new RunningBroker())
             using (RunningService service = new RunningService(broker.ServiceSettings(true)))
             {
+                Dictionary<string, string> files = ManyFiles();
                 Directory.CreateDirectory(broker.DestinationDir);
-                File.WriteAllText(Path.Combine(broker.DestinationDir, "saved.txt"), "Saved earlier.");
+                foreach (KeyValuePair<string, string> file in files)
+                {
+                    File.WriteAllText(Path.Combine(broker.DestinationDir, file.Key), file.Value);
+                }
                 service.Tell("ImportFiles", "");
-                RunningService.WaitFor(() => service.Request("GetTotalMessages", "").ToString() == "1", "the imported message");
-                Assert.True(File.Exists(Path.Combine(broker.DestinationDir, "saved.txt")));
+                // Replies come in order: the import has ended, and no scan has run since.
+                Assert.Equal("0", service.Request("GetTotalMessages", "").ToString());
+                foreach (KeyValuePair<string, string> file in files)
+                {
+                    Assert.Equal(file.Value, File.ReadAllText(Path.Combine(service.Folder, "Results", file.Key)));
+                }
+
+                service.Restart();
+
+                Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(service.Folder, "Results")));
+                Assert.Equal("9", service.Request("GetTotalResults", "").ToString());
+                Assert.Equal(files.Where(f => f.Key.EndsWith(".txt")), MessageTexts(service).OrderBy(m => m.Key));
+                Assert.True(File.Exists(Path.Combine(broker.DestinationDir, "message0.txt")));
             }
         }
 

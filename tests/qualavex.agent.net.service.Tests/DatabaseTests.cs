@@ -17,28 +17,23 @@ namespace qualavex.agent.net.service.Tests
         [Fact]
         public void FilesDroppedIntoResultsBecomeRowsAndBrokenOnesMoveToErrors()
         {
-            using (RunningService service = new RunningService())
+            using (RunningService service = new RunningService(null, ResultFiles.All()))
             {
-                service.Tell("[ACK]", "");
                 Assert.True(service.Request("Setup", "").Value<bool>());
-                ResultFiles.DropAll(service);
 
                 Assert.True(File.Exists(Path.Combine(service.Folder, "Results", "Errors", "broken.hl7")));
                 Assert.Contains("broken.hl7 has been moved into the errors directory", service.Log);
                 Assert.Equal("5", service.Request("GetTotalResults", "").ToString());
                 Assert.Equal("4", service.Request("GetTotalPatients", "").ToString());
                 Assert.Equal("1", service.Request("GetTotalMessages", "").ToString());
-                RunningService.WaitFor(() => service.Received("DownloadCount").Count == 6, "a DownloadCount push per row");
             }
         }
 
         [Fact]
         public void BrowsesPagesTextsAndCounts()
         {
-            using (RunningService service = new RunningService())
+            using (RunningService service = new RunningService(null, ResultFiles.All()))
             {
-                ResultFiles.DropAll(service);
-
                 string[] results = Rows(service, "GetAllResultsByPatient", "1");
                 Assert.Equal(new[] { "Green", "Brown", "Doe", "Doe", "Smith" }, results.Select(r => r.Split('|')[1]));
                 string[] john = results[4].Split('|');
@@ -69,10 +64,8 @@ namespace qualavex.agent.net.service.Tests
         [Fact]
         public void SearchFindsTheRowsThatMatchOneFieldWhateverTheOthers()
         {
-            using (RunningService service = new RunningService())
+            using (RunningService service = new RunningService(null, ResultFiles.All()))
             {
-                ResultFiles.DropAll(service);
-
                 string[] byLastName = Rows(service, "GetAllSearchMessages", "[\"\",\"doe\",\"\",\"\",\"1\"]");
                 Assert.Equal(new[] { "UEC Kidney function", "LFT Liver function" }, byLastName.Select(r => r.Split('|')[2]));
                 Assert.Equal(new[] { "Smith" }, Rows(service, "GetAllSearchMessages", "[\"\",\"\",\"05/03/1980\",\"\",\"1\"]").Select(r => r.Split('|')[1]));
@@ -86,9 +79,8 @@ namespace qualavex.agent.net.service.Tests
         [Fact]
         public void MarksResultsAndMessagesReadAndDeleted()
         {
-            using (RunningService service = new RunningService())
+            using (RunningService service = new RunningService(null, ResultFiles.All()))
             {
-                ResultFiles.DropAll(service);
                 string rid = Rows(service, "GetAllResultsByPatient", "1")[0].Split('|')[9];
                 string mid = Rows(service, "GetAllMessages", "1")[0].Split('|')[10];
 
@@ -120,10 +112,8 @@ namespace qualavex.agent.net.service.Tests
         [Fact]
         public void ReportsStorageSavesItsSettingsAndBacksUp()
         {
-            using (RunningService service = new RunningService())
+            using (RunningService service = new RunningService(null, ResultFiles.All()))
             {
-                ResultFiles.DropAll(service);
-
                 Assert.True(double.Parse(service.Request("GetDBStorage", "").ToString()) > 0);
                 Assert.Equal("4000", service.Request("GetDBStorageLimit", "").ToString());
                 Assert.Equal("-1", service.Request("GetDBDaysToKeep", "").ToString());
@@ -145,11 +135,15 @@ namespace qualavex.agent.net.service.Tests
         [Fact]
         public void HousekeepingRemovesResultsOlderThanTheDaysToKeepAtStart()
         {
-            using (RunningService service = new RunningService(new Dictionary<string, string> { { "DaysToKeepResults", "30" } }))
+            Dictionary<string, string> results = new Dictionary<string, string>
             {
-                service.Drop("old.hl7", ResultFiles.Hl7Message("20200101080000", "Old", "Olive", "O", "19500101", "FBC^Full blood count", "old"));
-                service.Drop("new.hl7", ResultFiles.Hl7Message(DateTime.Now.ToString("yyyyMMddHHmmss"), "New", "Nina", "N", "19900101", "FBC^Full blood count", "new"));
-                RunningService.WaitFor(() => service.Request("GetTotalResults", "").ToString() == "2", "both results");
+                { "old.hl7", ResultFiles.Hl7Message("20200101080000", "Old", "Olive", "O", "19500101", "FBC^Full blood count", "old") },
+                { "new.hl7", ResultFiles.Hl7Message(DateTime.Now.ToString("yyyyMMddHHmmss"), "New", "Nina", "N", "19900101", "FBC^Full blood count", "new") }
+            };
+            using (RunningService service = new RunningService(null, results))
+            {
+                Assert.Equal("2", service.Request("GetTotalResults", "").ToString());
+                service.SetSettings(new Dictionary<string, string> { { "DaysToKeepResults", "30" } });
 
                 service.Restart();
 

@@ -29,16 +29,18 @@ namespace qualavex.agent.net.service.Tests
         /// Two HL7 files (Jane Doe's with two messages), a PIT file with two records, a message and a
         /// broken HL7 file.
         /// </summary>
-        public static void DropAll(RunningService service)
+        public static System.Collections.Generic.Dictionary<string, string> All()
         {
-            service.Drop("john.hl7", Hl7Message("20261201093000", "Smith", "John", "Paul", "19800305", "FBC^Full blood count", "Haemoglobin normal"));
-            service.Drop("jane.hl7", Hl7Message("20261202100000", "Doe", "Jane", "Ann", "19751224", "LFT^Liver function", "ALT raised")
-                + Hl7Message("20261203100000", "Doe", "Jane", "Ann", "19751224", "UEC^Kidney function", "Normal"));
-            service.Drop("thyroid.pit", PitRecord("Brown, Alice May", "12/07/1990", "Thyroid", "04/12/2026  10:15:00", "TSH 2.1 ~SBLD~normal~EBLD~")
-                + PitRecord("Green, Bob", "01/01/1960", "Lipids", "05/12/2026  11:00:00", "LDL 3.0"));
-            service.Drop("note.txt", "Clinic closed on Friday.");
-            service.Drop("broken.hl7", "no segments here");
-            RunningService.WaitFor(() => System.IO.Directory.GetFiles(System.IO.Path.Combine(service.Folder, "Results")).Length == 0, "the Results folder to empty");
+            return new System.Collections.Generic.Dictionary<string, string>
+            {
+                { "john.hl7", Hl7Message("20261201093000", "Smith", "John", "Paul", "19800305", "FBC^Full blood count", "Haemoglobin normal") },
+                { "jane.hl7", Hl7Message("20261202100000", "Doe", "Jane", "Ann", "19751224", "LFT^Liver function", "ALT raised")
+                    + Hl7Message("20261203100000", "Doe", "Jane", "Ann", "19751224", "UEC^Kidney function", "Normal") },
+                { "thyroid.pit", PitRecord("Brown, Alice May", "12/07/1990", "Thyroid", "04/12/2026  10:15:00", "TSH 2.1 ~SBLD~normal~EBLD~")
+                    + PitRecord("Green, Bob", "01/01/1960", "Lipids", "05/12/2026  11:00:00", "LDL 3.0") },
+                { "note.txt", "Clinic closed on Friday." },
+                { "broken.hl7", "no segments here" }
+            };
         }
     }
 }

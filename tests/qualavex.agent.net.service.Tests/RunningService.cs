@@ -35,7 +35,10 @@ namespace qualavex.agent.net.service.Tests
             get { return Path.GetDirectoryName(new Uri(typeof(RunningService).Assembly.CodeBase).LocalPath); }
         }
 
-        public RunningService(Dictionary<string, string> settings = null)
+        /// <summary>
+        /// Result files (name, content) are put into Results before the start, whose scan files them.
+        /// </summary>
+        public RunningService(Dictionary<string, string> settings = null, Dictionary<string, string> results = null)
         {
             CopyFolder(BuildFolder, Folder);
             Dictionary<string, string> all = new Dictionary<string, string> { { "TCPConnectPort", TcpPort.ToString() }, { "UDPConnectPort", UdpPort.ToString() } };
@@ -44,6 +47,11 @@ namespace qualavex.agent.net.service.Tests
                 all[setting.Key] = setting.Value;
             }
             SetSettings(all);
+            Directory.CreateDirectory(Path.Combine(Folder, "Results"));
+            foreach (KeyValuePair<string, string> result in results ?? new Dictionary<string, string>())
+            {
+                File.WriteAllText(Path.Combine(Folder, "Results", result.Key), result.Value);
+            }
             process = Start();
         }
 
@@ -77,16 +85,6 @@ namespace qualavex.agent.net.service.Tests
                 Thread.Sleep(200);
             }
             return started;
-        }
-
-        /// <summary>
-        /// Puts a result file into the service's Results folder in one step, as a finished download.
-        /// </summary>
-        public void Drop(string name, string content)
-        {
-            string written = Path.Combine(Folder, name + ".part");
-            File.WriteAllText(written, content);
-            File.Move(written, Path.Combine(Folder, "Results", name));
         }
 
         public static void WaitFor(Func<bool> condition, string what)

@@ -544,7 +544,10 @@ namespace qualavex.agent.net.service.helper
 
                 // Any failure is ignored, including the File.Copy error raised when a file of that
                 // name already exists in Results, which stops the rest of the copy.
-                Copy(destinationDir, resultDirNameString);
+                lock (EDI_Service.resultScanLock)
+                {
+                    Copy(destinationDir, resultDirNameString);
+                }
             }
             catch
             {
