@@ -411,7 +411,7 @@ namespace qualavex.agent.net.service
                     string eHeader = "?";
                     foreach (string keyValue in formData)
                     {
-                        eHeader += (keyValue + "=" + formData[keyValue] + "&");
+                        eHeader += (Uri.EscapeDataString(keyValue) + "=" + Uri.EscapeDataString(formData[keyValue]) + "&");
                     }
                     eHeader = ConfigClass.downloadUrl + eHeader;
                     //return address of download file

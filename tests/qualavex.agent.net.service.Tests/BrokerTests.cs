@@ -66,12 +66,12 @@ namespace qualavex.agent.net.service.Tests
             {
                 Assert.True(service.Request("CheckInternet", "").Value<bool>());
                 Assert.Equal("Hill Street Practice", service.Request("GetConfigKeyValue", "surgeryName").ToString());
-                Assert.True(service.Request("SetConfigKeyValue", new Dictionary<string, string> { { "surgeryName", "Valley Clinic" } }).Value<bool>());
-                Assert.Equal("Valley Clinic", service.Request("GetConfigKeyValue", "surgeryName").ToString());
+                Assert.True(service.Request("SetConfigKeyValue", new Dictionary<string, string> { { "surgeryName", "Smith & Jones Clinic" } }).Value<bool>());
+                Assert.Equal("Smith & Jones Clinic", service.Request("GetConfigKeyValue", "surgeryName").ToString());
                 Assert.Equal("Hill Street Practice", broker.Config("surgeryName"));
 
                 Assert.True(service.Request("SaveConfig", "").Value<bool>());
-                Assert.Equal("Valley Clinic", broker.Config("surgeryName"));
+                Assert.Equal("Smith & Jones Clinic", broker.Config("surgeryName"));
             }
         }
 

@@ -110,6 +110,21 @@ namespace qualavex.agent.net.service.Tests
         }
 
         [Fact]
+        public void TheDeletedViewHasAPageForEveryDeletedMessage()
+        {
+            using (RunningService service = new RunningService(null, new Dictionary<string, string> { { "first.txt", "First." }, { "second.txt", "Second." } }))
+            {
+                foreach (string row in Rows(service, "GetAllMessages", "1"))
+                {
+                    service.Tell("MarkMessageAsDeleted", row.Split('|')[10]);
+                }
+                service.Tell("MaxDisplay", 1);
+                Assert.Equal(2, service.Request("GetPageCount", "Deleted").Value<int>());
+                Assert.Single(Rows(service, "GetAllDeletedMessages", "2"));
+            }
+        }
+
+        [Fact]
         public void ReportsStorageSavesItsSettingsAndBacksUp()
         {
             using (RunningService service = new RunningService(null, ResultFiles.All()))

@@ -72,6 +72,16 @@ namespace qualavex.agent.net.service.Tests
         }
 
         [Fact]
+        public void Hl7NameWithoutAMiddleComponentHasAnEmptyMiddleName()
+        {
+            HL7Parser parser = new HL7Parser("no such file.hl7");
+            parser.rawContents = ResultFiles.Hl7Message("20261201093000", "Verifier", "Val", "", "19700101", "FBC^Full blood count", "text").Replace("Verifier^Val^", "Verifier^Val");
+            parser.getAllMSHMessages();
+            parser.processMessage(parser.MSHMessages[0]);
+            Assert.Equal(new[] { "Val", "", "Verifier" }, new[] { parser.firstName, parser.middleName, parser.lastName });
+        }
+
+        [Fact]
         public void Hl7FileWithoutSegmentBreaksIsRefused()
         {
             HL7Parser parser = new HL7Parser("no such file.hl7");

@@ -12,7 +12,7 @@ namespace qualavex.agent.net.service.Tests
     public sealed class RunningBroker : IDisposable
     {
         public const string SiteCode = "SITE42";
-        public const string Password = "pa55word";
+        public const string Password = "pa+55&word#";
         public readonly string SitesFolder = Path.Combine(Path.GetTempPath(), "edi-broker-" + Guid.NewGuid().ToString("N"));
         public readonly string DestinationDir;
         public readonly int Port = RunningService.FreeTcpPort();

@@ -714,7 +714,8 @@ namespace qualavex.agent.net.service.dataAccess
                 int count = 0;
                 int pages = 1;
                 // Page count for one list type. An unknown messageType leaves pages at 1.
-                // "Deleted" counts only flagged results.
+                // "Deleted" counts the pages getAllDeletedByPage fills: results and messages share
+                // each page's offset.
                 if (messageType == "Message")
                 {
                     count = entity.Messages.Where(Message => Message.DeleteFlag == "0").Count();
@@ -746,7 +747,7 @@ namespace qualavex.agent.net.service.dataAccess
                     }
                 }else if (messageType == "Deleted")
                 {
-                    count = entity.Results.Where(Result => Result.DeleteFlag == "1").Count();
+                    count = Math.Max(entity.Results.Where(Result => Result.DeleteFlag == "1").Count(), entity.Messages.Where(Message => Message.DeleteFlag == "1").Count());
                     if ((double)count / (double)maxDisplay <= 1)
                     {
                         pages = 1;

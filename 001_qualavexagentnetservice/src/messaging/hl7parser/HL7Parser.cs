@@ -198,10 +198,10 @@ namespace qualavex.agent.net.service.messaging.hl7parser
 
                     case "PID":
 
-                        // PID-5 is family^given^middle; a name without a middle component throws.
+                        // PID-5 is family^given^middle; the middle component is optional.
                         string[] nameParts = lineParts[5].Split('^');
                         firstName = nameParts[1];
-                        middleName = nameParts[2];
+                        middleName = nameParts.Length > 2 ? nameParts[2] : "";
                         lastName = nameParts[0];
                         dateOfBirth = DateTime.ParseExact(lineParts[7], dateOfBirthFormatString, null);
                         break;
