@@ -4,16 +4,16 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Data;
 
 namespace MahApps.Metro.Controls
 {
     /// <summary>
-    /// A window with flyouts: panels that open over it while IsOpen is set.
+    /// A window with flyouts: panels shown over its content, inside the window, while IsOpen is set.
     /// </summary>
     public class MetroWindow : Window
     {
+        private Grid layers;
+
         public ObservableCollection<Flyout> Flyouts { get; }
 
         public MetroWindow()
@@ -22,22 +22,50 @@ namespace MahApps.Metro.Controls
             Flyouts.CollectionChanged += flyoutsChanged;
         }
 
+        /// <summary>
+        /// The content and the flyouts share one grid, the flyouts last, so over the content; windows
+        /// and message boxes opened from a flyout show above it.
+        /// </summary>
         private void flyoutsChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            if (layers == null)
+            {
+                UIElement content = (UIElement)Content;
+                layers = new Grid();
+                Content = layers;
+                if (content != null)
+                {
+                    layers.Children.Add(content);
+                }
+            }
             foreach (Flyout flyout in e.NewItems ?? new Flyout[0])
             {
-                flyout.PlacementTarget = this;
-                flyout.Placement = PlacementMode.Center;
-                flyout.SetBinding(FrameworkElement.DataContextProperty, new Binding("DataContext") { Source = this });
+                layers.Children.Add(flyout);
             }
         }
     }
 
     /// <summary>
-    /// A panel of a MetroWindow, shown over it while IsOpen is set.
+    /// A panel of a MetroWindow, centred over its content while IsOpen is set.
     /// </summary>
-    public class Flyout : Popup
+    public class Flyout : ContentControl
     {
+        public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register("IsOpen", typeof(bool), typeof(Flyout),
+            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (flyout, e) => ((Flyout)flyout).Visibility = (bool)e.NewValue ? Visibility.Visible : Visibility.Collapsed));
+
+        public Flyout()
+        {
+            Visibility = Visibility.Collapsed;
+            HorizontalAlignment = HorizontalAlignment.Center;
+            VerticalAlignment = VerticalAlignment.Center;
+        }
+
+        public bool IsOpen
+        {
+            get { return (bool)GetValue(IsOpenProperty); }
+            set { SetValue(IsOpenProperty, value); }
+        }
     }
 
     /// <summary>

@@ -381,10 +381,10 @@ namespace qualavex.agent.net.settings {
                 SettingsWindowListener.Instance.RadioProxy(true);
             }
 
-            // Radio state is chosen from the listener's rdDownloadManual, not from downloadManual.
+            // Radio state is chosen from downloadManual, as read from the site's config.
             // The casts depend on App.Metro: statusWindow must be a StatusWindow_Win8 under Metro
             // and settingsWindow a SettingsWindow otherwise, or an InvalidCastException is thrown.
-            if (SettingsWindowListener.Instance.rdDownloadManual) {
+            if (downloadManual) {
                 SettingsWindowListener.Instance.RadioDownloadManual(true);
                 SettingsWindowListener.Instance.RadioDownloadAuto(false);
                 SettingsWindowListener.Instance.RadioDownloadAuto_Win8(false);
