@@ -74,13 +74,13 @@ namespace qualavex.agent.net.patches.viewmodel
                 WebClient wc = new WebClient();
                 
                 //Get current md5 from hosted location.
-                newClientMd5 =  wc.DownloadString("http://updates.example/public/updates/clientMd5.txt");
+                newClientMd5 =  wc.DownloadString("https://updates.example/public/updates/clientMd5.txt");
                 newClientMd5 = newClientMd5.Replace("\r\n", string.Empty);
 
-                newServiceMd5 =  wc.DownloadString("http://updates.example/public/updates/serverMd5.txt");
+                newServiceMd5 =  wc.DownloadString("https://updates.example/public/updates/serverMd5.txt");
                 newServiceMd5 = newServiceMd5.Replace("\r\n", string.Empty);
 
-                agentMD5 =  wc.DownloadString("http://updates.example/public/updates/agentMd5.txt");
+                agentMD5 =  wc.DownloadString("https://updates.example/public/updates/agentMd5.txt");
                 agentMD5 = agentMD5.Replace("\r\n", string.Empty);
 
                 if (App.currentClientMD5.Equals(newClientMd5) && App.currentServiceMD5.Equals(newServiceMd5))
@@ -166,7 +166,7 @@ namespace qualavex.agent.net.patches.viewmodel
             App.mainWindow.button1.IsEnabled = false;
 
             App.updateModel(">> Downloading please wait...");
-            string downloadUrl =  "http://updates.example/public/updates/agent.zip";
+            string downloadUrl =  "https://updates.example/public/updates/agent.zip";
             string tempPath = Path.GetTempPath();
             string name = Path.GetFileName(downloadUrl);
 
@@ -176,7 +176,7 @@ namespace qualavex.agent.net.patches.viewmodel
             WebClient client = new WebClient();
             client.DownloadFileCompleted += new AsyncCompletedEventHandler(Completed);
             client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(ProgressChanged);
-            client.DownloadFileAsync(new Uri("http://updates.example/public/updates/agent.zip"), tmpFile);
+            client.DownloadFileAsync(new Uri("https://updates.example/public/updates/agent.zip"), tmpFile);
         }
 
         /// <summary>
@@ -199,14 +199,19 @@ namespace qualavex.agent.net.patches.viewmodel
         /// <param name="e"></param>
         private void Completed(object sender, AsyncCompletedEventArgs e)
         {
-            //check MD5 here.
-            string fileMd5 = App.CalculateMD5Hash(App.getFileBinary(tmpFile));
+            //check MD5 here; a failed or cancelled download has no file to check.
+            string fileMd5 = e.Error == null && !e.Cancelled ? App.CalculateMD5Hash(App.getFileBinary(tmpFile)) : "";
            
             //hide download diag
             App.mainWindow.label1.Visibility = App.mainWindow.progressBar1.Visibility = Visibility.Hidden;
             App.mainWindow.label1.Content = "";
             App.mainWindow.btnCheck.IsEnabled = true;
             App.mainWindow.button1.IsEnabled = true;
+            if (e.Error != null || e.Cancelled)
+            {
+                App.updateModel(">> ERROR Downloading updates. " + (e.Error != null ? e.Error.Message : "The download was cancelled."));
+                return;
+            }
             if (!agentMD5.Equals(fileMd5))
             {
                 App.updateModel(">> ERROR Downloading updates. Incorrect MD5 match! Please see administrator.");
