@@ -391,7 +391,7 @@ namespace qualavex.agent.net.service
                     if (isNumeric)//the port field is an integer
                     {
                         WebProxy proxy = new WebProxy(ConfigClass.proxyHost, iPort);
-                        proxy.Credentials = CredentialCache.DefaultCredentials;
+                        proxy.Credentials = string.IsNullOrEmpty(ConfigClass.proxyUser) ? CredentialCache.DefaultCredentials : new NetworkCredential(ConfigClass.proxyUser, ConfigClass.proxyPassword);
                         request.Proxy = proxy;
                     }
                 }

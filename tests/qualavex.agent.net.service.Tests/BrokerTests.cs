@@ -203,6 +203,29 @@ namespace qualavex.agent.net.service.Tests
         }
 
         [Fact]
+        public void ReachesTheBrokerThroughAProxyWithTheProxyCredentialsOfItsSettings()
+        {
+            using (RunningBroker broker = new RunningBroker())
+            using (AuthenticatingProxy proxy = new AuthenticatingProxy())
+            {
+                Dictionary<string, string> settings = broker.ServiceSettings(true);
+                // A request to a loopback address bypasses the proxy: the broker is named by a host the proxy alone resolves.
+                settings["downloadUrl"] = "http://broker.test:" + broker.Port + "/download.php";
+                settings["internetCheckUrl"] = "http://broker.test:" + broker.Port + "/public/";
+                settings["proxyHost"] = "127.0.0.1";
+                settings["proxyPort"] = proxy.Port.ToString();
+                settings["proxyUser"] = Convert.ToBase64String(Encoding.ASCII.GetBytes(AuthenticatingProxy.User));
+                settings["proxyPassword"] = Convert.ToBase64String(Encoding.ASCII.GetBytes(AuthenticatingProxy.Password));
+                File.WriteAllText(Path.Combine(broker.SiteFolder, "waiting", "note.txt"), "Clinic closed on Friday.");
+                using (RunningService service = new RunningService(settings))
+                {
+                    Assert.True(service.Request("CheckInternet", "").Value<bool>());
+                    Assert.Equal("{\"note.txt\":\"note.txt.gpg\"}", service.Request("GetListOfFiles", "").ToString(Formatting.None));
+                }
+            }
+        }
+
+        [Fact]
         public void SendsALogToTheBroker()
         {
             using (RunningBroker broker = new RunningBroker())

@@ -26,6 +26,11 @@ namespace qualavex.agent.net.service.Tests
                 Assert.Equal("5", service.Request("GetTotalResults", "").ToString());
                 Assert.Equal("4", service.Request("GetTotalPatients", "").ToString());
                 Assert.Equal("1", service.Request("GetTotalMessages", "").ToString());
+
+                // A second broken file of the same name is kept beside the first.
+                File.WriteAllText(Path.Combine(service.Folder, "Results", "broken.hl7"), "still no segments");
+                service.Restart();
+                Assert.Equal(new[] { "no segments here", "still no segments" }, Directory.GetFiles(Path.Combine(service.Folder, "Results", "Errors")).Select(File.ReadAllText).OrderBy(t => t));
             }
         }
 

@@ -17,7 +17,7 @@ namespace qualavex.agent.net.service.Tests
         {
             PITParser parser = new PITParser("no such file.pit");
             parser.rawContents = "header line\r\n" + ResultFiles.PitRecord("Smith, John Paul", "05/03/1980", "Thyroid", "04/12/2026  10:15:00", "TSH ~SBLD~2.1~EBLD~")
-                + ResultFiles.PitRecord("Jones, Anna", "01/01/1960", "Lipids", "05/12/2026  11:00:00", "LDL 3.0", "HDL 1.2");
+                + ResultFiles.PitRecord("Jones, Anna", "01/01/1960", "Lipids", "05/12/2026  11:00:00", "LDL 3.0", "HDL 1.301");
             parser.getAllPITMessages();
             Assert.Equal(2, parser.PITMessages.Count);
 
@@ -30,7 +30,7 @@ namespace qualavex.agent.net.service.Tests
 
             parser.processMessage(parser.PITMessages[1]);
             Assert.Equal(new[] { "Anna", "", "Jones" }, new[] { parser.firstName, parser.middleName, parser.lastName });
-            Assert.Equal(" LDL 3.0" + nl + " HDL 1.2" + nl, parser.result);
+            Assert.Equal(" LDL 3.0" + nl + " HDL 1.301" + nl, parser.result);
         }
 
         [Fact]
@@ -54,7 +54,7 @@ namespace qualavex.agent.net.service.Tests
         {
             HL7Parser parser = new HL7Parser("no such file.hl7");
             parser.rawContents = "junk before\r" + ResultFiles.Hl7Message("20261201093000", "Smith", "John", "Paul", "19800305", "FBC^Full blood count", "first")
-                + "OBX|3|FT|||second\r" + ResultFiles.Hl7Message("20261202093000", "Doe", "Jane", "", "19751224", "LFT", "other");
+                + "OBX|3|FT|||second\r" + ResultFiles.Hl7Message("20261202093000", "Doe", "Jane", "", "19751224", "LFT", "other").Replace("OBX|2|FT|||other\r", "");
             parser.getAllMSHMessages();
             Assert.Equal(2, parser.MSHMessages.Count);
 
@@ -65,10 +65,11 @@ namespace qualavex.agent.net.service.Tests
             Assert.Equal("FBC Full blood count", parser.description);
             Assert.Equal("second", parser.result);
 
-            // An OBR test code with fewer than three components leaves the description as it was.
+            // A message without a full test code or a formatted-text observation has no description
+            // or text, not the previous message's.
             parser.processMessage(parser.MSHMessages[1]);
-            Assert.Equal("FBC Full blood count", parser.description);
-            Assert.Equal("other", parser.result);
+            Assert.Equal("", parser.description);
+            Assert.Equal("", parser.result);
         }
 
         [Fact]

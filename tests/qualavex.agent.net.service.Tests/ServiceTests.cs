@@ -48,6 +48,22 @@ namespace qualavex.agent.net.service.Tests
         }
 
         [Fact]
+        public void ChecksThatAChosenFolderIsWritableWithoutTouchingItsFiles()
+        {
+            using (RunningService service = new RunningService())
+            {
+                string folder = System.IO.Path.Combine(service.Folder, "chosen");
+                System.IO.Directory.CreateDirectory(folder);
+                System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "Access.txt"), "the practice's own notes");
+
+                Assert.True(service.Request("SavePathOK", folder).Value<bool>());
+                Assert.Equal(new[] { "Access.txt" }, System.IO.Directory.GetFiles(folder).Select(System.IO.Path.GetFileName));
+                Assert.Equal("the practice's own notes", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "Access.txt")));
+                Assert.False(service.Request("SavePathOK", System.IO.Path.Combine(folder, "missing")).Value<bool>());
+            }
+        }
+
+        [Fact]
         public void KeepsCredentialsWithoutABrokerAndGeneratesTheSitesKeyPair()
         {
             using (RunningService service = new RunningService())

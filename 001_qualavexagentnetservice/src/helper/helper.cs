@@ -54,7 +54,7 @@ namespace qualavex.agent.net.service.helper
                     if (int.TryParse(ConfigClass.proxyPort, out port))
                     {
                         WebProxy proxy = new WebProxy(ConfigClass.proxyHost, port);
-                        proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                        proxy.Credentials = string.IsNullOrEmpty(ConfigClass.proxyUser) ? System.Net.CredentialCache.DefaultCredentials : new NetworkCredential(ConfigClass.proxyUser, ConfigClass.proxyPassword);
                         webRequest.Proxy = proxy;
 
                     }
@@ -66,6 +66,10 @@ namespace qualavex.agent.net.service.helper
                     webRequest.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
                 }
                 HttpWebResponse myHttpWebResponse = (HttpWebResponse)webRequest.GetResponse();
+                // GetResponse throws for error statuses, so this line normally records true; the
+                // method returns true whenever a response arrived at all. The status is read
+                // before the response is closed.
+                ConfigClass.internetStatus = (myHttpWebResponse.StatusCode == HttpStatusCode.OK) ? true : false;
                 Stream streamResponse = myHttpWebResponse.GetResponseStream();
                 StreamReader streamRead = new StreamReader(streamResponse);
                 // The body is read only to drain it; the content is discarded.
@@ -74,9 +78,6 @@ namespace qualavex.agent.net.service.helper
                 streamRead.Close();
                 // Release the HttpWebResponse
                 myHttpWebResponse.Close();
-                // GetResponse throws for error statuses, so this line normally records true; the
-                // method returns true whenever a response arrived at all.
-                ConfigClass.internetStatus = (myHttpWebResponse.StatusCode == HttpStatusCode.OK) ? true : false;
                 return true;
             }
             catch (Exception ex)
@@ -93,6 +94,7 @@ namespace qualavex.agent.net.service.helper
         public static void FinishWebRequest(IAsyncResult result)
         {
             HttpWebResponse response = (HttpWebResponse)webRequest.EndGetResponse(result);
+            ConfigClass.internetStatus = (response.StatusCode == HttpStatusCode.OK) ? true : false;
             Stream streamResponse = response.GetResponseStream();
             StreamReader streamRead = new StreamReader(streamResponse);
             string responseString = streamRead.ReadToEnd();
@@ -100,7 +102,6 @@ namespace qualavex.agent.net.service.helper
             streamResponse.Close();
             streamRead.Close();
             response.Close();
-            ConfigClass.internetStatus = (response.StatusCode == HttpStatusCode.OK) ? true : false;
         }
         /// <summary>
         /// Remove before Add keeps one entry per key; Add alone would append a second value to an
@@ -278,8 +279,12 @@ namespace qualavex.agent.net.service.helper
             }
             catch
             {
-                // Any failure restarts from the Documents folder; if that also fails this
-                // recursion does not stop.
+                // Any failure restarts from the Documents folder; if that also fails the list is
+                // empty.
+                if (path == Environment.GetFolderPath(Environment.SpecialFolder.Personal))
+                {
+                    return new List<string>();
+                }
                 return Helper.getServerPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
             }
         }
@@ -370,10 +375,10 @@ namespace qualavex.agent.net.service.helper
         {
             try
             {
-                // Probes by actually creating a temporary file; DeleteOnClose removes it when the
-                // using block ends. Any exception, including a name clash, is read as "no write
-                // access".
-                using (File.Create(Path.Combine(path, "Access.txt"), 1, FileOptions.DeleteOnClose)) { }
+                // Probes by actually creating a new temporary file under a random name, so no file
+                // already there is touched; DeleteOnClose removes it when the using block ends. Any
+                // exception is read as "no write access".
+                using (new FileStream(Path.Combine(path, Path.GetRandomFileName()), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose)) { }
                 return true;
             }
             catch
@@ -462,13 +467,13 @@ namespace qualavex.agent.net.service.helper
                     FileInfo mInfoTemp = new FileInfo(fileName);
                     if (!File.Exists(errorDirNameString + "\\" + mInfo.Name))
                     {
-                        // If a file of the same name is already in Errors, the new one is deleted
-                        // instead of moved, so only the first copy is kept.
+                        // If a file of the same name is already in Errors, the new one is moved
+                        // under a name that starts with the time, so both copies are kept.
                         mInfo.MoveTo(errorDirNameString + "\\" + mInfo.Name);
                     }
                     else
                     {
-                        File.Delete(fileName);
+                        mInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + mInfo.Name);
                     }
 
                     EventLoggingClass.LogMsg("Could not process message. " + mInfoTemp.Name + " has been moved into the errors directory: " + fileName + " : " + e.Message, "E", "S");
@@ -502,16 +507,22 @@ namespace qualavex.agent.net.service.helper
                 {
                     Directory.CreateDirectory(resultDirNameString);
                 }
-                DirectoryInfo dirInfo = new DirectoryInfo(resultDirNameString);
-                // Only top-level files are processed; the Errors subfolder is not descended into.
-                FileInfo[] filesIncoming = dirInfo.GetFiles();
-                foreach (FileInfo f in filesIncoming)
+                try
                 {
-                    processDownloads(f.FullName);
+                    DirectoryInfo dirInfo = new DirectoryInfo(resultDirNameString);
+                    // Only top-level files are processed; the Errors subfolder is not descended into.
+                    FileInfo[] filesIncoming = dirInfo.GetFiles();
+                    foreach (FileInfo f in filesIncoming)
+                    {
+                        processDownloads(f.FullName);
+                    }
                 }
-                // If processDownloads throws outside its own handlers, this line is skipped and
-                // the flag stays set, blocking all later scans.
-                EDI_Service.ProcessMessage = false;
+                finally
+                {
+                    // Cleared even when processDownloads throws outside its own handlers, so later
+                    // scans still run.
+                    EDI_Service.ProcessMessage = false;
+                }
             }
 
         }

@@ -86,7 +86,9 @@ namespace qualavex.agent.net.service.messaging.PITParser
                     }
                     else
                     {
-                        File.Delete(fileName);
+                        // A file of that name is already in Errors: both are kept, this one under a
+                        // name that starts with the time.
+                        mInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + mInfo.Name);
                     }
                     
                     EventLoggingClass.LogMsg("Can't process PIT message into database. " + mInfo.Name + " has been moved into the errors directory: " + e.Message, "E", "S");
@@ -215,7 +217,8 @@ namespace qualavex.agent.net.service.messaging.PITParser
                 else if (h.Contains("301"))
                 {
                     string tmp = h;
-                    tmp = tmp.Replace("301", "");
+                    // Only the field code is removed; "301" inside the value stays.
+                    tmp = tmp.Remove(tmp.IndexOf("301"), 3);
                     // Bold markers become HL7 highlight escapes, so PIT results are stored in the
                     // same escaped text form as HL7 results.
                     tmp = tmp.Replace("~SBLD~", @"\H\");

@@ -65,7 +65,8 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                     foreach (string message in this.MSHMessages)
                     {
                         // Fields persist between messages on this instance, so a message missing a
-                        // segment keeps the previous message's value.
+                        // segment keeps the previous message's value; processMessage clears the
+                        // description and result text, which belong to one message alone.
                         this.processMessage(message);
                         this.saveToDb();
                         EDI_Service.tcpServer.sendAll("1", "DownloadCount");
@@ -94,7 +95,9 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                     }
                     else
                     {
-                        File.Delete(fileName);
+                        // A file of that name is already in Errors: both are kept, this one under a
+                        // name that starts with the time.
+                        mInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + mInfo.Name);
                     }
                     
                     EventLoggingClass.LogMsg("Can't process HL7 message into database. " + mInfo.Name + " has been moved into the errors directory: " + e.Message, "E", "S");
@@ -184,7 +187,8 @@ namespace qualavex.agent.net.service.messaging.hl7parser
         public void processMessage(string message)
         {
             string[] hl7FileLines = message.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
-            
+            description = "";
+            result = "";
             foreach (string h in hl7FileLines)
             {
                 string[] lineParts = h.Split('|');
@@ -210,7 +214,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                        
                         string[] obrTemp = lineParts[4].Split('^');
                         // Requires at least three components even though only the first two are
-                        // used; shorter values leave the description unchanged.
+                        // used; shorter values leave the description empty.
                         if (obrTemp.Length > 2)
                         {
                             this.description = obrTemp[0] + " " + obrTemp[1];
