@@ -209,6 +209,8 @@ namespace qualavex.agent.net
         {
             ConfigClass.timerCount = 10;
             timer = new System.Timers.Timer();
+            // One tick at a time: timerCallBack starts the timer again once its check has ended.
+            timer.AutoReset = false;
             timer.Elapsed += new ElapsedEventHandler(timerCallBack);
             backworker = new BackgroundWorker();
             backworker.WorkerReportsProgress = false;
@@ -512,9 +514,12 @@ namespace qualavex.agent.net
                     }));
                 }
             }
-            catch (Exception)
-            { 
-
+            catch (Exception ex)
+            {
+                // A configuration that failed to load is asked for again on the next tick.
+                ConfigClass.hasConfig = false;
+                UserSettings.readOnce = false;
+                EventLoggingClass.LogMsg("Error at loading the configuration from the server: " + ex.Message, "E");
             }
         }
     }

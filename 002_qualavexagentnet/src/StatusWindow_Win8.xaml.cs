@@ -49,6 +49,7 @@ namespace qualavex.agent.net
             private void rdDownloads_Checked(object sender, RoutedEventArgs e)
             {
                 SettingsWindowListener.Instance.RadioDownloadManual(false);
+                SettingsWindowListener.Instance.RadioDownloadAuto(true);
                 // UserSettings.cbSchedule is used as a position in cbSchedules, so it must follow
                 // that combo's item order.
                 cbSchedules.SelectedIndex = UserSettings.cbSchedule;

@@ -34,6 +34,7 @@ namespace qualavex.agent.net
         private void rdDownloads_Checked(object sender, RoutedEventArgs e)
         {
             SettingsWindowListener.Instance.RadioDownloadManual(false);
+            SettingsWindowListener.Instance.RadioDownloadAuto(true);
             // The saved schedule value is used as an index into the combo box items.
             cbSchedules.SelectedIndex = UserSettings.cbSchedule;
         }

@@ -37,7 +37,9 @@ namespace qualavex.agent.net.service.Tests
         [Fact]
         public void BrowsesPagesTextsAndCounts()
         {
-            using (RunningService service = new RunningService(null, ResultFiles.All()))
+            // Under a culture whose date separator is a dot, PIT dates are read and the rows' dates
+            // written in the form the client reads.
+            using (RunningService service = new RunningService(null, ResultFiles.All(), "de_DE.UTF-8"))
             {
                 string[] results = Rows(service, "GetAllResultsByPatient", "1");
                 Assert.Equal(new[] { "Green", "Brown", "Doe", "Doe", "Smith" }, results.Select(r => r.Split('|')[1]));

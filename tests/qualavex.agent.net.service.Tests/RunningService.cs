@@ -29,6 +29,7 @@ namespace qualavex.agent.net.service.Tests
         private IScsClient client;
         private readonly Dictionary<string, JObject> replies = new Dictionary<string, JObject>();
         private readonly List<JObject> packets = new List<JObject>();
+        private readonly string locale;
 
         public static string BuildFolder
         {
@@ -37,9 +38,11 @@ namespace qualavex.agent.net.service.Tests
 
         /// <summary>
         /// Result files (name, content) are put into Results before the start, whose scan files them.
+        /// A locale (such as "de_DE.UTF-8") is the culture the service runs under.
         /// </summary>
-        public RunningService(Dictionary<string, string> settings = null, Dictionary<string, string> results = null)
+        public RunningService(Dictionary<string, string> settings = null, Dictionary<string, string> results = null, string locale = null)
         {
+            this.locale = locale;
             CopyFolder(BuildFolder, Folder);
             Dictionary<string, string> all = new Dictionary<string, string> { { "TCPConnectPort", TcpPort.ToString() }, { "UDPConnectPort", UdpPort.ToString() } };
             foreach (KeyValuePair<string, string> setting in settings ?? new Dictionary<string, string>())
@@ -72,6 +75,10 @@ namespace qualavex.agent.net.service.Tests
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (locale != null)
+            {
+                start.EnvironmentVariables["LC_ALL"] = locale;
+            }
             Process started = Process.Start(start);
             started.OutputDataReceived += (sender, e) => { };
             started.BeginOutputReadLine();

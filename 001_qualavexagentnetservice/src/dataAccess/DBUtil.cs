@@ -291,7 +291,7 @@ namespace qualavex.agent.net.service.dataAccess
                     // filename, received, size, read flag, dob, patient id, result id, message id
                     // (always 0 for results), middle name. Field order is the contract with the
                     // receiving side, so keep it identical in every builder in this file.
-                    resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.Size + "|" + row.ReadFlag + "|" + Dob.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
+                    resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.Size + "|" + row.ReadFlag + "|" + Dob.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
                 }
                 entity.Connection.Close();
 
@@ -305,7 +305,7 @@ namespace qualavex.agent.net.service.dataAccess
                 
                 // On error a single placeholder row with the same 12-field layout is returned, so
                 // the caller can still split it. Its first field reads "Please Refresh".
-                resultStrings.Add("Please Refresh||||" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "||" + 0 + "|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|" + 1 + "|" + 1 + "|0|");
+                resultStrings.Add("Please Refresh||||" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "||" + 0 + "|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + 1 + "|" + 1 + "|0|");
                 return resultStrings;
             }
         }
@@ -357,7 +357,7 @@ namespace qualavex.agent.net.service.dataAccess
                 {
                     DateTime receiveDate = (DateTime)row.ReceiveDate;
                     DateTime Dob = (DateTime)row.Dob;
-                    resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.Size + "|" + row.ReadFlag + "|" + Dob.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
+                    resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.Size + "|" + row.ReadFlag + "|" + Dob.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
                 }
 
                 var messages = (from Message in entity.Messages
@@ -377,7 +377,7 @@ namespace qualavex.agent.net.service.dataAccess
                     DateTime receiveDate = (DateTime)row.ReceiveDate;
                     // Messages have no patient, so patient fields are "N/A" or empty. The patient
                     // id and result id are 0, and the message id goes in the eleventh field.
-                    resultStrings.Add("N/A||N/A|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.Size + "|" + row.ReadFlag + "|N/A|" + 0 + "|" + 0 + "|" + row.Mid + "|N/A");
+                    resultStrings.Add("N/A||N/A|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.Size + "|" + row.ReadFlag + "|N/A|" + 0 + "|" + 0 + "|" + row.Mid + "|N/A");
                 }
 
                 entity.Connection.Close();
@@ -393,7 +393,7 @@ namespace qualavex.agent.net.service.dataAccess
                 var resultStrings = new List<string>();
                 // Placeholder row for the deleted view. It uses message-style "N/A" fields and
                 // puts 1 in the message-id position.
-                resultStrings.Add("Please Refresh||||" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|||N/A|" + 0 + "|" + 0 + "|1|N/A");
+                resultStrings.Add("Please Refresh||||" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|||N/A|" + 0 + "|" + 0 + "|1|N/A");
                 return resultStrings;
             }
         }
@@ -808,7 +808,7 @@ namespace qualavex.agent.net.service.dataAccess
                 foreach (var row in pagedResults)
                 {
                     DateTime receiveDate = (DateTime)row.ReceiveDate;
-                    resultStrings.Add("N/A||N/A|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss") 
+                    resultStrings.Add("N/A||N/A|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) 
                         + "|" + row.Size + "|" + row.ReadFlag + "|N/A|" + 0 + "|" + 0 + "|" + row.Mid + "|N/A");
                 }
 
@@ -823,7 +823,7 @@ namespace qualavex.agent.net.service.dataAccess
                 var resultStrings = new List<string>();
                 // Placeholder row with the message layout, so the caller can split it like a
                 // normal row.
-                resultStrings.Add("Please Refresh||||" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|||N/A|" + 0 + "|" + 0 + "|1|N/A");
+                resultStrings.Add("Please Refresh||||" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|||N/A|" + 0 + "|" + 0 + "|1|N/A");
                 return resultStrings;
 
             }
@@ -896,7 +896,7 @@ namespace qualavex.agent.net.service.dataAccess
                     {
                         DateTime receiveDate = (DateTime)row.ReceiveDate;
                         DateTime DateOfBirth = (DateTime)row.Dob;
-                        resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.Size + "|" + row.ReadFlag + "|" + DateOfBirth.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
+                        resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.Size + "|" + row.ReadFlag + "|" + DateOfBirth.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
                     }
 
 
@@ -931,7 +931,7 @@ namespace qualavex.agent.net.service.dataAccess
                     {
                         DateTime receiveDate = (DateTime)row.ReceiveDate;
                         DateTime DateOfBirth = (DateTime)row.Dob;
-                        resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.Size + "|" + row.ReadFlag + "|" + DateOfBirth.ToString("dd/MM/yyyy HH:mm:ss") + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
+                        resultStrings.Add(row.FirstName + "|" + row.LastName + "|" + row.Description + "|" + row.Filename + "|" + receiveDate.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.Size + "|" + row.ReadFlag + "|" + DateOfBirth.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "|" + row.id + "|" + row.rid + "|0|" + row.MiddleName);
                     }
                 }
                 entity.Connection.Close();
@@ -944,7 +944,7 @@ namespace qualavex.agent.net.service.dataAccess
                 var resultStrings = new List<string>();
                 // Search placeholder row. It follows the same pipe-separated shape as the other
                 // fallbacks.
-                resultStrings.Add("Please Refresh||" + "N/A" + "||" + "" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "||" + 0 + "|" + "N/A" + "|" + 0 + "|" + 0 + "|"                    + 1 + "|" + "N/A");
+                resultStrings.Add("Please Refresh||" + "N/A" + "||" + "" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", new CultureInfo("en-AU")) + "||" + 0 + "|" + "N/A" + "|" + 0 + "|" + 0 + "|"                    + 1 + "|" + "N/A");
                 return resultStrings;
 
             }

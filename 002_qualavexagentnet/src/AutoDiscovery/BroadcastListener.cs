@@ -148,13 +148,22 @@ namespace qualavex.agent.net.AutoDiscovery
         /// <summary>
         /// Runs on a thread-pool thread. EndReceive overwrites RecvEP with the sender's endpoint.
         /// The lock keeps overlapping receives from running processUDPMessage at the same time.
+        /// An exception here, such as a progress report after the worker has ended, is written to
+        /// the console rather than left to end the process.
         /// </summary>
         private void recv(IAsyncResult res)
         {
-            IPEndPoint RecvEP = new IPEndPoint(IPAddress.Any, AutoDiscoveryPort);
-            byte[] receiveBytes = udp.EndReceive(res, ref RecvEP);
-            lock (codeLock) processUDPMessage(receiveBytes);
-            udp.BeginReceive(new AsyncCallback(recv), null);
+            try
+            {
+                IPEndPoint RecvEP = new IPEndPoint(IPAddress.Any, AutoDiscoveryPort);
+                byte[] receiveBytes = udp.EndReceive(res, ref RecvEP);
+                lock (codeLock) processUDPMessage(receiveBytes);
+                udp.BeginReceive(new AsyncCallback(recv), null);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("AutoDiscovery::Receive error: " + ex.Message);
+            }
         }
 
         private void processUDPMessage(byte[] receiveBytes)

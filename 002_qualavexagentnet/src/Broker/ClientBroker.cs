@@ -50,8 +50,8 @@ namespace qualavex.agent.net.Broker
 
         /// <summary>
         /// Sends one key/value pair. A reply other than "True" or "False" (case and surrounding
-        /// spaces ignored) is logged and gives false. With saveToBroker set, the set reply is
-        /// discarded and the save result returned, so a "False" reply can still end in true.
+        /// spaces ignored) is logged and gives false. With saveToBroker set, the result is true
+        /// only when both the set and the save succeed.
         /// </summary>
         public static Boolean setConfigValue(String type, String sValue,Boolean saveToBroker)
         {
@@ -67,7 +67,7 @@ namespace qualavex.agent.net.Broker
 
                 if (saveToBroker)
                 {
-                    return saveBrokerConfig();
+                    return saveBrokerConfig() && actReply;
                 }
 
                 return actReply;
@@ -83,16 +83,15 @@ namespace qualavex.agent.net.Broker
         {
             try
             {
-                // The reply is not checked. The method returns true whenever the request does not
-                // throw.
+                // A reply other than "True" or "False" throws into the catch and gives false.
                 string statusQ = ConfigClass.client.requestReplyMessage("SetConfigKeyValue", allConfig).ToString();
 
                 if (saveToBroker)
                 {
-                    return saveBrokerConfig();
+                    return saveBrokerConfig() && Boolean.Parse(statusQ);
                 }
 
-                return true;
+                return Boolean.Parse(statusQ);
             }
             catch (Exception e)
             {

@@ -140,7 +140,9 @@ namespace qualavex.agent.net.Common
                         EventLoggingClass.LogMsg("Error connecting to server retrying (" + ConfigClass.reconnectCount + ").", "E");
                         MessageListener.Instance.ReceiveMessage("Can't connect, retrying(" + ConfigClass.reconnectCount + ") ...");
 
-                        if (!startUp)
+                        // Only the path that created loadingSplash shows it; an earlier failure may
+                        // have closed it.
+                        if (!startUp && !optionChooseServer)
                         {
                             WindowsHelper.loadingSplash.Show();
                             WindowsHelper.loadingSplash.Activate();

@@ -283,6 +283,7 @@ namespace qualavex.agent.net.Converters
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
                     Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(message);
                     ms.Write(bytes, 0, bytes.Length);
+                    ms.Position = 0;
                     TextRange txt = new TextRange(flowDoc.ContentStart, flowDoc.ContentEnd);
                     txt.Load(ms, richTextFormat);
                     ms.Close();

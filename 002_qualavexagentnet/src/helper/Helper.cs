@@ -307,7 +307,7 @@ namespace qualavex.agent.net.helper
 				}
 
 	            shortcut =(IWshRuntimeLibrary.IWshShortcut) wshShell.CreateShortcut(startUpFolderPath +"\\" + qualavex.agent.net.Properties.Resources.ApplicationName + ".lnk");
-	            shortcut.TargetPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
+	            shortcut.TargetPath = Assembly.GetExecutingAssembly().Location;
 	            shortcut.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 	            shortcut.Description = qualavex.agent.net.Properties.Resources.ApplicationName;
 
@@ -405,13 +405,30 @@ namespace qualavex.agent.net.helper
 		    }
 		}
 
+		/// <summary>
+		/// Frees a GDI object, such as the handle Bitmap.GetHbitmap returns.
+		/// </summary>
+		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
+		public static extern bool DeleteObject(IntPtr hObject);
+
+		/// <summary>
+		/// The caller waits until the time has passed; on the UI thread the windows keep drawing
+		/// meanwhile, so a status text set before the pause is seen.
+		/// </summary>
 		public static void sleep(int milliseconds)
 		{
 
-			Task.Factory.StartNew(() =>
+			Task pause = Task.Factory.StartNew(() =>
 			                      {
 			                      	System.Threading.Thread.Sleep(milliseconds);
 			                      });
+			while (!pause.Wait(20))
+			{
+				if (Application.Current != null && Application.Current.Dispatcher.CheckAccess())
+				{
+					DispatcherHelper.DoEvents();
+				}
+			}
 		}
 
         /// <summary>

@@ -220,10 +220,10 @@ namespace qualavex.agent.net.messaging
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Action(()
            => {
-               // requestReplyMessage waits for the reply inside this dispatcher callback. The cast
-               // works only when the reply's data is a JSON boolean, which Json.NET yields as a
-               // boxed bool; a -1 or "" return throws InvalidCastException here.
-               ConfigClass.hasConfig = (bool)ConfigClass.client.requestReplyMessage("HasConfig", "");
+               // requestReplyMessage waits for the reply inside this dispatcher callback. Only a
+               // JSON boolean reply, which Json.NET yields as a boxed bool, reads as true; a -1 or
+               // "" return reads as false.
+               ConfigClass.hasConfig = ConfigClass.client.requestReplyMessage("HasConfig", "") as bool? == true;
            }));
         }
 
@@ -231,8 +231,8 @@ namespace qualavex.agent.net.messaging
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Action(()
             => {
-                // Same cast rule as getHasConfig: only a JSON boolean reply converts.
-                ConfigClass.internetStatus = (bool)ConfigClass.client.requestReplyMessage("CheckInternet", "");
+                // Same rule as getHasConfig: only a JSON boolean true reads as true.
+                ConfigClass.internetStatus = ConfigClass.client.requestReplyMessage("CheckInternet", "") as bool? == true;
             }));
         }
 

@@ -16,8 +16,8 @@ namespace qualavex.agent.net.results
     public class Patient
     {
         /// <summary>
-        /// With the current culture, "/" and ":" here match that culture's date and time
-        /// separators.
+        /// Read as en-AU, whose date and time separators are "/" and ":", as the server writes
+        /// them.
         /// </summary>
         private const string dateFormat = "dd/MM/yyyy HH:mm:ss";
         private const string dobDateFormat = "dd/mm/yyyy";
@@ -60,7 +60,7 @@ namespace qualavex.agent.net.results
                         readmd5 = getReadMessageIcon(true);
                     }
 
-                    DateTime dt = DateTime.ParseExact(sp[4], dateFormat, null);
+                    DateTime dt = DateTime.ParseExact(sp[4], dateFormat, new System.Globalization.CultureInfo("en-AU"));
                     var dtDOB = "";
                     if (sp[7] != "N/A")
                     {
@@ -140,12 +140,13 @@ namespace qualavex.agent.net.results
 
         public static ImageSource getReadMessageIcon(Boolean flag)
         {
-            // Each call builds a new ImageSource.
+            // Each call builds a new ImageSource; the GDI bitmap it is copied from is deleted.
             System.Drawing.Bitmap image = flag ? Resources.msg_rd : Resources.msg_unrd;
 
             System.IntPtr ptr = image.GetHbitmap(); //obtain the Hbitmap
 
             ImageSource bs = Imaging.CreateBitmapSourceFromHBitmap(ptr, System.IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            helper.Helper.DeleteObject(ptr);
             return bs;
         }
     }

@@ -162,6 +162,9 @@ namespace qualavex.agent.net.settings {
                     // call into the retry branch.
                     bool isSyncSuccess = bool.Parse(Broker.ClientBroker.setAllConfigValue(config, false).ToString());
                     bool isBrokerConfigSuccess = bool.Parse(Broker.ClientBroker.saveBrokerConfig().ToString());
+                    // A refusal is handled as a failed reply: retried, then logged and reported.
+                    if (!isSyncSuccess || !isBrokerConfigSuccess)
+                        throw new Exception("The server did not save the settings.");
                     WindowsHelper.loadingSplash.Hide();
                     MessageListener.Instance.ReceiveMessage("");
                     // The budget is restored after a success so the next save starts with 3
@@ -175,9 +178,12 @@ namespace qualavex.agent.net.settings {
                         tries--;
                         SaveServerSettings(setup);
                     } else {
-                        // only log the error once, after the retries are used up.
+                        // only log the error once, after the retries are used up, and tell the user.
                         EventLoggingClass.LogMsg("Error at saveBrokerConfig: " + ex.StackTrace.ToString(), "E");
                         tries = 3;
+                        WindowsHelper.loadingSplash.Hide();
+                        MessageListener.Instance.ReceiveMessage("");
+                        MessageBox.Show("Unable to save settings to the server. See log for details.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
             }

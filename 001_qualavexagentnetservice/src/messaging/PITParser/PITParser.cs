@@ -31,7 +31,8 @@ namespace qualavex.agent.net.service.messaging.PITParser
 
         /// <summary>
         /// Note the two spaces between date and time; the "Reported" value must match that spacing
-        /// exactly.
+        /// exactly. Both are read as en-AU, whose separators are "/" and ":", whatever the
+        /// machine's culture.
         /// </summary>
         private string receiveDateFormatString = "dd/MM/yyyy  HH:mm:ss";
         private string dateOfBirthFormatString = "dd/MM/yyyy";
@@ -203,7 +204,7 @@ namespace qualavex.agent.net.service.messaging.PITParser
                     // Takes up to eleven characters after the first colon, enough for "
                     // dd/MM/yyyy"; a shorter line throws.
                     string tmp = h.Substring(h.IndexOf(":") + 1, 11).Trim();
-                    dateOfBirth = DateTime.ParseExact(tmp, dateOfBirthFormatString, null);
+                    dateOfBirth = DateTime.ParseExact(tmp, dateOfBirthFormatString, new System.Globalization.CultureInfo("en-AU"));
                 }
                 else if (h.Contains("205") && h.Contains("Name of Test"))
                 {
@@ -212,7 +213,7 @@ namespace qualavex.agent.net.service.messaging.PITParser
                 else if (h.Contains("206") && h.Contains("Reported"))
                 {
                     string tmp = h.Substring(h.IndexOf(":") + 1).Trim();
-                    receivedDate = DateTime.ParseExact(tmp, receiveDateFormatString, null);
+                    receivedDate = DateTime.ParseExact(tmp, receiveDateFormatString, new System.Globalization.CultureInfo("en-AU"));
                 }
                 else if (h.Contains("301"))
                 {

@@ -342,7 +342,8 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
             Server.connectServer(false, true);
 
-            if (App.Metro == false)
+            // settingsWindow may be null, as in the login above.
+            if (App.Metro == false && WindowsHelper.settingsWindow != null)
             {
                 WindowsHelper.settingsWindow.Hide();
             }

@@ -97,7 +97,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
 		private void cancelService()
 		{
-			string path = Assembly.GetExecutingAssembly().GetName().ToString();
+			string path = Assembly.GetExecutingAssembly().Location;
 			string str = "qualavex.agent.net.service.exe";
 			DirectoryInfo directoryInfo = new DirectoryInfo(path);
 			if (Debugger.IsAttached)
@@ -525,7 +525,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 		{
 			string serviceName = "EllaTro EDI Service";
 			changePage(WindowsHelper.SetupPageNo);
-			string path = Assembly.GetExecutingAssembly().GetName().ToString();
+			string path = Assembly.GetExecutingAssembly().Location;
 			string str = "qualavex.agent.net.service.exe";
 			DirectoryInfo directoryInfo = new DirectoryInfo(path);
 			if (Debugger.IsAttached)
@@ -582,7 +582,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 					process.Start();
 					process.WaitForExit();
 					process.Dispose();
-					if (serviceController.Status.ToString().Contains("Start"))
+					if (serviceController.Status == ServiceControllerStatus.Running || serviceController.Status == ServiceControllerStatus.StartPending)
 					{
 						return true;
 					}

@@ -187,7 +187,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
         }  
         void showInstallLogsEvent()
         {
-            string assName = System.Reflection.Assembly.GetExecutingAssembly().GetName().ToString();
+            string assName = System.Reflection.Assembly.GetExecutingAssembly().Location;
             DirectoryInfo dir2 = new DirectoryInfo(assName)    ;
             var logPath = "qualavex.agent.net.service.InstallLog";
             if (System.Diagnostics.Debugger.IsAttached)
