@@ -38,6 +38,7 @@ namespace qualavex.agent.net.AutoDiscovery
         public UdpClient udp;
         public IPEndPoint groupEP;
         private object codeLock = new object();
+        private volatile bool receiving = false;
 
         /// <summary>
         /// The worker must have WorkerReportsProgress set before this runs, or ReportProgress
@@ -50,8 +51,9 @@ namespace qualavex.agent.net.AutoDiscovery
         }
 
         /// <summary>
-        /// DoWork handler that loops until Stop sets disposing. Any exception ends the loop, and
-        /// broadcasting stays stopped for the life of this worker.
+        /// DoWork handler that loops until Stop sets disposing. A failed send is tried again on the
+        /// next pass; any other exception ends the loop, and broadcasting stays stopped for the
+        /// life of this worker.
         /// </summary>
         public void Start(Object sender, DoWorkEventArgs e)
         {
@@ -141,8 +143,23 @@ namespace qualavex.agent.net.AutoDiscovery
                 groupEP = new IPEndPoint(IPAddress.Parse("255.255.255.255"), AutoDiscoveryPort);
             }
 
-            udp.Send(packetBytes, packetBytes.Length, groupEP);
-            udp.BeginReceive(new AsyncCallback(recv), null);
+            try
+            {
+                udp.Send(packetBytes, packetBytes.Length, groupEP);
+            }
+            catch (SocketException ex)
+            {
+                // A failed send, such as while the network is briefly down, is tried again on the
+                // next pass of Start.
+                worker.ReportProgress(1, "AutoDiscovery::Send error: " + ex.Message);
+                return;
+            }
+            // One receive is pending at a time: recv starts the next one itself.
+            if (!receiving)
+            {
+                receiving = true;
+                udp.BeginReceive(new AsyncCallback(recv), null);
+            }
         }
 
         /// <summary>
@@ -162,6 +179,8 @@ namespace qualavex.agent.net.AutoDiscovery
             }
             catch (Exception ex)
             {
+                // The next broadcast starts receiving again.
+                receiving = false;
                 Console.WriteLine("AutoDiscovery::Receive error: " + ex.Message);
             }
         }
@@ -349,6 +368,7 @@ namespace qualavex.agent.net.AutoDiscovery
                 }
                 else
                 {
+                    tcpclient.Close();
                     throw socketexception;
                 }
             }
@@ -386,11 +406,10 @@ namespace qualavex.agent.net.AutoDiscovery
                     // no data available. Just send in acknowledge so it wont wait for server acknowledge.
                     if (netStream.DataAvailable)
                     {
-                        StreamReader reader = new StreamReader(netStream);
-                        // ReadToEnd returns only when the server closes its side, and Set waits
-                        // for that. A server that replies and stays open therefore makes Connect
-                        // reach its timeout.
-                        string s = reader.ReadToEnd();
+                        // Only what has already arrived is read, so a server that replies and keeps
+                        // the connection open does not hold Connect until its timeout.
+                        byte[] reply = new byte[tcpclient.Available];
+                        string s = encoder.GetString(reply, 0, netStream.Read(reply, 0, reply.Length));
                         Console.WriteLine("Message received: " + s);
                     }
                     else

@@ -141,8 +141,9 @@ namespace qualavex.agent.net.Broker
                 Dictionary<string, object> obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(ConfigClass.client.requestReplyMessage("GetListOfFiles", null).ToString());
                 return obj as Dictionary<string, object>;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                EventLoggingClass.LogMsg("Error at getting the list of files: " + e.Message, "E");
                 return new Dictionary<string, object>();
             }
         }

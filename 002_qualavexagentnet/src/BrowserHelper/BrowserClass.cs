@@ -19,6 +19,7 @@ namespace qualavex.agent.net.BrowserHelper
     public class BrowserClass
     {
         private List<string> _serverPaths;
+        private static XmlSerializer cloneSerializer;
         private TreeViewItem _listOfTrees;
 
         public BrowserClass()
@@ -451,7 +452,10 @@ namespace qualavex.agent.net.BrowserHelper
 
             MemoryStream str = new MemoryStream();
 
-            XmlSerializer ser = new XmlSerializer(typeof(TreeViewItem), xOverrides);
+            // A serializer built with overrides generates an assembly each time, so one is kept.
+            if (cloneSerializer == null)
+                cloneSerializer = new XmlSerializer(typeof(TreeViewItem), xOverrides);
+            XmlSerializer ser = cloneSerializer;
             ser.Serialize(str, item);
             str.Position = 0;
 

@@ -143,17 +143,23 @@ namespace qualavex.agent.net.config
             Application.Current.Dispatcher.BeginInvoke(
                             new Action(() =>
                 {
+                    // Each GDI bitmap and its source are freed once copied.
                     System.Drawing.Bitmap bitmap = Resources.greendot;
                     IntPtr bmpPt = bitmap.GetHbitmap();
                     green = Imaging.CreateBitmapSourceFromHBitmap(bmpPt, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    helper.Helper.DeleteObject(bmpPt);
+                    bitmap.Dispose();
 
                     bitmap = Resources.orangedot;
                     bmpPt = bitmap.GetHbitmap();
                     orange = Imaging.CreateBitmapSourceFromHBitmap(bmpPt, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    helper.Helper.DeleteObject(bmpPt);
+                    bitmap.Dispose();
 
                     bitmap = Resources.reddot;
                     bmpPt = bitmap.GetHbitmap();
                     red = Imaging.CreateBitmapSourceFromHBitmap(bmpPt, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    helper.Helper.DeleteObject(bmpPt);
 
                     bitmap.Dispose();
                     bmpPt = IntPtr.Zero;

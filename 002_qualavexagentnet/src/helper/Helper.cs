@@ -470,6 +470,7 @@ namespace qualavex.agent.net.helper
              {
                  //Ignored
              }
+             ping.Dispose();
 			
             return reachable;
         }

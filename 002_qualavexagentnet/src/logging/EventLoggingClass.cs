@@ -72,6 +72,8 @@ namespace qualavex.agent.net.logging
             catch { }
         }
 
+        // One call at a time, so two threads do not open the monthly file together.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void LogMsg(string logLine, string logLevel, string type)
         {
             try

@@ -103,11 +103,11 @@ namespace qualavex.agent.net.tcpclient
             try
             {
                 // A pending request ID takes precedence: its data is stored and the type switch is
-                // skipped. If the reply's data is JSON null, the entry stays null and the
-                // requester keeps waiting.
+                // skipped. Reply data that is JSON null is stored as "", so the requester is not
+                // left waiting.
                 if (responseQueue.ContainsKey(packet["id"].ToString()))
                 {
-                    responseQueue[packet["id"].ToString()] = packet["data"]; // if ID in queue, assign entry to response message
+                    responseQueue[packet["id"].ToString()] = packet["data"] ?? ""; // if ID in queue, assign entry to response message
                 }
 
                 else //Incoming messages handler//
@@ -118,7 +118,8 @@ namespace qualavex.agent.net.tcpclient
                         case "ServerError":
 
                             Helper.setBalloonNotificationTip("Server Error Occurred", packet["data"].ToString(), BalloonIcon.Error, false);
-                            MessageBox.Show(packet["data"].ToString(), "Server Error occurred", MessageBoxButton.OK, MessageBoxImage.Information);
+                            // Shown from the dispatcher, so the box does not hold up this receiving thread.
+                            Application.Current.Dispatcher.BeginInvoke(new System.Action(() => MessageBox.Show(packet["data"].ToString(), "Server Error occurred", MessageBoxButton.OK, MessageBoxImage.Information)));
                             DispatchInvokeHelper.setRecentEventList(packet["data"].ToString());
                             break;
 

@@ -141,6 +141,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
             if (this.SavePath == null)
             {
                 win.Hide();
+                return;
             }
             else
             {

@@ -205,8 +205,9 @@ namespace qualavex.agent.net.mvvm.ViewModel
                     MessageBox.Show("Unable to backup database. See log for details.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                EventLoggingClass.LogMsg("Unable to backup database: " + ex.Message, "E");
                 MessageBox.Show("Unable to backup database. See log for details.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 

@@ -303,14 +303,23 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			string value = ConfigClass.client.requestReplyMessage("GenerateKeyPair", "")
 				.ToString()
 				.ToLower();
-			bool.Parse(value);
-			SettingsWizardListener.Instance.ReceiveGpg1Tick("visible");
+			bool keyPairMade = bool.Parse(value);
+			SettingsWizardListener.Instance.ReceiveGpg1Tick(keyPairMade ? "visible" : "hidden");
+			SettingsWizardListener.Instance.ReceiveGpg1Cross(keyPairMade ? "hidden" : "visible");
 			Thread.Sleep(1000);
 			// The public key is sent only after the key pair request has returned.
 			string value2 = ConfigClass.client.requestReplyMessage("SendPublicKey", "")
 				.ToString()
 				.ToLower();
-			SettingsWizardListener.Instance.ReceiveGpg2Tick("visible");
+			bool keySent = bool.Parse(value2);
+			SettingsWizardListener.Instance.ReceiveGpg2Tick(keySent ? "visible" : "hidden");
+			SettingsWizardListener.Instance.ReceiveGpg2Cross(keySent ? "hidden" : "visible");
+			if (!keyPairMade || !keySent)
+			{
+				// Like a failed test download, this does not stop setup; the key can be generated and
+				// sent again from the settings.
+				MessageBox.Show("Unable to generate or send the site's key.\nResults cannot be downloaded until it is generated and sent again from the settings. This installation will complete.");
+			}
 			Thread.Sleep(1000);
 			ConfigClass.hasConfig = true;
 			// Server settings are saved only when the local save succeeds.
@@ -444,6 +453,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			if (dictionary2 == null)
 			{
 				MessageBox.Show("Unable to download site configurations. Please check internet or proxy settings.");
+				WindowsHelper.SetupPageNo = 5;
 				Mouse.OverrideCursor = Cursors.Arrow;
 				return;
 			}
@@ -591,8 +601,9 @@ namespace qualavex.agent.net.mvvm.ViewModel
 				MessageBox.Show("Failed to install service");
 				return false;
 			}
-			catch
+			catch (Exception ex)
 			{
+				EventLoggingClass.LogMsg("Unable to install or start the service: " + ex.Message, "E");
 				return false;
 			}
 		}

@@ -41,6 +41,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
         #region "Properties"
         private string selectedLog { get; set; }
+        private DispatcherTimer resultTimer;
         #endregion
 
         #region "Actions"
@@ -168,9 +169,10 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
                viewLogWin.lblResult.Visibility = Visibility.Visible;
 
-               // Each notice starts its own timer. A timer left from an earlier notice can hide a
-               // newer one before that notice's 5 seconds are up.
-               DispatcherTimer timer = new DispatcherTimer();
+               // Each notice starts its own timer and stops the one before, so an earlier notice's
+               // timer cannot hide a newer one before its 5 seconds are up.
+               if (resultTimer != null) resultTimer.Stop();
+               DispatcherTimer timer = resultTimer = new DispatcherTimer();
                timer.Interval = new TimeSpan(0, 0, 5);
                // The handler stops its own timer, so the label is hidden only once.
                timer.Tick += (snd, ea) =>
@@ -196,7 +198,8 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
                viewLogWin.lblResult.Visibility = Visibility.Visible;
 
-               DispatcherTimer timer = new DispatcherTimer();
+               if (resultTimer != null) resultTimer.Stop();
+               DispatcherTimer timer = resultTimer = new DispatcherTimer();
                timer.Interval = new TimeSpan(0,0, 5);
                timer.Tick += (snd, ea) =>
                {
