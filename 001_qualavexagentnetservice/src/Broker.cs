@@ -317,6 +317,8 @@ namespace qualavex.agent.net.service
             //parse the XML result
             Dictionary<string, string> fileSummary = new Dictionary<string, string>();
             string result = responseData(eHeader, "POST");
+            // A failed request lists nothing, as when there is no internet.
+            if (result == "-1") { return new Dictionary<string, string>() { { "-1", "-1" } }; }
             xmlDoc = XDocument.Parse(result);
             foreach (var file in xmlDoc.Descendants("file"))
             {
@@ -719,7 +721,7 @@ namespace qualavex.agent.net.service
             nameValue["data"] = fileContents;
             nameValue["fileMd5"] = CalculateMD5Hash(GetBytes(fileContents));
             string result = responseData(nameValue, "POST");
-            return true;
+            return result != "-1";
         }
 
 

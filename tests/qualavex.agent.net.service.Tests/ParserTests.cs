@@ -54,7 +54,7 @@ namespace qualavex.agent.net.service.Tests
         {
             HL7Parser parser = new HL7Parser("no such file.hl7");
             parser.rawContents = "junk before\r" + ResultFiles.Hl7Message("20261201093000", "Smith", "John", "Paul", "19800305", "FBC^Full blood count", "first")
-                + "OBX|3|FT|||second\r" + ResultFiles.Hl7Message("20261202093000", "Doe", "Jane", "", "19751224", "LFT", "other").Replace("OBX|2|FT|||other\r", "");
+                + "OBX|3|FT|||second\r" + ResultFiles.Hl7Message("20261202093000", "Doe", "Jane", "", "19751224", "LFT", "other").Replace("OBX|2|FT|||other\r", "").Replace("LFT^L", "LFT");
             parser.getAllMSHMessages();
             Assert.Equal(2, parser.MSHMessages.Count);
 

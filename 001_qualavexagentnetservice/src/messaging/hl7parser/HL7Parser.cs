@@ -108,7 +108,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
 
         /// <summary>
         /// Splits on carriage returns, the HL7 segment separator, and groups segments into
-        /// messages: a line containing "MSH" starts a new entry, later lines are appended to it,
+        /// messages: a line starting "MSH" starts a new entry, later lines are appended to it,
         /// and lines before the first MSH are dropped.
         /// </summary>
         public void getAllMSHMessages()
@@ -146,7 +146,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                 // ## Start of another message, count if we have new segment 
                 // ## MSH for more than one message (patient ) in the hl7 file
                 // #########################################
-                if (tmpStr.Contains("MSH"))
+                if (tmpStr.StartsWith("MSH"))
                 {
                     mshCount++;
                     mshFound = true;
@@ -213,9 +213,9 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                     case "OBR":
                        
                         string[] obrTemp = lineParts[4].Split('^');
-                        // Requires at least three components even though only the first two are
-                        // used; shorter values leave the description empty.
-                        if (obrTemp.Length > 2)
+                        // The first two components make the description; shorter values leave it
+                        // empty.
+                        if (obrTemp.Length > 1)
                         {
                             this.description = obrTemp[0] + " " + obrTemp[1];
                         }

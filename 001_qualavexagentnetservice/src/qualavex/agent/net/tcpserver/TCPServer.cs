@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Configuration;
@@ -17,7 +18,8 @@ namespace qualavex.agent.net.tcpserver
     public class TCPServer
     {
         private qualavex.agent.net.Communication.Scs.Server.IScsServer server = null;
-        private Dictionary<string, object> clientList = null;
+        // Clients connect, leave and are sent to from different threads.
+        private ConcurrentDictionary<string, object> clientList = null;
 
         public TCPServer()
         {
@@ -35,7 +37,7 @@ namespace qualavex.agent.net.tcpserver
             server = qualavex.agent.net.Communication.Scs.Server.ScsServerFactory.CreateServer(new qualavex.agent.net.Communication.Scs.Communication.EndPoints.Tcp.ScsTcpEndPoint(port));
             server.ClientConnected += new EventHandler<qualavex.agent.net.Communication.Scs.Server.ServerClientEventArgs>(Server_ClientConnected);
             server.ClientDisconnected += new EventHandler<qualavex.agent.net.Communication.Scs.Server.ServerClientEventArgs>(Server_ClientDisconnected);
-            clientList = new Dictionary<string, object>();
+            clientList = new ConcurrentDictionary<string, object>();
         }
 
         void Server_ClientConnected(object sender, qualavex.agent.net.Communication.Scs.Server.ServerClientEventArgs e)
@@ -49,7 +51,8 @@ namespace qualavex.agent.net.tcpserver
             Console.WriteLine("A client is disconnected! Client Id = " + e.Client.ClientId);
             if (clientList.ContainsKey(e.Client.ClientId.ToString()))
             {
-                clientList.Remove(e.Client.ClientId.ToString());
+                object removed;
+                clientList.TryRemove(e.Client.ClientId.ToString(), out removed);
             }
         }
 
@@ -85,7 +88,7 @@ namespace qualavex.agent.net.tcpserver
             switch (receivedObj["type"].ToString())
             {
                 case "[ACK]":
-                    clientList.Add(client.ClientId.ToString(), sender);
+                    clientList[client.ClientId.ToString()] = sender;
                     break;
 
                 case "Setup":
@@ -316,9 +319,9 @@ namespace qualavex.agent.net.tcpserver
 
             qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage message = new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(text);
 
-            foreach (string key in clientList.Keys)
+            foreach (KeyValuePair<string, object> entry in clientList)
             {
-                var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)clientList[key];
+                var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)entry.Value;
                 client.SendMessage(message);
             }
         }
@@ -339,9 +342,9 @@ namespace qualavex.agent.net.tcpserver
 
             qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage message = new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(text);
 
-            foreach (string key in clientList.Keys)
+            foreach (KeyValuePair<string, object> entry in clientList)
             {
-                var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)clientList[key];
+                var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)entry.Value;
                 client.SendMessage(message);
             }
         }
@@ -407,30 +410,37 @@ namespace qualavex.agent.net.tcpserver
 
             bool status = false;
 
-            if (ConfigClass.isPasswordOKay && ConfigClass.internetStatus)
+            try
             {
-                if (moduleDetail != null)
+                if (ConfigClass.isPasswordOKay && ConfigClass.internetStatus)
                 {
-                    status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFile(moduleDetail["filename"], moduleDetail["fileId"],"download_file");
+                    if (moduleDetail != null)
+                    {
+                        status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFile(moduleDetail["filename"], moduleDetail["fileId"],"download_file");
+                    }
+                    else
+                    {
+                        status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFiles();
+                    }
+                    objConfig.Add("data", status);
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
                 }
                 else
                 {
-                    status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFiles();
+                    objConfig.Add("data", status);
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                    objConfig = new Dictionary<string, object>();
+                    objConfig.Add("id", DateTime.Now.Ticks);
+                    objConfig.Add("type", "ServerError");
+                    objConfig.Add("data", "Invalid SiteCode and Password please check your settings.");
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
                 }
-                objConfig.Add("data", status);
-                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
             }
-            else
+            finally
             {
-                objConfig.Add("data", status);
-                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
-                objConfig = new Dictionary<string, object>();
-                objConfig.Add("id", DateTime.Now.Ticks);
-                objConfig.Add("type", "ServerError");
-                objConfig.Add("data", "Invalid SiteCode and Password please check your settings.");
-                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                // The timer runs again even when the download or the reply throws.
+                qualavex.agent.net.service.EDI_Service.downloadTimer.Start();
             }
-            qualavex.agent.net.service.EDI_Service.downloadTimer.Start();
         }
 
 
