@@ -286,7 +286,7 @@ namespace qualavex.agent.net.tcpclient
                 {
                     if (responseQueue[ID] != null)// any incoming ID matching the ID tag defined in packet
                     {
-                        object response = responseQueue[ID];
+                        object response;
                         responseQueue.TryRemove(ID, out response);
                         return response; // exit point
                     }
