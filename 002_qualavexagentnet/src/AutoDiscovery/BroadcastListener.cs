@@ -341,6 +341,7 @@ namespace qualavex.agent.net.AutoDiscovery
         private static Exception socketexception;
         private static ManualResetEvent TimeoutObject = new ManualResetEvent(false);
         private static TcpClient client;
+        private static TcpClient pendingClient;
 
         /// <summary>
         /// Waits up to timeoutMSec. It then returns the connected client, rethrows the callback's
@@ -356,6 +357,7 @@ namespace qualavex.agent.net.AutoDiscovery
             string serverIp = Convert.ToString(remoteEndPoint.Address);
             int serverPort = remoteEndPoint.Port;
             TcpClient tcpclient = new TcpClient();
+            pendingClient = tcpclient;
 
             tcpclient.BeginConnect(serverIp, serverPort, new AsyncCallback(CallBackMethod), tcpclient);
 
@@ -381,10 +383,15 @@ namespace qualavex.agent.net.AutoDiscovery
 
         /// <summary>
         /// Sends a "Client: Hi" greeting after connecting. Set runs in finally, so Connect does not
-        /// wait out the full timeout when the callback fails.
+        /// wait out the full timeout when the callback fails. A late callback from a probe that
+        /// already timed out is ignored, so it cannot end or decide the current probe.
         /// </summary>
         private static void CallBackMethod(IAsyncResult asyncresult)
         {
+            if (asyncresult.AsyncState != pendingClient)
+            {
+                return;
+            }
             try
             {
                 IsConnectionSuccessful = false;

@@ -153,14 +153,14 @@ namespace qualavex.agent.net.Converters
         /// <returns>True value if Token is extracted successfully. Else False</returns>
         private static bool GetTokenInfo(string value, out string token, out int startIndex, out int endIndex)
         {
-            // The token runs from the first "{" to the first "}", and one ending in "/}" is
+            // The token runs from the first "{" to the first "}" after it, and one ending in "/}" is
             // self-closing. Otherwise the close tag is the token with "/" inserted ("{Bold}" gives
             // "{/Bold}"). Nested same-name tags are counted so endIndex lands just past the
             // matching close.
             token = null;
             endIndex = -1;
             startIndex = value.IndexOf("{");
-            var endIndexOfStart = value.IndexOf("}");
+            var endIndexOfStart = value.IndexOf("}", Math.Max(startIndex, 0));
             if (startIndex < 0)
             {
                 return false;

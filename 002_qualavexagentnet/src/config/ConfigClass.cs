@@ -44,7 +44,8 @@ namespace qualavex.agent.net.config
         public static bool showWindow { get; set; }
         public static List<string> recentEventList { get; set; }
         public static BrowserClass browserClass { get; set; }
-        public static int downloadCount { get; set; }
+        // A field, so the receiving and dispatcher threads can count with Interlocked.
+        public static int downloadCount;
         public static bool shutdown { get; set; }
         public static ImageSource green { get; set; }
         public static ImageSource orange { get; set; }

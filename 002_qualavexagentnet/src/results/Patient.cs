@@ -6,6 +6,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using qualavex.agent.net.config;
+using qualavex.agent.net.logging;
 using qualavex.agent.net.Properties;
 
 namespace qualavex.agent.net.results
@@ -37,8 +38,8 @@ namespace qualavex.agent.net.results
         /// <summary>
         /// Each record needs at least 12 fields: 0, 11 and 1 make the name, then 2 description, 3
         /// filename, 4 receive date, 5 size, 6 read flag, 7 birth date or "N/A", 8 patient id, 9
-        /// result id, 10 message id. Any failure in any record, or a null list, drops the whole
-        /// list.
+        /// result id, 10 message id. A record that fails is logged and skipped; a null list gives
+        /// an empty list and the server-busy notice.
         /// </summary>
         public static ObservableCollection<Patient> CreatePatients(List<string> listOfPatientResults)
         {
@@ -47,45 +48,53 @@ namespace qualavex.agent.net.results
                 var unReadList = new ObservableCollection<Patient>();
                 foreach (string listOfPatientResult in listOfPatientResults)
                 {
-                    var sp = listOfPatientResult.Split('|');
-                    ImageSource readmd5;
-                    // "0" means unread, and any other value counts as read. The raw value is also
-                    // kept as IsRead.
-                    if (sp[6] == "0")
+                    // A record that cannot be read is logged and skipped, and the others are kept.
+                    try
                     {
-                        readmd5 = getReadMessageIcon(false);
-                    }
-                    else
-                    {
-                        readmd5 = getReadMessageIcon(true);
-                    }
+                        var sp = listOfPatientResult.Split('|');
+                        ImageSource readmd5;
+                        // "0" means unread, and any other value counts as read. The raw value is also
+                        // kept as IsRead.
+                        if (sp[6] == "0")
+                        {
+                            readmd5 = getReadMessageIcon(false);
+                        }
+                        else
+                        {
+                            readmd5 = getReadMessageIcon(true);
+                        }
 
-                    DateTime dt = DateTime.ParseExact(sp[4], dateFormat, new System.Globalization.CultureInfo("en-AU"));
-                    var dtDOB = "";
-                    if (sp[7] != "N/A")
-                    {
-                        // Keeps the first 10 characters, so "01/02/1970 00:00:00" gives
-                        // "01/02/1970". Shorter values throw.
-                        dtDOB = sp[7].Substring(0, 10);
-                    }
-                    else
-                    {
-                        dtDOB = "N/A";
-                    }
+                        DateTime dt = DateTime.ParseExact(sp[4], dateFormat, new System.Globalization.CultureInfo("en-AU"));
+                        var dtDOB = "";
+                        if (sp[7] != "N/A")
+                        {
+                            // Keeps the first 10 characters, so "01/02/1970 00:00:00" gives
+                            // "01/02/1970". Shorter values throw.
+                            dtDOB = sp[7].Substring(0, 10);
+                        }
+                        else
+                        {
+                            dtDOB = "N/A";
+                        }
 
-                    // Field 11 gets a trailing space only when non-blank. Fields "A", "B", "C"
-                    // give "A B C", and a blank field 11 gives "A C".
-                    if (sp[11].Trim() != "")
-                    {
-                        sp[11] = sp[11] + " ";
-                    }
-                    else
-                    {
-                        sp[11] = sp[11].Trim();
-                    }
+                        // Field 11 gets a trailing space only when non-blank. Fields "A", "B", "C"
+                        // give "A B C", and a blank field 11 gives "A C".
+                        if (sp[11].Trim() != "")
+                        {
+                            sp[11] = sp[11] + " ";
+                        }
+                        else
+                        {
+                            sp[11] = sp[11].Trim();
+                        }
 
-                    unReadList.Add(new Patient(readmd5, sp[0] + " " + sp[11] + sp[1], sp[2], sp[3], dt, sp[5],
-                        dtDOB, int.Parse(sp[8]), int.Parse(sp[9]), sp[6],int.Parse(sp[10])));
+                        unReadList.Add(new Patient(readmd5, sp[0] + " " + sp[11] + sp[1], sp[2], sp[3], dt, sp[5],
+                            dtDOB, int.Parse(sp[8]), int.Parse(sp[9]), sp[6],int.Parse(sp[10])));
+                    }
+                    catch (Exception ex)
+                    {
+                        EventLoggingClass.LogMsg("Could not read a result record: " + ex.Message, "E");
+                    }
                 }
 
                 return unReadList;

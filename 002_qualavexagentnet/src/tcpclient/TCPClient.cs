@@ -16,6 +16,7 @@ using System.ComponentModel;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -158,8 +159,8 @@ namespace qualavex.agent.net.tcpclient
 
                             String filename = packet["data"].ToString();
                             // Counted on the receiving thread, before the UI update is queued.
-                            ConfigClass.downloadCount++;
-                            DispatchInvokeHelper.ReceiveDownloadCount(ConfigClass.downloadCount.ToString());
+                            var downloaded = Interlocked.Increment(ref ConfigClass.downloadCount);
+                            DispatchInvokeHelper.ReceiveDownloadCount(downloaded.ToString());
 
                             // GetFileNameWithoutExtension strips folder and extension, so
                             // @"C:\r\ab12.pdf" shows as "ab12".
@@ -228,8 +229,7 @@ namespace qualavex.agent.net.tcpclient
                                 // whatever its data holds, incremented on the dispatcher thread.
                                 if (App.Metro)
                                 {
-                                    ConfigClass.downloadCount++;
-                                    WindowsHelper.win8.btnDownload.Count = ConfigClass.downloadCount.ToString();
+                                    WindowsHelper.win8.btnDownload.Count = Interlocked.Increment(ref ConfigClass.downloadCount).ToString();
                                 }
                             }));
                             break;

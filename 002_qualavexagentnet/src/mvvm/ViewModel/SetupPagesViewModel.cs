@@ -258,7 +258,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
                 }
                 if (fileLines[i].Contains("Suburb        :"))
                 {
-                    fileLines[i] = "Suburb       : " + UserSettings.txtSuburb ;
+                    fileLines[i] = "Suburb        : " + UserSettings.txtSuburb ;
                     
                 }
                 if (fileLines[i].Contains("Telephone     :"))
@@ -272,7 +272,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
                 }
                 if (fileLines[i].Contains("Suburb        :"))
                 {
-                    fileLines[i] = "Suburb       : " + UserSettings.txtFirstName + " " + UserSettings.txtLastName;
+                    fileLines[i] = "Suburb        : " + UserSettings.txtSuburb;
 
                 }
                 if (fileLines[i].Contains("Install path  :"))
