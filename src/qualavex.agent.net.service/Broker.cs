@@ -171,11 +171,11 @@ namespace qualavex.agent.net.service
         /// Method that validates server certificates, accepting only those without policy errors.
         /// </summary>
         /// <param name="sender"></param>
-        /// <param name="certification"></param>
+        /// <param name="certificate"></param>
         /// <param name="chain"></param>
         /// <param name="sslPolicyErrors"></param>
         /// <returns>true if the certificate is valid</returns>
-        private bool AcceptAllCertifications(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certification, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+        private bool ValidateServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
@@ -303,20 +303,20 @@ namespace qualavex.agent.net.service
             else { return new Dictionary<string, string>() { { "-1", "-1" } }; }
             //post with = headers to  . Listfiles returns list of files
             //as XML then breaks that up into the dictionary
-            NameValueCollection eHeader = new NameValueCollection();
+            NameValueCollection listForm = new NameValueCollection();
             //set static message for header
-            eHeader["action"] = optAction;
-            eHeader["siteCode"] = ConfigClass.siteCode;
-            eHeader["password"] = ConfigClass.password;
-            eHeader["agentType"] = "su";
-            eHeader["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            eHeader["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            eHeader["platform"] = Environment.OSVersion.ToString();
+            listForm["action"] = optAction;
+            listForm["siteCode"] = ConfigClass.siteCode;
+            listForm["password"] = ConfigClass.password;
+            listForm["agentType"] = "su";
+            listForm["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            listForm["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            listForm["platform"] = Environment.OSVersion.ToString();
             
 
             //parse the XML result
             Dictionary<string, string> fileSummary = new Dictionary<string, string>();
-            string result = responseData(eHeader, "POST");
+            string result = responseData(listForm, "POST");
             // A failed request lists nothing, as when there is no internet.
             if (result == "-1") { return new Dictionary<string, string>() { { "-1", "-1" } }; }
             xmlDoc = XDocument.Parse(result);
@@ -380,7 +380,7 @@ namespace qualavex.agent.net.service
             try
             {
                 //HTTPS handler validating the server certificate
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(AcceptAllCertifications);
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate);
 
 
                 //setting up proxy for webclient
@@ -410,14 +410,14 @@ namespace qualavex.agent.net.service
                 }
                 else
                 {
-                    string eHeader = "?";
-                    foreach (string keyValue in formData)
+                    string url = "?";
+                    foreach (string key in formData)
                     {
-                        eHeader += (Uri.EscapeDataString(keyValue) + "=" + Uri.EscapeDataString(formData[keyValue]) + "&");
+                        url += (Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(formData[key]) + "&");
                     }
-                    eHeader = ConfigClass.downloadUrl + eHeader;
+                    url = ConfigClass.downloadUrl + url;
                     //return address of download file
-                    responseBytes = request.DownloadData(new Uri(eHeader));
+                    responseBytes = request.DownloadData(new Uri(url));
 
                     //miliseconds
                     while (request.IsBusy) { Thread.Sleep(1000); }
@@ -572,49 +572,49 @@ namespace qualavex.agent.net.service
             {
                 Dictionary<string, string> fileSummary = EDI_Service.broker.listFiles("list");
 
-                NameValueCollection dResult = new NameValueCollection();
-                NameValueCollection ackResult = new NameValueCollection();
+                NameValueCollection downloadForm = new NameValueCollection();
+                NameValueCollection ackForm = new NameValueCollection();
                 string result;
                 //set static message for header
-                dResult["action"] = "download_file";
-                dResult["siteCode"] = ConfigClass.siteCode;
-                dResult["password"] = ConfigClass.password;
-                dResult["agentType"] = "su";
-                dResult["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                dResult["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                dResult["platform"] = Environment.OSVersion.ToString();
-                dResult["keyId"] = getConfigValue("keyId");
+                downloadForm["action"] = "download_file";
+                downloadForm["siteCode"] = ConfigClass.siteCode;
+                downloadForm["password"] = ConfigClass.password;
+                downloadForm["agentType"] = "su";
+                downloadForm["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                downloadForm["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                downloadForm["platform"] = Environment.OSVersion.ToString();
+                downloadForm["keyId"] = getConfigValue("keyId");
 
-                ackResult["action"] = "ack";
-                ackResult["siteCode"] = ConfigClass.siteCode;
-                ackResult["password"] = ConfigClass.password;
-                ackResult["agentType"] = "su";
-                ackResult["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                ackResult["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                ackResult["platform"] = Environment.OSVersion.ToString();
-                ackResult["keyId"] = getConfigValue("keyId");
+                ackForm["action"] = "ack";
+                ackForm["siteCode"] = ConfigClass.siteCode;
+                ackForm["password"] = ConfigClass.password;
+                ackForm["agentType"] = "su";
+                ackForm["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                ackForm["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                ackForm["platform"] = Environment.OSVersion.ToString();
+                ackForm["keyId"] = getConfigValue("keyId");
                 foreach (KeyValuePair<string, string> entry in fileSummary)
                 {
                     //set fileId
-                    dResult["fileId"] = entry.Key;
-                    ackResult["fileId"] = entry.Key;
+                    downloadForm["fileId"] = entry.Key;
+                    ackForm["fileId"] = entry.Key;
                     string filename = entry.Value;
                     if (Path.GetExtension(filename).Equals(".gpg"))//remove gpg extension for output file if it exists from the broker download.
                     {
                         //trim last four chars..
                         filename = filename.Substring(0, filename.Length - 4);
-                        dResult["filename"] = filename;
-                        ackResult["filename"] = filename;
+                        downloadForm["filename"] = filename;
+                        ackForm["filename"] = filename;
                     }
                     else
                     {
-                        dResult["filename"] = filename;
-                        ackResult["filename"] = filename;
+                        downloadForm["filename"] = filename;
+                        ackForm["filename"] = filename;
                     }
                     
                     lock (EDI_Service.resultScanLock)
                     {
-                        result = responseData(dResult, "GET");
+                        result = responseData(downloadForm, "GET");
                     }
                     //new notify the tcp listener on the ui.
                     if (result != "-1")
@@ -622,8 +622,8 @@ namespace qualavex.agent.net.service
                         EDI_Service.tcpServer.sendAll(entry.Value, "FileDownloaded");
 
                         //successfully downloaded broker file we need to now send the acknowledge message to archive and delete the file.
-                        responseData(ackResult, "GET");
-                        Console.WriteLine("Deleted file off broker: " + ackResult["filename"].ToString());
+                        responseData(ackForm, "GET");
+                        Console.WriteLine("Deleted file off broker: " + ackForm["filename"].ToString());
                     }
                 }
 
@@ -644,41 +644,41 @@ namespace qualavex.agent.net.service
         {
             try
             {
-                NameValueCollection dResult = new NameValueCollection();
+                NameValueCollection downloadForm = new NameValueCollection();
                 string result;
                 //set static message for header
-                dResult["action"] = optAction;
-                dResult["siteCode"] = ConfigClass.siteCode;
-                dResult["password"] = ConfigClass.password;
-                dResult["agentType"] = "su";
-                dResult["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                dResult["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                dResult["platform"] = Environment.OSVersion.ToString();
-                dResult["keyId"] = getConfigValue("keyId");
-                dResult["fileId"] = fileId;
-                dResult["filename"] = filename;
+                downloadForm["action"] = optAction;
+                downloadForm["siteCode"] = ConfigClass.siteCode;
+                downloadForm["password"] = ConfigClass.password;
+                downloadForm["agentType"] = "su";
+                downloadForm["agentVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                downloadForm["version"] = "rel-" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                downloadForm["platform"] = Environment.OSVersion.ToString();
+                downloadForm["keyId"] = getConfigValue("keyId");
+                downloadForm["fileId"] = fileId;
+                downloadForm["filename"] = filename;
                 if (Path.GetExtension(filename).Equals(".gpg"))//remove gpg extension for output file if it exists from the broker download.
                 {
                     //trim last four chars..
                     filename = filename.Substring(0, filename.Length - 4);
-                    dResult["filename"] = filename;
+                    downloadForm["filename"] = filename;
                 }
                 else
                 {
-                    dResult["filename"] = filename;
+                    downloadForm["filename"] = filename;
                 }
                 //update the form status.
                 lock (EDI_Service.resultScanLock)
                 {
-                    result = responseData(dResult, "GET");
+                    result = responseData(downloadForm, "GET");
                 }
                 //we want to delete the file off the server to save bytes and never download again.
                 if (result != "-1")
                 {
                         //successfully downloaded broker file we now send the acknowledge message to archive and delete the file.
-                    dResult["action"] = "ack";
-                        responseData(dResult, "GET");
-                        Console.WriteLine("Deleted file off broker: " + dResult["filename"].ToString());
+                    downloadForm["action"] = "ack";
+                        responseData(downloadForm, "GET");
+                        Console.WriteLine("Deleted file off broker: " + downloadForm["filename"].ToString());
                     return true;
                 }
                 return false;
