@@ -49,9 +49,9 @@ namespace qualavex.agent.net.service.messaging.PITParser
                     rawContents = readPITMessage.ReadToEnd();
                     readPITMessage.Close();
 
-                    FileInfo tempFileInfo = new FileInfo(fileName);
-                    this.fileName = tempFileInfo.Name;
-                    fileSize = Math.Round(Helper.ConvertBytesToKiloBytes(tempFileInfo.Length), 0).ToString();
+                    FileInfo fileInfo = new FileInfo(fileName);
+                    this.fileName = fileInfo.Name;
+                    fileSize = Math.Round(Helper.ConvertBytesToKiloBytes(fileInfo.Length), 0).ToString();
                     getAllPITMessages();
 
                     // Fields other than result are not reset between records; result starts empty
@@ -65,7 +65,7 @@ namespace qualavex.agent.net.service.messaging.PITParser
 
                     // Deleted only after every record is saved, so a failure keeps the file for
                     // the Errors move.
-                    File.Delete(tempFileInfo.FullName);
+                    File.Delete(fileInfo.FullName);
                 }
                 catch (Exception e)
                 {
@@ -80,19 +80,19 @@ namespace qualavex.agent.net.service.messaging.PITParser
                     {
                         Directory.CreateDirectory(errorDirNameString);
                     }
-                    FileInfo mInfo = new FileInfo(fileName);
-                    if (!File.Exists(errorDirNameString + "\\" + mInfo.Name))
+                    FileInfo fileInfo = new FileInfo(fileName);
+                    if (!File.Exists(errorDirNameString + "\\" + fileInfo.Name))
                     {
-                        mInfo.MoveTo(errorDirNameString + "\\" + mInfo.Name);
+                        fileInfo.MoveTo(errorDirNameString + "\\" + fileInfo.Name);
                     }
                     else
                     {
                         // A file of that name is already in Errors: both are kept, this one under a
                         // name that starts with the time.
-                        mInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + mInfo.Name);
+                        fileInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + fileInfo.Name);
                     }
                     
-                    EventLoggingClass.LogMsg("Can't process PIT message into database. " + mInfo.Name + " has been moved into the errors directory: " + e.Message, "E", "S");
+                    EventLoggingClass.LogMsg("Can't process PIT message into database. " + fileInfo.Name + " has been moved into the errors directory: " + e.Message, "E", "S");
                     EDI_Service.ProcessMessage = false;
                 }
             }
@@ -118,24 +118,24 @@ namespace qualavex.agent.net.service.messaging.PITParser
 
             foreach (string line in lines)
             {
-                string tmpStr = line;
+                string currentLine = line;
 
-                if (tmpStr.Length > 0)
+                if (currentLine.Length > 0)
                 {
                     // #########################################
                     // ## Remove \n from the front of the line if it exists
                     // ## Its a left over from splitting on \r
                     // #########################################
-                    if (tmpStr[0] == '\n')
+                    if (currentLine[0] == '\n')
                     {
-                        tmpStr = tmpStr.Substring(1);
+                        currentLine = currentLine.Substring(1);
                     }
                 }
 
                 // #########################################
                 // ## Patients record found (start of a new patient record)
                 // #########################################
-                if (tmpStr != "" && tmpStr.Length >= 3 && tmpStr.Substring(0, 3) == "100")
+                if (currentLine != "" && currentLine.Length >= 3 && currentLine.Substring(0, 3) == "100")
                 {
                     patientRecordCounter++;
                     patientRecordFound = true;
@@ -149,7 +149,7 @@ namespace qualavex.agent.net.service.messaging.PITParser
                 // #########################################
                 if (PITMessages.Count > 0 && !patientRecordFound)
                 {
-                    PITMessages[patientRecordCounter - 1] = PITMessages[patientRecordCounter - 1] + tmpStr + Environment.NewLine;
+                    PITMessages[patientRecordCounter - 1] = PITMessages[patientRecordCounter - 1] + currentLine + Environment.NewLine;
                 }
                 else if (patientRecordCounter > 0)
                 {
@@ -160,7 +160,7 @@ namespace qualavex.agent.net.service.messaging.PITParser
                         // ## Don't add line if we didn't find the 100 segment
                         // ## If 100 is not found that means that this string is just garbage
                         // #####################################
-                        PITMessages.Add(tmpStr + Environment.NewLine);
+                        PITMessages.Add(currentLine + Environment.NewLine);
                         patientRecordFound = false;
                     }
                 }
@@ -177,54 +177,54 @@ namespace qualavex.agent.net.service.messaging.PITParser
             string[] pitFileLines = message.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             result = "";
 
-            foreach (string h in pitFileLines)
+            foreach (string line in pitFileLines)
             {
-                if (h.Contains("100 Start Patient"))
+                if (line.Contains("100 Start Patient"))
                 {
                     // Expects "Last, First Middle" after the colon, e.g. "Smith, John Paul" gives
                     // last Smith, first John, middle Paul. A name with no comma throws.
-                    string[] tmp = h.Split(':');
-                    string[] tmp2 = tmp[1].Split(',');
-                    lastName = tmp2[0].Trim();
-                    tmp = tmp2[1].Trim().Split(' ');
+                    string[] parts = line.Split(':');
+                    string[] nameParts = parts[1].Split(',');
+                    lastName = nameParts[0].Trim();
+                    parts = nameParts[1].Trim().Split(' ');
 
-                    if (tmp.Length > 1)
+                    if (parts.Length > 1)
                     {
                         // Everything after the first name is the middle name.
-                        middleName = tmp2[1].Trim().Substring(tmp[0].Length).Trim();
+                        middleName = nameParts[1].Trim().Substring(parts[0].Length).Trim();
                     }
                     else
                     {
                         middleName = "";
                     }
-                    firstName = tmp[0].Trim();
+                    firstName = parts[0].Trim();
                 }
-                else if (h.Contains("104") && h.Contains("Birthdate:"))
+                else if (line.Contains("104") && line.Contains("Birthdate:"))
                 {
                     // Takes up to eleven characters after the first colon, enough for "
                     // dd/MM/yyyy"; a shorter line throws.
-                    string tmp = h.Substring(h.IndexOf(":") + 1, 11).Trim();
-                    dateOfBirth = DateTime.ParseExact(tmp, dateOfBirthFormatString, new System.Globalization.CultureInfo("en-AU"));
+                    string fieldValue = line.Substring(line.IndexOf(":") + 1, 11).Trim();
+                    dateOfBirth = DateTime.ParseExact(fieldValue, dateOfBirthFormatString, new System.Globalization.CultureInfo("en-AU"));
                 }
-                else if (h.Contains("205") && h.Contains("Name of Test"))
+                else if (line.Contains("205") && line.Contains("Name of Test"))
                 {
-                    description = h.Substring(h.IndexOf(":") + 1).Trim();
+                    description = line.Substring(line.IndexOf(":") + 1).Trim();
                 }
-                else if (h.Contains("206") && h.Contains("Reported"))
+                else if (line.Contains("206") && line.Contains("Reported"))
                 {
-                    string tmp = h.Substring(h.IndexOf(":") + 1).Trim();
-                    receivedDate = DateTime.ParseExact(tmp, receiveDateFormatString, new System.Globalization.CultureInfo("en-AU"));
+                    string fieldValue = line.Substring(line.IndexOf(":") + 1).Trim();
+                    receivedDate = DateTime.ParseExact(fieldValue, receiveDateFormatString, new System.Globalization.CultureInfo("en-AU"));
                 }
-                else if (h.Contains("301"))
+                else if (line.Contains("301"))
                 {
-                    string tmp = h;
+                    string fieldValue = line;
                     // Only the field code is removed; "301" inside the value stays.
-                    tmp = tmp.Remove(tmp.IndexOf("301"), 3);
+                    fieldValue = fieldValue.Remove(fieldValue.IndexOf("301"), 3);
                     // Bold markers become HL7 highlight escapes, so PIT results are stored in the
                     // same escaped text form as HL7 results.
-                    tmp = tmp.Replace("~SBLD~", @"\H\");
-                    tmp = tmp.Replace("~EBLD~", @"\N\");
-                    result = result + tmp + Environment.NewLine;
+                    fieldValue = fieldValue.Replace("~SBLD~", @"\H\");
+                    fieldValue = fieldValue.Replace("~EBLD~", @"\N\");
+                    result = result + fieldValue + Environment.NewLine;
                 }
 
             }
@@ -237,9 +237,9 @@ namespace qualavex.agent.net.service.messaging.PITParser
         public void saveToDb()
         {
             JallaLixEntities context = new JallaLixEntities(DBUtil.entityConnectionString);
-            int returnPatId = 0;
-            bool patientFound = DBUtil.checkPatientExist(firstName, middleName, lastName, dateOfBirth, out returnPatId);
-            Result result1 = new Result();
+            int existingPatientId = 0;
+            bool patientFound = DBUtil.checkPatientExist(firstName, middleName, lastName, dateOfBirth, out existingPatientId);
+            Result newResult = new Result();
 
             if (!patientFound)
             {
@@ -250,21 +250,21 @@ namespace qualavex.agent.net.service.messaging.PITParser
                 patient.Dob = dateOfBirth;
                 context.Patients.AddObject(patient);
                 context.SaveChanges();
-                result1.pid = patient.id;
+                newResult.pid = patient.id;
             }
             else
             {
-                result1.pid = returnPatId;
+                newResult.pid = existingPatientId;
             }
 
-            result1.ReceiveDate = receivedDate;
-            result1.ResultText = result;
-            result1.ReadFlag = "0";
-            result1.DeleteFlag = "0";
-            result1.Description = description;
-            result1.Filename = fileName;
-            result1.Size = fileSize + " KB";
-            context.Results.AddObject(result1);
+            newResult.ReceiveDate = receivedDate;
+            newResult.ResultText = result;
+            newResult.ReadFlag = "0";
+            newResult.DeleteFlag = "0";
+            newResult.Description = description;
+            newResult.Filename = fileName;
+            newResult.Size = fileSize + " KB";
+            context.Results.AddObject(newResult);
             context.SaveChanges();
             context.Connection.Close();
         }

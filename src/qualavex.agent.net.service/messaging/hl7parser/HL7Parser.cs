@@ -20,7 +20,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
     public class HL7Parser
     {
         public List<string> MSHMessages { get; set; }
-        public string hl7Vesrion { get; set; }
+        public string hl7Version { get; set; }
         public string firstName { get; set; }
         public string middleName { get; set; }
         public string lastName { get; set; }
@@ -54,9 +54,9 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                     this.rawContents = readHl7Message.ReadToEnd();
                     readHl7Message.Close();
 
-                    FileInfo tempFileInfo = new FileInfo(fileName);
-                    this.fileName = tempFileInfo.Name;
-                    this.fileSize = Math.Round(Helper.ConvertBytesToKiloBytes(tempFileInfo.Length), 0).ToString();
+                    FileInfo fileInfo = new FileInfo(fileName);
+                    this.fileName = fileInfo.Name;
+                    this.fileSize = Math.Round(Helper.ConvertBytesToKiloBytes(fileInfo.Length), 0).ToString();
                     this.getAllMSHMessages();
 
                     // Each message is saved as it is processed; a failure partway leaves earlier
@@ -73,7 +73,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                     }
 
                     // ## delete file to avoid recreating the messages causing repeat duplicates in the database
-                    File.Delete(tempFileInfo.FullName);
+                    File.Delete(fileInfo.FullName);
                 }
                 catch (Exception e)
                 {
@@ -88,19 +88,19 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                     {
                         Directory.CreateDirectory(errorDirNameString);
                     }
-                    FileInfo mInfo = new FileInfo(fileName);
-                    if (!File.Exists(errorDirNameString + "\\" + mInfo.Name))
+                    FileInfo fileInfo = new FileInfo(fileName);
+                    if (!File.Exists(errorDirNameString + "\\" + fileInfo.Name))
                     {
-                        mInfo.MoveTo(errorDirNameString + "\\" + mInfo.Name);
+                        fileInfo.MoveTo(errorDirNameString + "\\" + fileInfo.Name);
                     }
                     else
                     {
                         // A file of that name is already in Errors: both are kept, this one under a
                         // name that starts with the time.
-                        mInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + mInfo.Name);
+                        fileInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + fileInfo.Name);
                     }
                     
-                    EventLoggingClass.LogMsg("Can't process HL7 message into database. " + mInfo.Name + " has been moved into the errors directory: " + e.Message, "E", "S");
+                    EventLoggingClass.LogMsg("Can't process HL7 message into database. " + fileInfo.Name + " has been moved into the errors directory: " + e.Message, "E", "S");
                     EDI_Service.ProcessMessage = false;
                 }
             }
@@ -118,27 +118,27 @@ namespace qualavex.agent.net.service.messaging.hl7parser
 
             this.MSHMessages = new List<string>();
 
-            string[] messages = this.rawContents.Split('\r');
+            string[] lines = this.rawContents.Split('\r');
 
             // A file with no carriage return is rejected outright, which moves it to Errors.
-            if (messages.Length < 2)
+            if (lines.Length < 2)
             {
                 throw new Exception("Cannot split HL7 Message from its headers in HL7Parser");
             }
 
-            foreach (string tmp in messages)
+            foreach (string line in lines)
             {
-                string tmpStr = tmp;
+                string currentLine = line;
 
-                if (tmpStr.Length > 0)
+                if (currentLine.Length > 0)
                 {
                     // #########################################
                     // ## Remove \n from the front of the line if it exists
                     // ## Its a left over from splitting on \r
                     // #########################################
-                    if (tmpStr[0] == '\n')
+                    if (currentLine[0] == '\n')
                     {
-                        tmpStr = tmpStr.Substring(1);
+                        currentLine = currentLine.Substring(1);
                     }
                 }
 
@@ -146,7 +146,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                 // ## Start of another message, count if we have new segment 
                 // ## MSH for more than one message (patient ) in the hl7 file
                 // #########################################
-                if (tmpStr.StartsWith("MSH"))
+                if (currentLine.StartsWith("MSH"))
                 {
                     mshCount++;
                     mshFound = true;
@@ -162,7 +162,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                 {
                     // The index follows the MSH count, which equals the list size because each MSH
                     // adds exactly one entry.
-                    this.MSHMessages[mshCount - 1] = this.MSHMessages[mshCount - 1] + tmpStr + Environment.NewLine;
+                    this.MSHMessages[mshCount - 1] = this.MSHMessages[mshCount - 1] + currentLine + Environment.NewLine;
                 }
                 else if (mshCount > 0)
                 {
@@ -173,7 +173,7 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                     // #####################################
                     if (mshFound)
                     {
-                        this.MSHMessages.Add(tmpStr + Environment.NewLine);
+                        this.MSHMessages.Add(currentLine + Environment.NewLine);
                         mshFound = false;
                     }
                 }
@@ -189,15 +189,15 @@ namespace qualavex.agent.net.service.messaging.hl7parser
             string[] hl7FileLines = message.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             description = "";
             result = "";
-            foreach (string h in hl7FileLines)
+            foreach (string line in hl7FileLines)
             {
-                string[] lineParts = h.Split('|');
+                string[] lineParts = line.Split('|');
                 switch (lineParts[0])
                 {
                     case "MSH":
                        
                         receivedDate = DateTime.ParseExact(lineParts[6], receiveDateFormatString, null);
-                        hl7Vesrion = lineParts[11];
+                        hl7Version = lineParts[11];
                         break;
 
                     case "PID":
@@ -212,12 +212,12 @@ namespace qualavex.agent.net.service.messaging.hl7parser
 
                     case "OBR":
                        
-                        string[] obrTemp = lineParts[4].Split('^');
+                        string[] orderCodeParts = lineParts[4].Split('^');
                         // The first two components make the description; shorter values leave it
                         // empty.
-                        if (obrTemp.Length > 1)
+                        if (orderCodeParts.Length > 1)
                         {
-                            this.description = obrTemp[0] + " " + obrTemp[1];
+                            this.description = orderCodeParts[0] + " " + orderCodeParts[1];
                         }
                         break;
 
@@ -241,9 +241,9 @@ namespace qualavex.agent.net.service.messaging.hl7parser
         public void saveToDb()
         {
             JallaLixEntities context = new JallaLixEntities(DBUtil.entityConnectionString);
-            int returnPatId = 0;
-            bool patientFound = DBUtil.checkPatientExist(this.firstName, this.middleName, this.lastName, this.dateOfBirth, out returnPatId);
-            Result result1 = new Result();
+            int existingPatientId = 0;
+            bool patientFound = DBUtil.checkPatientExist(this.firstName, this.middleName, this.lastName, this.dateOfBirth, out existingPatientId);
+            Result newResult = new Result();
 
             if (!patientFound)
             {
@@ -255,22 +255,22 @@ namespace qualavex.agent.net.service.messaging.hl7parser
                 patient.Dob = this.dateOfBirth;
                 context.Patients.AddObject(patient);
                 context.SaveChanges();
-                result1.pid = patient.id;
+                newResult.pid = patient.id;
             }
             else
             {
-                result1.pid = returnPatId;
+                newResult.pid = existingPatientId;
             }
 
-            result1.ReceiveDate = this.receivedDate;
-            result1.ResultText = this.result;
-            result1.ReadFlag = "0";
-            result1.DeleteFlag = "0";
-            result1.Description = this.description;
-            result1.Filename = this.fileName;
-            result1.Size = this.fileSize + " KB";
+            newResult.ReceiveDate = this.receivedDate;
+            newResult.ResultText = this.result;
+            newResult.ReadFlag = "0";
+            newResult.DeleteFlag = "0";
+            newResult.Description = this.description;
+            newResult.Filename = this.fileName;
+            newResult.Size = this.fileSize + " KB";
 
-            context.Results.AddObject(result1);
+            context.Results.AddObject(newResult);
             context.SaveChanges();
             context.Connection.Close();
         }
