@@ -69,8 +69,6 @@ namespace qualavex.agent.net.service.dataAccess
             entityString.Provider = "System.Data.SqlServerCe.4.0";
             entityString.ProviderConnectionString = connectionString;
 
-            entityString.ToString();
-
             return entityString.ToString(); 
         }
 
@@ -81,10 +79,10 @@ namespace qualavex.agent.net.service.dataAccess
         internal static string GetServername()
         {
             // get connection
-            JallaLixEntities sapaadEntities = new JallaLixEntities(entityConnectionString);
+            JallaLixEntities entities = new JallaLixEntities(entityConnectionString);
             // grab data source
-            string result = sapaadEntities.Connection.DataSource;
-            sapaadEntities.Connection.Close();
+            string result = entities.Connection.DataSource;
+            entities.Connection.Close();
             return result;
         }
 
@@ -95,10 +93,10 @@ namespace qualavex.agent.net.service.dataAccess
         internal static string GetDatabase()
         {
             // get connection
-            JallaLixEntities sapaadEntities = new JallaLixEntities(entityConnectionString);
+            JallaLixEntities entities = new JallaLixEntities(entityConnectionString);
             // retrieve db name
-            string result = ((EntityConnection)sapaadEntities.Connection).StoreConnection.Database;
-            sapaadEntities.Connection.Close();
+            string result = ((EntityConnection)entities.Connection).StoreConnection.Database;
+            entities.Connection.Close();
             return result;
         }
 
@@ -109,8 +107,7 @@ namespace qualavex.agent.net.service.dataAccess
         /// <returns>Appconfg value</returns>
         internal static string GetConfigString(string key)
         {
-            string connectionString = ConfigurationManager.AppSettings[key] ?? "";
-            return connectionString;
+            return ConfigurationManager.AppSettings[key] ?? "";
         }
 
         /// <summary>
@@ -120,10 +117,10 @@ namespace qualavex.agent.net.service.dataAccess
         internal static string GetConnectionString()
         {
             // get connection
-            JallaLixEntities sapaadEntities = new JallaLixEntities(entityConnectionString);
+            JallaLixEntities entities = new JallaLixEntities(entityConnectionString);
             // retrieve connection string
-            string result = ((EntityConnection)sapaadEntities.Connection).StoreConnection.ConnectionString;
-            sapaadEntities.Connection.Close();
+            string result = ((EntityConnection)entities.Connection).StoreConnection.ConnectionString;
+            entities.Connection.Close();
             return result;
         }
 
@@ -1093,10 +1090,10 @@ namespace qualavex.agent.net.service.dataAccess
         /// </summary>
         internal static double getDBStorage()
         {
-            FileInfo fiDB1 = new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "\\Database\\JallaLix.sdf");
-            if (fiDB1.Exists)
+            FileInfo databaseFile = new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "\\Database\\JallaLix.sdf");
+            if (databaseFile.Exists)
             {
-                double sizeInMB = Math.Round(Helper.ConvertBytesToMegabytes(fiDB1.Length), 2);                                
+                double sizeInMB = Math.Round(Helper.ConvertBytesToMegabytes(databaseFile.Length), 2);                                
                 return sizeInMB;
             }
             return 0;
@@ -1110,8 +1107,8 @@ namespace qualavex.agent.net.service.dataAccess
         {
             try
             {
-                FileInfo fiDB1 = new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "\\Database\\JallaLix.sdf");
-                if (fiDB1.Exists)
+                FileInfo databaseFile = new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "\\Database\\JallaLix.sdf");
+                if (databaseFile.Exists)
                 {
                     string backupsFolder = AppDomain.CurrentDomain.BaseDirectory + "\\Database\\Backups";
                     if (!Directory.Exists(backupsFolder))
@@ -1123,7 +1120,7 @@ namespace qualavex.agent.net.service.dataAccess
 
                     // The name carries only the date, and overwrite is true, so several backups on
                     // one day replace each other and one file is kept per day.
-                    fiDB1.CopyTo(backupsFolder + "\\Backup_"+ DateTime.Now.ToString("yyyyMMdd") + ".sdf", true);
+                    databaseFile.CopyTo(backupsFolder + "\\Backup_"+ DateTime.Now.ToString("yyyyMMdd") + ".sdf", true);
                     return true;
                 }
                 else
@@ -1176,9 +1173,9 @@ namespace qualavex.agent.net.service.dataAccess
         {
             JallaLixEntities entity = new JallaLixEntities(entityConnectionString);
             // Counts all patients, including those whose results are all deleted.
-            int patColls = entity.Patients.Select(Patient=>Patient).Count();
+            int patientCount = entity.Patients.Select(Patient=>Patient).Count();
             entity.Connection.Close();
-            return patColls.ToString();
+            return patientCount.ToString();
         }
         #endregion
         

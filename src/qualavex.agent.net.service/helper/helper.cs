@@ -69,7 +69,7 @@ namespace qualavex.agent.net.service.helper
                 // GetResponse throws for error statuses, so this line normally records true; the
                 // method returns true whenever a response arrived at all. The status is read
                 // before the response is closed.
-                ConfigClass.internetStatus = (myHttpWebResponse.StatusCode == HttpStatusCode.OK) ? true : false;
+                ConfigClass.internetStatus = myHttpWebResponse.StatusCode == HttpStatusCode.OK;
                 Stream streamResponse = myHttpWebResponse.GetResponseStream();
                 StreamReader streamRead = new StreamReader(streamResponse);
                 // The body is read only to drain it; the content is discarded.
@@ -94,7 +94,7 @@ namespace qualavex.agent.net.service.helper
         public static void FinishWebRequest(IAsyncResult result)
         {
             HttpWebResponse response = (HttpWebResponse)webRequest.EndGetResponse(result);
-            ConfigClass.internetStatus = (response.StatusCode == HttpStatusCode.OK) ? true : false;
+            ConfigClass.internetStatus = response.StatusCode == HttpStatusCode.OK;
             Stream streamResponse = response.GetResponseStream();
             StreamReader streamRead = new StreamReader(streamResponse);
             string responseString = streamRead.ReadToEnd();
@@ -126,15 +126,15 @@ namespace qualavex.agent.net.service.helper
         {
             try
             {
-                char split = '\\';
+                char separator = '\\';
                 DriveInfo[] drives;
                 drives = DriveInfo.GetDrives();
-                string[] temp;
-                List<string> tempFolder = new List<string>();
+                string[] pathParts;
+                List<string> folderList = new List<string>();
                 int j, i, k, g;
                 int loop = 0;
                 DirectoryInfo compareDir, parent;
-                string isFileHiddenStr = "";
+                string ancestorPath = "";
                 // A hidden folder is replaced by its parent (or the Documents folder at a root),
                 // except C:\ which is listed as is.
                 compareDir = new DirectoryInfo(path);
@@ -160,7 +160,7 @@ namespace qualavex.agent.net.service.helper
                     {
                         parent = compareDir.Parent;
                     }
-                    temp = path.Split(split);
+                    pathParts = path.Split(separator);
                 }
                 else
                 {
@@ -170,10 +170,10 @@ namespace qualavex.agent.net.service.helper
                     // ToString on a path ending in a separator yields a trailing empty part, e.g.
                     // "C:\Users\" splits into "C:", "Users", ""; the empties are dropped so the
                     // last part is the folder name.
-                    temp = compareDir.ToString().Split(split);
-                    if (temp[temp.Length - 1] == "")
+                    pathParts = compareDir.ToString().Split(separator);
+                    if (pathParts[pathParts.Length - 1] == "")
                     {
-                        temp = temp.Where(val => val != "").ToArray();
+                        pathParts = pathParts.Where(val => val != "").ToArray();
                     }
                 }
                 for (i = 0; i < drives.Length; i++)
@@ -183,18 +183,18 @@ namespace qualavex.agent.net.service.helper
                     {
                         // Only the drive holding the target is expanded; other drives are added by
                         // name alone.
-                        if (drives[i].Name == temp[0] + "\\")
+                        if (drives[i].Name == pathParts[0] + "\\")
                         {
-                            for (j = 0; j < temp.Length; j++)
+                            for (j = 0; j < pathParts.Length; j++)
                             {
-                                if (temp[j] == "")
+                                if (pathParts[j] == "")
                                 {
-                                    // Reassigning temp inside the loop shortens the array the
+                                    // Reassigning pathParts inside the loop shortens the array the
                                     // index walks over, so the element after an empty one is
                                     // skipped.
-                                    temp = temp.Where(val => val != "").ToArray();
+                                    pathParts = pathParts.Where(val => val != "").ToArray();
                                 }
-                                else if (temp[j] == compareDir.Name || temp[j] + "\\" == compareDir.Name)
+                                else if (pathParts[j] == compareDir.Name || pathParts[j] + "\\" == compareDir.Name)
                                 {
                                     // A root has no parent, so its own subfolders are listed;
                                     // otherwise every sibling is listed and the target is expanded
@@ -204,7 +204,7 @@ namespace qualavex.agent.net.service.helper
                                         DirectoryInfo[] tempDirs = compareDir.GetDirectories();
                                         if (tempDirs == null)
                                             continue;
-                                        tempFolder.Add(compareDir.FullName + "|");
+                                        folderList.Add(compareDir.FullName + "|");
 
                                         // GetDirectories is re-run each pass; if the folder
                                         // changes during the loop, the count and the indexed array
@@ -212,9 +212,9 @@ namespace qualavex.agent.net.service.helper
                                         for (k = 0; k < compareDir.GetDirectories().Length; k++)
                                         {
                                             DirectoryInfo[] dirs = compareDir.GetDirectories();
-                                            tempFolder.Add(dirs[k].FullName);
+                                            folderList.Add(dirs[k].FullName);
                                         }
-                                        tempFolder.Add("<>");
+                                        folderList.Add("<>");
                                     }
                                     else
                                     {
@@ -222,21 +222,21 @@ namespace qualavex.agent.net.service.helper
                                         {
                                             if (parent.GetDirectories()[g].Name == compareDir.Name)
                                             {
-                                                tempFolder.Add(parent.GetDirectories()[g].FullName + "|");
+                                                folderList.Add(parent.GetDirectories()[g].FullName + "|");
 
                                                 for (k = 0; k < compareDir.GetDirectories().Length; k++)
                                                 {
-                                                    tempFolder.Add(compareDir.GetDirectories()[k].FullName);
+                                                    folderList.Add(compareDir.GetDirectories()[k].FullName);
                                                 }
-                                                tempFolder.Add("<>");
+                                                folderList.Add("<>");
                                             }
                                             else
                                             {
-                                                tempFolder.Add(parent.GetDirectories()[g].FullName);
+                                                folderList.Add(parent.GetDirectories()[g].FullName);
                                             }
                                         }
                                     }
-                                    tempFolder.Add("<end>");
+                                    folderList.Add("<end>");
                                 }
                                 else
                                 {
@@ -246,28 +246,28 @@ namespace qualavex.agent.net.service.helper
                                     // "C:\Users".
                                     for (; loop <= j; loop++)
                                     {
-                                        if (isFileHiddenStr != "")
+                                        if (ancestorPath != "")
                                         {
-                                            isFileHiddenStr = isFileHiddenStr + split + temp[loop];
+                                            ancestorPath = ancestorPath + separator + pathParts[loop];
                                         }
                                         else
                                         {
-                                            isFileHiddenStr = temp[loop];
+                                            ancestorPath = pathParts[loop];
                                         }
 
                                     }
-                                    if (isFileHiddenStr != "")
+                                    if (ancestorPath != "")
                                     {
-                                        tempFolder.Add(isFileHiddenStr + split + "|");
+                                        folderList.Add(ancestorPath + separator + "|");
                                     }
-                                    isFileHiddenStr = "";
+                                    ancestorPath = "";
 
                                 }
                             }
                         }
                         else
                         {
-                            tempFolder.Add(drives[i].ToString());
+                            folderList.Add(drives[i].ToString());
                         }
 
 
@@ -275,7 +275,7 @@ namespace qualavex.agent.net.service.helper
 
                 }
 
-                return tempFolder;
+                return folderList;
             }
             catch
             {
@@ -317,11 +317,11 @@ namespace qualavex.agent.net.service.helper
                 }
             }
             directoryTreeView.Nodes.Add(root);
-            TreeNodeCollection NodeGrab = directoryTreeView.Nodes;
+            TreeNodeCollection nodes = directoryTreeView.Nodes;
             List<TreeNode> newNodes = new List<TreeNode>();
-            foreach (TreeNode TN in NodeGrab)
+            foreach (TreeNode node in nodes)
             {
-                newNodes.Add(TN);
+                newNodes.Add(node);
             }
             return newNodes;
         }
@@ -415,12 +415,12 @@ namespace qualavex.agent.net.service.helper
         /// </summary>
         public static void processDownloads(string fileName)
         {
-            FileInfo mInfo = new FileInfo(fileName);
-            if (mInfo.Extension.Contains(".hl7"))
+            FileInfo fileInfo = new FileInfo(fileName);
+            if (fileInfo.Extension.Contains(".hl7"))
             {
-                HL7Parser hl7Processor = new HL7Parser(mInfo.FullName);
+                HL7Parser hl7Processor = new HL7Parser(fileInfo.FullName);
             }
-            else if (mInfo.Extension.Contains(".rtf") || mInfo.Extension.Contains(".txt"))
+            else if (fileInfo.Extension.Contains(".rtf") || fileInfo.Extension.Contains(".txt"))
             {
                 try
                 {
@@ -431,7 +431,7 @@ namespace qualavex.agent.net.service.helper
                     readMessage.Close();
                     readMessage.Dispose();
                     Model.Message message = new Model.Message();
-                    message.Filename = mInfo.Name;
+                    message.Filename = fileInfo.Name;
                     message.MessageText = messageText;
                     message.ReadFlag = "0";
                     message.DeleteFlag = "0";
@@ -439,7 +439,7 @@ namespace qualavex.agent.net.service.helper
                     // Rounded to whole kilobytes, e.g. 1536 bytes gives 1.5, shown as "2 KB"
                     // (banker's rounding sends exact halves to the even number, so 2560 bytes
                     // gives "2 KB").
-                    double messageSize = Math.Round(ConvertBytesToKiloBytes(mInfo.Length), 0);
+                    double messageSize = Math.Round(ConvertBytesToKiloBytes(fileInfo.Length), 0);
                     message.Size = messageSize.ToString() + " KB";
                     context.Messages.AddObject(message);
                     context.SaveChanges();
@@ -464,27 +464,27 @@ namespace qualavex.agent.net.service.helper
                     {
                         Directory.CreateDirectory(errorDirNameString);
                     }
-                    FileInfo mInfoTemp = new FileInfo(fileName);
-                    if (!File.Exists(errorDirNameString + "\\" + mInfo.Name))
+                    FileInfo originalFileInfo = new FileInfo(fileName);
+                    if (!File.Exists(errorDirNameString + "\\" + fileInfo.Name))
                     {
                         // If a file of the same name is already in Errors, the new one is moved
                         // under a name that starts with the time, so both copies are kept.
-                        mInfo.MoveTo(errorDirNameString + "\\" + mInfo.Name);
+                        fileInfo.MoveTo(errorDirNameString + "\\" + fileInfo.Name);
                     }
                     else
                     {
-                        mInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + mInfo.Name);
+                        fileInfo.MoveTo(errorDirNameString + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + fileInfo.Name);
                     }
 
-                    EventLoggingClass.LogMsg("Could not process message. " + mInfoTemp.Name + " has been moved into the errors directory: " + fileName + " : " + e.Message, "E", "S");
+                    EventLoggingClass.LogMsg("Could not process message. " + originalFileInfo.Name + " has been moved into the errors directory: " + fileName + " : " + e.Message, "E", "S");
                     // Clears the busy flag although checkResultDirectory is still looping; a scan
                     // started meanwhile can run alongside this one.
                     EDI_Service.ProcessMessage = false;
                 }
             }
-            else if (mInfo.Extension.Contains(".pit"))
+            else if (fileInfo.Extension.Contains(".pit"))
             {
-                PITParser pitProcessor = new PITParser(mInfo.FullName);
+                PITParser pitProcessor = new PITParser(fileInfo.FullName);
             }
         }
 
