@@ -364,49 +364,49 @@ namespace qualavex.agent.net.tcpserver
                 Dictionary<string, string> config = new Dictionary<string, string>();
 
                 config = qualavex.agent.net.service.EDI_Service.broker.getConfig(false);
-                var objConfig = new Dictionary<string, object>();
-                objConfig.Add("id", requestID);
-                objConfig.Add("type", "GetConfig");
-                objConfig.Add("data", config);
+                var reply = new Dictionary<string, object>();
+                reply.Add("id", requestID);
+                reply.Add("type", "GetConfig");
+                reply.Add("data", config);
 
-                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
 
   
-                objConfig["type"] = "BroadCastSettings";
-                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                reply["type"] = "BroadCastSettings";
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
             }
             catch (Exception e)
             {
                 Console.WriteLine("Exception caught in TCPSErver GetConfig() " + e.Message);
-                var objConfig = new Dictionary<string, object>();
-                objConfig.Add("id", requestID);
-                objConfig.Add("type", "GetConfig");
-                objConfig.Add("data", "-1");
-                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
-                objConfig = new Dictionary<string, object>();
-                objConfig.Add("id", DateTime.Now.Ticks);
-                objConfig.Add("type", "ServerError");
-                objConfig.Add("data", "Invalid siteCode or password please check your settings.");
-                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                var reply = new Dictionary<string, object>();
+                reply.Add("id", requestID);
+                reply.Add("type", "GetConfig");
+                reply.Add("data", "-1");
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
+                reply = new Dictionary<string, object>();
+                reply.Add("id", DateTime.Now.Ticks);
+                reply.Add("type", "ServerError");
+                reply.Add("data", "Invalid siteCode or password please check your settings.");
+                client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
             }
         }
         private void DownloadFiles(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            Dictionary<string, string> moduleDetail = new Dictionary<string, string>();
+            Dictionary<string, string> fileDetail = new Dictionary<string, string>();
             try
             {
-                 moduleDetail = JsonConvert.DeserializeObject<Dictionary<string, string>>(data.ToString());
+                 fileDetail = JsonConvert.DeserializeObject<Dictionary<string, string>>(data.ToString());
             }
             catch (Exception)
             {
-                moduleDetail = null;
+                fileDetail = null;
             }
 
             qualavex.agent.net.service.EDI_Service.downloadTimer.Stop();
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "DownloadFiles");
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "DownloadFiles");
 
             bool status = false;
 
@@ -414,26 +414,26 @@ namespace qualavex.agent.net.tcpserver
             {
                 if (ConfigClass.isPasswordOKay && ConfigClass.internetStatus)
                 {
-                    if (moduleDetail != null)
+                    if (fileDetail != null)
                     {
-                        status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFile(moduleDetail["filename"], moduleDetail["fileId"],"download_file");
+                        status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFile(fileDetail["filename"], fileDetail["fileId"],"download_file");
                     }
                     else
                     {
                         status = qualavex.agent.net.service.EDI_Service.broker.downloadResultFiles();
                     }
-                    objConfig.Add("data", status);
-                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+                    reply.Add("data", status);
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
                 }
                 else
                 {
-                    objConfig.Add("data", status);
-                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
-                    objConfig = new Dictionary<string, object>();
-                    objConfig.Add("id", DateTime.Now.Ticks);
-                    objConfig.Add("type", "ServerError");
-                    objConfig.Add("data", "Invalid SiteCode and Password please check your settings.");
-                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+                    reply.Add("data", status);
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
+                    reply = new Dictionary<string, object>();
+                    reply.Add("id", DateTime.Now.Ticks);
+                    reply.Add("type", "ServerError");
+                    reply.Add("data", "Invalid SiteCode and Password please check your settings.");
+                    client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
                 }
             }
             finally
@@ -449,11 +449,11 @@ namespace qualavex.agent.net.tcpserver
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
             
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "DownloadTestFile");
-            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.downloadFileTest().ToString());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "DownloadTestFile");
+            reply.Add("data", qualavex.agent.net.service.EDI_Service.broker.downloadFileTest().ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
           
         }
 
@@ -461,16 +461,16 @@ namespace qualavex.agent.net.tcpserver
         private void checkInternetServerStatus(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "CheckInternet");
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "CheckInternet");
             bool status = qualavex.agent.net.service.helper.Helper.checkServerStatus();
             if (!status)
             {
                 EventLoggingClass.LogMsg("Time out occurred while checking internet server status.", "W", "S");
             }
-            objConfig.Add("data", ConfigClass.internetStatus);
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), messageId));
+            reply.Add("data", ConfigClass.internetStatus);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), messageId));
           
         }
 
@@ -479,11 +479,11 @@ namespace qualavex.agent.net.tcpserver
         private void getConfigKeyValue(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetConfigKeyValue");
-            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.getConfigValue(data.ToString()));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetConfigKeyValue");
+            reply.Add("data", qualavex.agent.net.service.EDI_Service.broker.getConfigValue(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void setConfigKeyValue(object sender, string requestID, object data, string messageId)
@@ -495,11 +495,11 @@ namespace qualavex.agent.net.tcpserver
                 qualavex.agent.net.service.EDI_Service.broker.setConfigValue(keyValue.Key, keyValue.Value, false);
             }
 
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "SetConfigKeyValue");
-            objConfig.Add("data", true);
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "SetConfigKeyValue");
+            reply.Add("data", true);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void SaveConfig(object sender, string requestID, object data, string messageId)
@@ -509,12 +509,12 @@ namespace qualavex.agent.net.tcpserver
 
             bool status = qualavex.agent.net.service.EDI_Service.broker.saveBrokerConfig();
 
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "SaveConfig");
-            objConfig.Add("data", status);
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "SaveConfig");
+            reply.Add("data", status);
 
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
             if (!status)
             {
                 this.sendAll("Unable to submit save changes to the Contoso Diagnostics Server. Please try again later.", "ServerError");
@@ -527,11 +527,11 @@ namespace qualavex.agent.net.tcpserver
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
             bool status = qualavex.agent.net.service.helper.Helper.checkServerStatus();
 
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetListOfFiles");
-            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.listFiles("list"));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetListOfFiles");
+            reply.Add("data", qualavex.agent.net.service.EDI_Service.broker.listFiles("list"));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void logMsg(object sender, string requestID, object data, string messageId)
@@ -543,31 +543,31 @@ namespace qualavex.agent.net.tcpserver
         private void getListOfDirectories(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetListOfDirectories");
-            objConfig.Add("data", qualavex.agent.net.service.helper.Helper.getServerPath(data.ToString()));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetListOfDirectories");
+            reply.Add("data", qualavex.agent.net.service.helper.Helper.getServerPath(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getLog(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetLog");
-            objConfig.Add("data", qualavex.agent.net.service.logging.EventLoggingClass.readLog(data.ToString()));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetLog");
+            reply.Add("data", qualavex.agent.net.service.logging.EventLoggingClass.readLog(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getLogLists(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetLogLists");
-            objConfig.Add("data", qualavex.agent.net.service.logging.EventLoggingClass.getListOfLogs());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetLogLists");
+            reply.Add("data", qualavex.agent.net.service.logging.EventLoggingClass.getListOfLogs());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void deleteLog(object sender, string requestID, object data, string messageId)
@@ -588,129 +588,129 @@ namespace qualavex.agent.net.tcpserver
         private void checkSavePath(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "SavePathOK");
-            objConfig.Add("data", qualavex.agent.net.service.helper.Helper.CheckSavePath(data.ToString()));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "SavePathOK");
+            reply.Add("data", qualavex.agent.net.service.helper.Helper.CheckSavePath(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void saveCredentials(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
+            var reply = new Dictionary<string, object>();
             Dictionary<string, string> tempData = (Dictionary<string, string>)data;
             qualavex.agent.net.service.EDI_Service.broker.saveCredentials(tempData["siteCode"], tempData["password"]);
             ConfigClass.proxyHost = tempData["proxyHost"];
             ConfigClass.proxyPort = tempData["proxyPort"];
 
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "SaveCredentials");
-            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.getConfig(true));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            reply.Add("id", requestID);
+            reply.Add("type", "SaveCredentials");
+            reply.Add("data", qualavex.agent.net.service.EDI_Service.broker.getConfig(true));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void generateKeyPair(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GenerateKeyPair");
-            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.gpg.generateKeyPair(ConfigClass.siteCode));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GenerateKeyPair");
+            reply.Add("data", qualavex.agent.net.service.EDI_Service.gpg.generateKeyPair(ConfigClass.siteCode));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void sendPublicKey(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "SendPublicKey");
-            objConfig.Add("data", qualavex.agent.net.service.EDI_Service.broker.sendPublicKey());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "SendPublicKey");
+            reply.Add("data", qualavex.agent.net.service.EDI_Service.broker.sendPublicKey());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getResultText(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetResultText");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getResultText(int.Parse(data.ToString())));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetResultText");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getResultText(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getMessageText(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetMessageText");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getMessageText(int.Parse(data.ToString())));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetMessageText");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getMessageText(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getAllResultsByPatient(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetAllResultsByPatient");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllResultsByPage(int.Parse(data.ToString())));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetAllResultsByPatient");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllResultsByPage(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getAllDeletedMessages(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetAllDeletedMessages");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllDeletedByPage(int.Parse(data.ToString())));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetAllDeletedMessages");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllDeletedByPage(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getAllMessages(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetAllMessages");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllMessagesByPage(int.Parse(data.ToString())));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetAllMessages");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllMessagesByPage(int.Parse(data.ToString())));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getMessageCount(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetMessageCount");
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetMessageCount");
             switch (data.ToString())
             {
                 case "GetDeletedCount":
-                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getDeletedRecords());
+                    reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getDeletedRecords());
                     break;
                 case "GetResultUnreadCount":
-                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getResultCountOfUnread());
+                    reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getResultCountOfUnread());
                     break;
                 case "GetMessageUnreadCount":
-                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getMessageCountOfUnread());
+                    reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getMessageCountOfUnread());
                     break;
                 default:
                     break;
             }
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getTotalCount(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetTotalCount");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalCount());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetTotalCount");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalCount());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getAllSearchMessages(object sender, string requestID, object data, string messageId)
@@ -718,93 +718,93 @@ namespace qualavex.agent.net.tcpserver
             List<string> tempList = new List<string>();
             tempList = (List<string>)JsonConvert.DeserializeObject<List<string>>(data.ToString());
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetAllSearchMessages");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchMessages(tempList));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetAllSearchMessages");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchMessages(tempList));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getPageCount(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetPageCount");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getPageCount(data.ToString()));
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetPageCount");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getPageCount(data.ToString()));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getSearchPageCount(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
+            var reply = new Dictionary<string, object>();
             List<string> filters = new List<string>();
             filters = JsonConvert.DeserializeObject<List<string>>(data.ToString());
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetSearchPageCount");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchCount(filters).ToString());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            reply.Add("id", requestID);
+            reply.Add("type", "GetSearchPageCount");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchCount(filters).ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getDBStorage(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetDBStorage");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getDBStorage().ToString());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetDBStorage");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getDBStorage().ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getDBStorageLimit(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetDBStorageLimit");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.StorageLimit.ToString());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetDBStorageLimit");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.StorageLimit.ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getStorageOn(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetStorageOn");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.StorageOn.ToString());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetStorageOn");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.StorageOn.ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void backup(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "BackupDatabase");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.backupDatabase().ToString());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "BackupDatabase");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.backupDatabase().ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getGpgKeyId(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetGPGKeyId");
-            objConfig.Add("data", ConfigClass.GPGKeyId);
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetGPGKeyId");
+            reply.Add("data", ConfigClass.GPGKeyId);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getDBDaysToKeep(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "GetDBDaysToKeep");
-            objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.DaysToKeepResults.ToString());
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "GetDBDaysToKeep");
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.DaysToKeepResults.ToString());
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void checkPassword(object sender, string requestID, object data, string messageId)
@@ -816,41 +816,41 @@ namespace qualavex.agent.net.tcpserver
             {
                 isOkay = true;
             }
-            var objConfig = new Dictionary<string, object>();
-            objConfig.Add("id", requestID);
-            objConfig.Add("type", "CheckPassword");
-            objConfig.Add("data", isOkay);
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            var reply = new Dictionary<string, object>();
+            reply.Add("id", requestID);
+            reply.Add("type", "CheckPassword");
+            reply.Add("data", isOkay);
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void getTotalNumbers(object sender, string requestID, string type)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            var objConfig = new Dictionary<string, object>();
+            var reply = new Dictionary<string, object>();
 
-            objConfig.Add("id", requestID);
+            reply.Add("id", requestID);
             switch (type)
             {
                 case "Results":
-                    objConfig.Add("type", "GetTotalResults");
-                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalResults());
+                    reply.Add("type", "GetTotalResults");
+                    reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalResults());
                     break;
                 case "Messages":
-                    objConfig.Add("type", "GetTotalMessages");
-                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalMessages());
+                    reply.Add("type", "GetTotalMessages");
+                    reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalMessages());
                     break;
                 case "Patients":
-                    objConfig.Add("type", "GetTotalPatients");
-                    objConfig.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalPatients());
+                    reply.Add("type", "GetTotalPatients");
+                    reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getTotalPatients());
                     break;
                 default:
-                    objConfig.Add("type", "GetTotalResults");
-                    objConfig.Add("type", "GetTotalPatients");
-                    objConfig.Add("type", "GetTotalMessages");
-                    objConfig.Add("data", "0");
+                    reply.Add("type", "GetTotalResults");
+                    reply.Add("type", "GetTotalPatients");
+                    reply.Add("type", "GetTotalMessages");
+                    reply.Add("data", "0");
                     break;
             }
-            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(objConfig), requestID));
+            client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
         private void BroadcastConfig(object sender, string requestID, object data, string messageId)
