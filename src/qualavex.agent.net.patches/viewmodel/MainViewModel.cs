@@ -160,10 +160,10 @@ namespace qualavex.agent.net.patches.viewmodel
         private void downloadZipFile()
         {
             //show download diag
-            App.mainWindow.label1.Visibility = App.mainWindow.progressBar1.Visibility = Visibility.Visible;
+            App.mainWindow.lblPercent.Visibility = App.mainWindow.progressBar1.Visibility = Visibility.Visible;
             App.mainWindow.btnPatchCli.IsEnabled = false;
             App.mainWindow.btnCheck.IsEnabled = false;
-            App.mainWindow.button1.IsEnabled = false;
+            App.mainWindow.btnPatchSer.IsEnabled = false;
 
             App.updateModel(">> Downloading please wait...");
             string downloadUrl =  "https://updates.example/public/updates/agent.zip";
@@ -189,7 +189,7 @@ namespace qualavex.agent.net.patches.viewmodel
             int perc = 0;
             App.mainWindow.progressBar1.Value = e.ProgressPercentage;
             perc = (int)(App.mainWindow.progressBar1.Value / App.mainWindow.progressBar1.Maximum * 100);
-            App.mainWindow.label1.Content = perc.ToString() + "%";
+            App.mainWindow.lblPercent.Content = perc.ToString() + "%";
         }
 
         /// <summary>
@@ -203,10 +203,10 @@ namespace qualavex.agent.net.patches.viewmodel
             string fileMd5 = e.Error == null && !e.Cancelled ? App.CalculateMD5Hash(App.getFileBinary(tmpFile)) : "";
            
             //hide download diag
-            App.mainWindow.label1.Visibility = App.mainWindow.progressBar1.Visibility = Visibility.Hidden;
-            App.mainWindow.label1.Content = "";
+            App.mainWindow.lblPercent.Visibility = App.mainWindow.progressBar1.Visibility = Visibility.Hidden;
+            App.mainWindow.lblPercent.Content = "";
             App.mainWindow.btnCheck.IsEnabled = true;
-            App.mainWindow.button1.IsEnabled = true;
+            App.mainWindow.btnPatchSer.IsEnabled = true;
             if (e.Error != null || e.Cancelled)
             {
                 App.updateModel(">> ERROR Downloading updates. " + (e.Error != null ? e.Error.Message : "The download was cancelled."));
