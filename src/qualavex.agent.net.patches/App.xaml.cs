@@ -38,12 +38,12 @@ namespace qualavex.agent.net.patches
         [STAThread()]
         static void main()
         {
-            string appGuid = "Contoso Medical Patching Utility";
+            string appName = "Contoso Medical Patching Utility";
             bool mutexCreated;
 
             try
             {
-                _instanceMutex = new System.Threading.Mutex(true, "Global\\" + appGuid, out mutexCreated);
+                _instanceMutex = new System.Threading.Mutex(true, "Global\\" + appName, out mutexCreated);
                 if (!mutexCreated)
                 {
                     //There's already an instance of this app running , display a message box and exit this instance.

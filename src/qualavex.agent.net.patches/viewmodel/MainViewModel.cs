@@ -104,15 +104,15 @@ namespace qualavex.agent.net.patches.viewmodel
         private void btnPatchCli(object parameter)
         {
             String clientMessage = "Please note updating Contoso Medical Results Delivery will reset the client settings.\n\nThis WILL NOT affect the service.\n\nLaunching the updated client application will prompt you to setup/ reconnect to your current service. If unsure please consult the configuration manual before continuing.\n\nPlease close the Contoso Medical Results Delivery client and stopping the service before continuing. Click OK to continue update.";
-            MessageBoxResult csm = MessageBox.Show(clientMessage, "Updating Contoso Medical Results Delivery Client", MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel);
+            MessageBoxResult answer = MessageBox.Show(clientMessage, "Updating Contoso Medical Results Delivery Client", MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel);
 
-            if (csm == MessageBoxResult.OK)
+            if (answer == MessageBoxResult.OK)
             {
                 try
                 {
-                    int pC = Process.GetProcessesByName("qualavex.agent.net").Count();
-                    int pS = Process.GetProcessesByName("qualavex.agent.net.service").Count();
-                    if (pC > 0 || pS > 0)
+                    int clientProcessCount = Process.GetProcessesByName("qualavex.agent.net").Count();
+                    int serviceProcessCount = Process.GetProcessesByName("qualavex.agent.net.service").Count();
+                    if (clientProcessCount > 0 || serviceProcessCount > 0)
                     {
                         MessageBox.Show("You must close Contoso Medical Results Delivery before continuing.\n\nYou must stop Contoso Medical EDI Service before continuing.", App.mainWindow.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
@@ -122,10 +122,10 @@ namespace qualavex.agent.net.patches.viewmodel
                     {
                         string path = System.IO.Path.GetDirectoryName(App.existingLocClient)+ "\\test.txt";
 
-                        StreamWriter Tex = new StreamWriter(new FileStream(path, FileMode.Create));
-                        Tex.WriteLine("TEST");
-                        Tex.Close();
-                        Tex.Dispose();
+                        StreamWriter testWriter = new StreamWriter(new FileStream(path, FileMode.Create));
+                        testWriter.WriteLine("TEST");
+                        testWriter.Close();
+                        testWriter.Dispose();
                         if (File.Exists(path))
                         {
                             File.Delete(path);
