@@ -176,7 +176,7 @@ namespace qualavex.agent.net.patches.viewmodel
             WebClient client = new WebClient();
             client.DownloadFileCompleted += new AsyncCompletedEventHandler(Completed);
             client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(ProgressChanged);
-            client.DownloadFileAsync(new Uri("https://updates.example/public/updates/agent.zip"), tmpFile);
+            client.DownloadFileAsync(new Uri(downloadUrl), tmpFile);
         }
 
         /// <summary>
