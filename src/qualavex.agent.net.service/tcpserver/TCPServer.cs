@@ -489,8 +489,8 @@ namespace qualavex.agent.net.tcpserver
         private void setConfigKeyValue(object sender, string requestID, object data, string messageId)
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
-            Dictionary<string, string> tempData = (Dictionary<string, string>)data;
-            foreach (KeyValuePair<string, string> keyValue in tempData)
+            Dictionary<string, string> settings = (Dictionary<string, string>)data;
+            foreach (KeyValuePair<string, string> keyValue in settings)
             {
                 qualavex.agent.net.service.EDI_Service.broker.setConfigValue(keyValue.Key, keyValue.Value, false);
             }
@@ -536,8 +536,8 @@ namespace qualavex.agent.net.tcpserver
 
         private void logMsg(object sender, string requestID, object data, string messageId)
         {
-            Dictionary<string, object> tempData = (Dictionary<string, object>)data;
-            EventLoggingClass.LogMsg(tempData["logDetails"].ToString(), tempData["logLevel"].ToString(), "C");
+            Dictionary<string, object> logEntry = (Dictionary<string, object>)data;
+            EventLoggingClass.LogMsg(logEntry["logDetails"].ToString(), logEntry["logLevel"].ToString(), "C");
         }
 
         private void getListOfDirectories(object sender, string requestID, object data, string messageId)
@@ -599,10 +599,10 @@ namespace qualavex.agent.net.tcpserver
         {
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
             var reply = new Dictionary<string, object>();
-            Dictionary<string, string> tempData = (Dictionary<string, string>)data;
-            qualavex.agent.net.service.EDI_Service.broker.saveCredentials(tempData["siteCode"], tempData["password"]);
-            ConfigClass.proxyHost = tempData["proxyHost"];
-            ConfigClass.proxyPort = tempData["proxyPort"];
+            Dictionary<string, string> credentials = (Dictionary<string, string>)data;
+            qualavex.agent.net.service.EDI_Service.broker.saveCredentials(credentials["siteCode"], credentials["password"]);
+            ConfigClass.proxyHost = credentials["proxyHost"];
+            ConfigClass.proxyPort = credentials["proxyPort"];
 
             reply.Add("id", requestID);
             reply.Add("type", "SaveCredentials");
@@ -715,13 +715,13 @@ namespace qualavex.agent.net.tcpserver
 
         private void getAllSearchMessages(object sender, string requestID, object data, string messageId)
         {
-            List<string> tempList = new List<string>();
-            tempList = (List<string>)JsonConvert.DeserializeObject<List<string>>(data.ToString());
+            List<string> searchFields = new List<string>();
+            searchFields = JsonConvert.DeserializeObject<List<string>>(data.ToString());
             var client = (qualavex.agent.net.Communication.Scs.Server.IScsServerClient)sender;
             var reply = new Dictionary<string, object>();
             reply.Add("id", requestID);
             reply.Add("type", "GetAllSearchMessages");
-            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchMessages(tempList));
+            reply.Add("data", qualavex.agent.net.service.dataAccess.DBUtil.getAllSearchMessages(searchFields));
             client.SendMessage(new qualavex.agent.net.Communication.Scs.Communication.Messages.ScsTextMessage(JsonConvert.SerializeObject(reply), requestID));
         }
 
