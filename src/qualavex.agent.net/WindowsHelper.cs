@@ -54,7 +54,7 @@ namespace qualavex.agent.net
         static Window _BrowserWindow = null;
         static Window _LogDetailsWindow = null;
         static Window _LogWindow = null;
-        static Window _SetttingsWizardWindow = null;
+        static Window _SettingsWizardWindow = null;
         static Window _ViewResultsWindow = null;
         public static Window ViewResultsWindow
         {
@@ -70,8 +70,8 @@ namespace qualavex.agent.net
 
         public static Window SettingsWizardMain
         {
-            get { return WindowsHelper._SetttingsWizardWindow; }
-            set { WindowsHelper._SetttingsWizardWindow = value; }
+            get { return WindowsHelper._SettingsWizardWindow; }
+            set { WindowsHelper._SettingsWizardWindow = value; }
         }
 
         public static Window LogDetailsWindow

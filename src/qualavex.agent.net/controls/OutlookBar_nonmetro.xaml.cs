@@ -230,7 +230,7 @@ namespace qualavex.agent.net.controls
         {
             if (e.NewValue.ToString() == "True")
             {
-                ViewResultListener.Instance.GetStorageCapcity();
+                ViewResultListener.Instance.GetStorageCapacity();
             }
         }
 

@@ -226,7 +226,7 @@ namespace qualavex.agent.net.messaging
         /// <summary>
         /// The size of the service's database, in MB.
         /// </summary>
-        public void GetStorageCapcity()
+        public void GetStorageCapacity()
         {
             StorageCapacity = ConfigClass.client.requestReplyMessage("GetDBStorage", "").ToString();
         }

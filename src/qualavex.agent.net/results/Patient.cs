@@ -138,7 +138,7 @@ namespace qualavex.agent.net.results
         public int MessageID { get { return mid; } }
         public string IsRead { get { return isRead; } set { isRead = value; } }
         public int ResultID { get { return rid; } }
-        public int PatienID { get { return pid; } }
+        public int PatientID { get { return pid; } }
         public String DOB { get { return dateofbirth; } }
         public String Size { get { return size; } }
         public DateTime ReceiveDate { get { return receivedate; } }

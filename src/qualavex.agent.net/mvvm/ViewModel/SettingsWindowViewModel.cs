@@ -300,7 +300,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
             SettingsWindowListener.Instance.GpgKeyIdSet(ConfigClass.client.requestReplyMessage("GetGPGKeyId", "").ToString());
 
             ViewResultListener.Instance.GetTotalNumbers();
-            ViewResultListener.Instance.GetStorageCapcity();
+            ViewResultListener.Instance.GetStorageCapacity();
             ViewResultListener.Instance.GetStorageLimit();
             ViewResultListener.Instance.GetStorageOn();
             ViewResultListener.Instance.GetDaysToKeepResults();

@@ -86,7 +86,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
             remoteConnection = new GalaSoft.MvvmLight.Command.RelayCommand(
                 () =>
                 {
-                    remoteConnectinRadioEvent();
+                    remoteConnectionRadioEvent();
                 }, () => true);
             refreshServerList = new GalaSoft.MvvmLight.Command.RelayCommand(
                 () =>
@@ -380,7 +380,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
             qualavex.agent.net.messaging.SettingsWizardListener.Instance.ReceiveServerListBoxState(false);
         }
-        void remoteConnectinRadioEvent()
+        void remoteConnectionRadioEvent()
         {
             qualavex.agent.net.messaging.SettingsWizardListener.Instance.ReceiveServerListBoxState(true);
         }

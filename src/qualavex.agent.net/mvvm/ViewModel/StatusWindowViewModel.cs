@@ -61,7 +61,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
             );
 
             aboutWindow = new RelayCommand(
-                () => { this.openAbouWindow(); },
+                () => { this.openAboutWindow(); },
                 () => { return true; }
             );
 
@@ -89,7 +89,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
             EventLoggingClass.logViewer(s);
         }
 
-        private void openAbouWindow()
+        private void openAboutWindow()
         {
             // A new About window is created each time and shown modally, owned by the status
             // window.
@@ -147,7 +147,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
             UserSettings.ResetSettings();
             SettingsWindowListener.Instance.GpgKeyIdSet(ConfigClass.client.requestReplyMessage("GetGPGKeyId", "").ToString());
             ViewResultListener.Instance.GetTotalNumbers();
-            ViewResultListener.Instance.GetStorageCapcity();
+            ViewResultListener.Instance.GetStorageCapacity();
             ViewResultListener.Instance.GetStorageLimit();
             ViewResultListener.Instance.GetStorageOn();
             ViewResultListener.Instance.GetDaysToKeepResults();
