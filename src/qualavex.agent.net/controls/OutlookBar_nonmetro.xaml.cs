@@ -234,9 +234,9 @@ namespace qualavex.agent.net.controls
             }
         }
 
-        private void monkey_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void inboxSearchTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {           
-            if (this.monkey.SelectedIndex == 1)
+            if (this.inboxSearchTabs.SelectedIndex == 1)
             {
                 this.inboxList.SelectedIndex = -1;
             }
