@@ -61,11 +61,11 @@ namespace qualavex.agent.net.mvvm.ViewModel
             WindowsHelper.BrowserWindow.Hide();
         }
 
-        private void getSelectedItem(RoutedPropertyChangedEventArgs<object> obj)
+        private void getSelectedItem(RoutedPropertyChangedEventArgs<object> e)
         {
             try
             {
-                TreeViewItem twItem = (TreeViewItem)obj.NewValue;
+                TreeViewItem twItem = (TreeViewItem)e.NewValue;
 
                 if (twItem == null)
                 {
@@ -91,10 +91,10 @@ namespace qualavex.agent.net.mvvm.ViewModel
                 ConfigClass.browserClass.SetTreeViewItems(this.SavePath);
 
                 //reload the treeview
-                Browser b = (Browser)WindowsHelper.BrowserWindow;
-                b.tvBrowser.Items.Clear();
-                b.tvBrowser.Items.Add(ConfigClass.browserClass.ListOfTrees);
-                b.tvBrowser.UpdateLayout();
+                Browser browser = (Browser)WindowsHelper.BrowserWindow;
+                browser.tvBrowser.Items.Clear();
+                browser.tvBrowser.Items.Add(ConfigClass.browserClass.ListOfTrees);
+                browser.tvBrowser.UpdateLayout();
 
             }
             catch

@@ -20,7 +20,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
     {
         #region variables
 
-        private ObservableCollection<string> _List;
+        private ObservableCollection<string> _serverList;
         private string _lbFoundServers_Selected = null;
         private string _serverText = null;
         private bool _isChecked = false;
@@ -108,11 +108,11 @@ namespace qualavex.agent.net.mvvm.ViewModel
         {
             get
             {
-                return _List;
+                return _serverList;
             }
             set
             {
-                _List = value;
+                _serverList = value;
                 RaisePropertyChanged("ServerList");
             }
         }
@@ -165,31 +165,31 @@ namespace qualavex.agent.net.mvvm.ViewModel
         {
             if (App.Metro)
             {
-                ConnectionWindow connWindow1;
-                ConnectionWindowControl c;
+                ConnectionWindow connWindow;
+                ConnectionWindowControl connControl;
 
                 // The cast must match App.Metro: connectionWindow has to be a ConnectionWindow
                 // here and a ConnectionWindow_nonWin8 below.
-                connWindow1 = (ConnectionWindow)WindowsHelper.connectionWindow;
+                connWindow = (ConnectionWindow)WindowsHelper.connectionWindow;
 
-                c = connWindow1.ctlConnWindow;
+                connControl = connWindow.ctlConnWindow;
                 // ItemsSource is cleared first because assigning the same collection again raises
                 // no change and the list would not rebind.
-                c.lbFoundServers.ItemsSource = null;
-                c.lbFoundServers.ItemsSource = ConfigClass.availableServers;
-                c.UpdateLayout();
+                connControl.lbFoundServers.ItemsSource = null;
+                connControl.lbFoundServers.ItemsSource = ConfigClass.availableServers;
+                connControl.UpdateLayout();
             }
             else
             {
-                ConnectionWindow_nonWin8 connWindow2;
-                ConnectionWindowControl_nonWin8 c;
+                ConnectionWindow_nonWin8 connWindow;
+                ConnectionWindowControl_nonWin8 connControl;
 
-                connWindow2 = (ConnectionWindow_nonWin8)WindowsHelper.connectionWindow;
+                connWindow = (ConnectionWindow_nonWin8)WindowsHelper.connectionWindow;
 
-                c = connWindow2.ctlConnWindow;
-                c.lbFoundServers.ItemsSource = null;
-                c.lbFoundServers.ItemsSource = ConfigClass.availableServers;
-                c.UpdateLayout();
+                connControl = connWindow.ctlConnWindow;
+                connControl.lbFoundServers.ItemsSource = null;
+                connControl.lbFoundServers.ItemsSource = ConfigClass.availableServers;
+                connControl.UpdateLayout();
             }
         }
 
@@ -284,10 +284,10 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
             // The reply must read "true" or "false", or Boolean.Parse throws FormatException. A
             // null reply throws at ToString. ConfigClass.client must be set by connectServer.
-            string hasConfig = ConfigClass.client.requestReplyMessage("HasConfig", null).ToString().ToLower();
-            bool connectionStatus = Boolean.Parse(hasConfig);
+            string hasConfigReply = ConfigClass.client.requestReplyMessage("HasConfig", null).ToString().ToLower();
+            bool serverHasConfig = Boolean.Parse(hasConfigReply);
 
-            if (connectionStatus == false)
+            if (serverHasConfig == false)
             {
                 // Reconnects to the previous server before the warning is shown.
                 revertConnection();

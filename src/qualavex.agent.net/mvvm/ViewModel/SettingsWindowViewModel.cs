@@ -360,20 +360,20 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
                 ConfigClass.browserClass = GetBrowserClass;
 
-                var bw = (Browser)WindowsHelper.BrowserWindow;
+                var browser = (Browser)WindowsHelper.BrowserWindow;
                 // The tree is cleared before the root is added, so reopening never shows a
                 // duplicate root.
-                bw.tvBrowser.Items.Clear();
-                bw.tvBrowser.Items.Add(ConfigClass.browserClass.ListOfTrees);
-                bw.tvBrowser.UpdateLayout();
+                browser.tvBrowser.Items.Clear();
+                browser.tvBrowser.Items.Add(ConfigClass.browserClass.ListOfTrees);
+                browser.tvBrowser.UpdateLayout();
                 // The owner must be whichever window is visible in the current layout.
                 if (!App.Metro)
                 {
-                    bw.Owner = WindowsHelper.settingsWindow;
+                    browser.Owner = WindowsHelper.settingsWindow;
                 }
                 else
                 {
-                    bw.Owner = WindowsHelper.statusWindow;
+                    browser.Owner = WindowsHelper.statusWindow;
                 }
 
                 WindowsHelper.BrowserWindow.ShowDialog();
@@ -398,18 +398,18 @@ namespace qualavex.agent.net.mvvm.ViewModel
                 DispatchInvokeHelper.setRecentEventList("Settings saved.");
                 MessageListener.Instance.ReceiveSaveToPathMessage(UserSettings.txtSavePath);
 
-                // DSO simply mirrors StorageOn.
-                bool DSO = false;
+                // dbStorageOn simply mirrors StorageOn.
+                bool dbStorageOn = false;
                 if (ViewResultListener.Instance.StorageOn)
                 {
-                    DSO = true;
+                    dbStorageOn = true;
                 }
-                int dtk = ViewResultListener.Instance.GetSaveDaysToKeepResults();
-                ViewResultListener.Instance.DaysToKeepResults = ViewResultListener.Instance.SetDaysToKeepResults(dtk);
+                int daysToKeep = ViewResultListener.Instance.GetSaveDaysToKeepResults();
+                ViewResultListener.Instance.DaysToKeepResults = ViewResultListener.Instance.SetDaysToKeepResults(daysToKeep);
 
                 // The payload is "<bool>|<days>"; for example, storage on with 30 days sends
                 // "True|30". The DB settings are sent before the broadcast.
-                ConfigClass.client.sendMessage("SaveDBSettings", DSO.ToString() + "|" + dtk.ToString());
+                ConfigClass.client.sendMessage("SaveDBSettings", dbStorageOn.ToString() + "|" + daysToKeep.ToString());
                 ConfigClass.client.sendMessage("BroadcastSettings", "");
             }
         }

@@ -98,17 +98,17 @@ namespace qualavex.agent.net.mvvm.ViewModel
 		private void cancelService()
 		{
 			string path = Assembly.GetExecutingAssembly().Location;
-			string str = "qualavex.agent.net.service.exe";
+			string serviceExeName = "qualavex.agent.net.service.exe";
 			DirectoryInfo directoryInfo = new DirectoryInfo(path);
 			if (Debugger.IsAttached)
 			{
 				directoryInfo = directoryInfo.Parent.Parent.Parent.Parent;
-				path = directoryInfo.FullName + "\\agent.net.service\\bin\\debug\\" + str;
+				path = directoryInfo.FullName + "\\agent.net.service\\bin\\debug\\" + serviceExeName;
 			}
 			else
 			{
 				directoryInfo = directoryInfo.Parent.Parent;
-				path = directoryInfo.FullName + "\\agent.net.service\\" + str;
+				path = directoryInfo.FullName + "\\agent.net.service\\" + serviceExeName;
 			}
 			Process process = new Process();
 			process.StartInfo.FileName = path;
@@ -236,9 +236,9 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
 		private void changePage(int number)
 		{
-			SettingsWizardMain_Win8 settingsWizardMain_Win = (SettingsWizardMain_Win8)(object)WindowsHelper.SettingsWizardMain;
+			SettingsWizardMain_Win8 wizardWindow = (SettingsWizardMain_Win8)(object)WindowsHelper.SettingsWizardMain;
 			// Throws if number is outside 0 to SetupPages.Count - 1.
-			settingsWizardMain_Win.pageTransitionControl.ShowPage(WindowsHelper.SetupPages[number]);
+			wizardWindow.pageTransitionControl.ShowPage(WindowsHelper.SetupPages[number]);
 		}
 
 		private void nextPageEvent()
@@ -300,18 +300,18 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			Mouse.OverrideCursor = Cursors.Wait;
 			SettingsWizardListener.Instance.ReceiveNextButtonState(false);
 			SettingsWizardListener.Instance.ReceivePrevButtonState("hidden");
-			string value = ConfigClass.client.requestReplyMessage("GenerateKeyPair", "")
+			string keyPairReply = ConfigClass.client.requestReplyMessage("GenerateKeyPair", "")
 				.ToString()
 				.ToLower();
-			bool keyPairMade = bool.Parse(value);
+			bool keyPairMade = bool.Parse(keyPairReply);
 			SettingsWizardListener.Instance.ReceiveGpg1Tick(keyPairMade ? "visible" : "hidden");
 			SettingsWizardListener.Instance.ReceiveGpg1Cross(keyPairMade ? "hidden" : "visible");
 			Thread.Sleep(1000);
 			// The public key is sent only after the key pair request has returned.
-			string value2 = ConfigClass.client.requestReplyMessage("SendPublicKey", "")
+			string keySentReply = ConfigClass.client.requestReplyMessage("SendPublicKey", "")
 				.ToString()
 				.ToLower();
-			bool keySent = bool.Parse(value2);
+			bool keySent = bool.Parse(keySentReply);
 			SettingsWizardListener.Instance.ReceiveGpg2Tick(keySent ? "visible" : "hidden");
 			SettingsWizardListener.Instance.ReceiveGpg2Cross(keySent ? "hidden" : "visible");
 			if (!keyPairMade || !keySent)
@@ -331,8 +331,8 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			}
 			Thread.Sleep(1000);
 			// bool.Parse throws on any reply other than true or false (case-insensitive).
-			bool flag = bool.Parse(ConfigClass.client.requestReplyMessage("DownloadTestFile", "").ToString());
-			if (flag)
+			bool testFileDownloaded = bool.Parse(ConfigClass.client.requestReplyMessage("DownloadTestFile", "").ToString());
+			if (testFileDownloaded)
 			{
 				SettingsWizardListener.Instance.ReceiveGpg3Tick("visible");
 			}
@@ -418,39 +418,39 @@ namespace qualavex.agent.net.mvvm.ViewModel
 				return;
 			}
 			Mouse.OverrideCursor = Cursors.Wait;
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			dictionary.Add("siteCode", SettingsWindowListener.Instance.txtSiteCode);
-			dictionary.Add("password", SettingsWindowListener.Instance.txtPassword);
+			Dictionary<string, string> credentials = new Dictionary<string, string>();
+			credentials.Add("siteCode", SettingsWindowListener.Instance.txtSiteCode);
+			credentials.Add("password", SettingsWindowListener.Instance.txtPassword);
 			// Direct internet access sends an empty proxy host and port. So does proxy mode with
 			// no host entered.
 			if (SettingsWindowListener.Instance.rdInternet2)
 			{
-				dictionary.Add("proxyHost", "");
-				dictionary.Add("proxyPort", "");
+				credentials.Add("proxyHost", "");
+				credentials.Add("proxyPort", "");
 			}
 			else if (SettingsWindowListener.Instance.txtProxy != null)
 			{
-				dictionary.Add("proxyHost", SettingsWindowListener.Instance.txtProxy);
-				dictionary.Add("proxyPort", SettingsWindowListener.Instance.txtPort);
+				credentials.Add("proxyHost", SettingsWindowListener.Instance.txtProxy);
+				credentials.Add("proxyPort", SettingsWindowListener.Instance.txtPort);
 			}
 			else
 			{
-				dictionary.Add("proxyHost", "");
-				dictionary.Add("proxyPort", "");
+				credentials.Add("proxyHost", "");
+				credentials.Add("proxyPort", "");
 			}
-			object obj = ConfigClass.client.requestReplyMessage("SaveCredentials", dictionary);
+			object reply = ConfigClass.client.requestReplyMessage("SaveCredentials", credentials);
 			// An int reply means the service rejected the credentials. Any other reply is read as
 			// a JSON string dictionary.
-			if (obj.GetType() == typeof(int))
+			if (reply.GetType() == typeof(int))
 			{
 				MessageBox.Show("Invalid siteCode and password");
 				WindowsHelper.SetupPageNo = 5;
 				Mouse.OverrideCursor = Cursors.Arrow;
 				return;
 			}
-			Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-			dictionary2 = JsonConvert.DeserializeObject<Dictionary<string, string>>(obj.ToString());
-			if (dictionary2 == null)
+			Dictionary<string, string> siteConfig = new Dictionary<string, string>();
+			siteConfig = JsonConvert.DeserializeObject<Dictionary<string, string>>(reply.ToString());
+			if (siteConfig == null)
 			{
 				MessageBox.Show("Unable to download site configurations. Please check internet or proxy settings.");
 				WindowsHelper.SetupPageNo = 5;
@@ -458,9 +458,9 @@ namespace qualavex.agent.net.mvvm.ViewModel
 				return;
 			}
 			// A dictionary with zero or one entry is treated as invalid credentials.
-			if (dictionary2.Count > 1)
+			if (siteConfig.Count > 1)
 			{
-				UserSettings.readConfigurationFromServer(dictionary2);
+				UserSettings.readConfigurationFromServer(siteConfig);
 				UserSettings.ResetSettings();
 				WindowsHelper.SetupPageNo = 6;
 				changePage(WindowsHelper.SetupPageNo);
@@ -485,9 +485,9 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			}
 			// The service checks the path, so it must exist on the machine running the service,
 			// which may be another computer.
-			string text = ConfigClass.client.requestReplyMessage("CheckPathExist", SettingsWindowListener.Instance.txtSavePath).ToString();
-			bool flag = bool.Parse(text);
-			if (!flag)
+			string pathExistsReply = ConfigClass.client.requestReplyMessage("CheckPathExist", SettingsWindowListener.Instance.txtSavePath).ToString();
+			bool pathExists = bool.Parse(pathExistsReply);
+			if (!pathExists)
 			{
 				MessageBox.Show("Current save path does not exist please choose another.");
 				WindowsHelper.SetupPageNo = 6;
@@ -536,14 +536,14 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			string serviceName = "EllaTro EDI Service";
 			changePage(WindowsHelper.SetupPageNo);
 			string path = Assembly.GetExecutingAssembly().Location;
-			string str = "qualavex.agent.net.service.exe";
+			string serviceExeName = "qualavex.agent.net.service.exe";
 			DirectoryInfo directoryInfo = new DirectoryInfo(path);
 			if (Debugger.IsAttached)
 			{
 				// Under a debugger, the service is looked up four levels up in its bin\debug
 				// folder. Otherwise it is looked up two levels up.
 				directoryInfo = directoryInfo.Parent.Parent.Parent.Parent;
-				path = directoryInfo.FullName + "\\agent.net.service\\bin\\debug\\" + str;
+				path = directoryInfo.FullName + "\\agent.net.service\\bin\\debug\\" + serviceExeName;
 				if (File.Exists(path))
 				{
 					return startService(path, serviceName);
@@ -552,7 +552,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 				return false;
 			}
 			directoryInfo = directoryInfo.Parent.Parent;
-			path = directoryInfo.FullName + "\\agent.net.service\\" + str;
+			path = directoryInfo.FullName + "\\agent.net.service\\" + serviceExeName;
 			if (File.Exists(path))
 			{
 				return startService(path, serviceName);
@@ -671,8 +671,8 @@ namespace qualavex.agent.net.mvvm.ViewModel
 		{
 			Mouse.OverrideCursor = Cursors.Wait;
 			Thread.Sleep(1000);
-			bool flag = installService();
-			if (flag)
+			bool serviceInstalled = installService();
+			if (serviceInstalled)
 			{
 				SettingsWizardListener.Instance.ReceiveStep1Tick("visible");
 				Thread.Sleep(1500);

@@ -187,23 +187,23 @@ namespace qualavex.agent.net.mvvm.ViewModel
         }  
         void showInstallLogsEvent()
         {
-            string assName = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            DirectoryInfo dir2 = new DirectoryInfo(assName)    ;
-            var logPath = "qualavex.agent.net.service.InstallLog";
+            string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            DirectoryInfo directoryInfo = new DirectoryInfo(path)    ;
+            var logFileName = "qualavex.agent.net.service.InstallLog";
             if (System.Diagnostics.Debugger.IsAttached)
             {
                 // Under a debugger the log is looked for four levels up under the service
                 // project's bin\debug folder. Otherwise it is looked for two levels up in the
                 // service folder.
-                dir2 = dir2.Parent.Parent.Parent.Parent;
-                assName = dir2.FullName + @"\agent.net.service\bin\debug\"+ logPath;
+                directoryInfo = directoryInfo.Parent.Parent.Parent.Parent;
+                path = directoryInfo.FullName + @"\agent.net.service\bin\debug\"+ logFileName;
             }
             else
             {
-                dir2 = dir2.Parent.Parent;
-                assName = dir2.FullName + @"\agent.net.service\"+ logPath;
+                directoryInfo = directoryInfo.Parent.Parent;
+                path = directoryInfo.FullName + @"\agent.net.service\"+ logFileName;
             }
-            Process.Start("notepad.exe", assName);
+            Process.Start("notepad.exe", path);
         }
 
         void printRequestEvent()
@@ -224,8 +224,8 @@ namespace qualavex.agent.net.mvvm.ViewModel
         }
         internal void DoPreview(string title)
         {
-            string data = AppDomain.CurrentDomain.BaseDirectory + @"\Docs\request.txt";
-            StreamReader readStream = new StreamReader(data);
+            string requestFilePath = AppDomain.CurrentDomain.BaseDirectory + @"\Docs\request.txt";
+            StreamReader readStream = new StreamReader(requestFilePath);
             string text = readStream.ReadToEnd();
             readStream.Close();
             readStream.Dispose();
@@ -410,8 +410,8 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
                 try
                 {
-                    string data = AppDomain.CurrentDomain.BaseDirectory + "Docs\\license.txt";
-                    StreamReader readStream = new StreamReader(data);
+                    string licenseFilePath = AppDomain.CurrentDomain.BaseDirectory + "Docs\\license.txt";
+                    StreamReader readStream = new StreamReader(licenseFilePath);
                     licenseText = readStream.ReadToEnd();
                     readStream.Dispose();
                     readStream.Close();
@@ -441,9 +441,9 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
 
 
-                string data = AppDomain.CurrentDomain.BaseDirectory + "Docs\\request.txt";
-                StreamReader readStream = new StreamReader(data);
-                string textLines = "";
+                string requestFilePath = AppDomain.CurrentDomain.BaseDirectory + "Docs\\request.txt";
+                StreamReader readStream = new StreamReader(requestFilePath);
+                string line = "";
                
                 OperatingSystem os = Environment.OSVersion;
 
@@ -451,64 +451,64 @@ namespace qualavex.agent.net.mvvm.ViewModel
                 // without a line break.
                 while (readStream.Peek() >= 0)
                 {
-                    textLines = readStream.ReadLine();
+                    line = readStream.ReadLine();
                     // Unlike DoPreview, this appends values after the existing line and matches
                     // bare words, so every line containing a label word gets the value. A line
                     // containing several label words gets several values.
-                    if (textLines.Contains("Installed on"))
+                    if (line.Contains("Installed on"))
                     {
-                        textLines = textLines + " " + DateTime.Now.ToString();
+                        line = line + " " + DateTime.Now.ToString();
                     }
-                    if (textLines.Contains("Surgery"))
+                    if (line.Contains("Surgery"))
                     {
-                        textLines = textLines + " " + SettingsWindowListener.Instance.txtSurgeryName;
+                        line = line + " " + SettingsWindowListener.Instance.txtSurgeryName;
                         // Each value is copied from SettingsWindowListener into UserSettings here.
                         // DoPreview reads only UserSettings, so the printed request shows what
                         // this page last copied.
                         UserSettings.txtSurgeryName = SettingsWindowListener.Instance.txtSurgeryName;
                     }
-                    if (textLines.Contains("Address"))
+                    if (line.Contains("Address"))
                     {
-                        textLines = textLines + " " + SettingsWindowListener.Instance.txtAddress1 + ", " + SettingsWindowListener.Instance.txtAddress2;
+                        line = line + " " + SettingsWindowListener.Instance.txtAddress1 + ", " + SettingsWindowListener.Instance.txtAddress2;
                         UserSettings.txtAddress1 = SettingsWindowListener.Instance.txtAddress1;
                         UserSettings.txtAddress2 = SettingsWindowListener.Instance.txtAddress2;
                     }
-                    if (textLines.Contains("Suburb"))
+                    if (line.Contains("Suburb"))
                     {
-                        textLines = textLines + " " + SettingsWindowListener.Instance.txtSuburb;
+                        line = line + " " + SettingsWindowListener.Instance.txtSuburb;
                         UserSettings.txtSuburb = SettingsWindowListener.Instance.txtSuburb;
                     }
-                    if (textLines.Contains("Telephone"))
+                    if (line.Contains("Telephone"))
                     {
-                        textLines = textLines + " " + SettingsWindowListener.Instance.txtPhone;
+                        line = line + " " + SettingsWindowListener.Instance.txtPhone;
                         UserSettings.txtPhone = SettingsWindowListener.Instance.txtPhone;
                     }
-                    if (textLines.Contains("Contact name"))
+                    if (line.Contains("Contact name"))
                     {
-                        textLines = textLines + " " + SettingsWindowListener.Instance.txtFirstName + " " + SettingsWindowListener.Instance.txtLastName;
+                        line = line + " " + SettingsWindowListener.Instance.txtFirstName + " " + SettingsWindowListener.Instance.txtLastName;
                         UserSettings.txtFirstName = SettingsWindowListener.Instance.txtFirstName;
                         UserSettings.txtLastName = SettingsWindowListener.Instance.txtLastName;
                     }
-                    if (textLines.Contains("Install path"))
+                    if (line.Contains("Install path"))
                     {
-                        textLines = textLines + " " + AppDomain.CurrentDomain.BaseDirectory.ToString();
+                        line = line + " " + AppDomain.CurrentDomain.BaseDirectory.ToString();
                     }
-                    if (textLines.Contains("Site code"))
+                    if (line.Contains("Site code"))
                     {
-                        textLines = textLines + " " + SettingsWindowListener.Instance.txtSiteCode;
+                        line = line + " " + SettingsWindowListener.Instance.txtSiteCode;
                         UserSettings.txtSiteCode = SettingsWindowListener.Instance.txtSiteCode;
                     }
                     
-                    if (textLines.Contains("Save path"))
+                    if (line.Contains("Save path"))
                     {
-                        textLines = textLines + " " + SettingsWindowListener.Instance.txtSavePath;
+                        line = line + " " + SettingsWindowListener.Instance.txtSavePath;
                         UserSettings.txtSavePath = SettingsWindowListener.Instance.txtSavePath;
                     }
-                    if (textLines.Contains("Platform"))
+                    if (line.Contains("Platform"))
                     {
-                        textLines = textLines + " " + Environment.OSVersion + " " + os.Platform;
+                        line = line + " " + Environment.OSVersion + " " + os.Platform;
                     }
-                    requestText = requestText + textLines + "\r\n";
+                    requestText = requestText + line + "\r\n";
                 }
 
                 readStream.Dispose();
@@ -558,15 +558,15 @@ namespace qualavex.agent.net.mvvm.ViewModel
         {
             get
             {
-                return _List;
+                return _serverList;
             }
             set
             {
-                _List = value;
+                _serverList = value;
                 RaisePropertyChanged("ServerList");
             }
         }
-        private ObservableCollection<string> _List;
+        private ObservableCollection<string> _serverList;
 
 
         public string lbFoundServers_Selected
