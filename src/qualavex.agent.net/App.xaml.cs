@@ -141,14 +141,14 @@ namespace qualavex.agent.net
             DispatchInvokeHelper.setStatusWindowMessage("Checking for network connection ...");
 
             // Up to 5 checks two seconds apart. If the network is still down after about 10 s,
-            // loopVal reaches 0, the message shows and the process exits with code 1. The message
+            // checksLeft reaches 0, the message shows and the process exits with code 1. The message
             // box blocks this worker until dismissed.
-            int loopVal = 5;
+            int checksLeft = 5;
             while (!NetworkInterface.GetIsNetworkAvailable())
             {
                 Thread.Sleep(2000);
-                loopVal--;
-                if (loopVal < 1)
+                checksLeft--;
+                if (checksLeft < 1)
                 {
                     System.Windows.MessageBox.Show("Your network is unavailable please restart the Contoso Lab Results Delivery when you have internet connection.", "Network Unavailable", MessageBoxButton.OK, MessageBoxImage.Warning);
                     System.Environment.Exit(1);
@@ -275,16 +275,16 @@ namespace qualavex.agent.net
         /// </summary>
         private static void timerCallBack(Object source, ElapsedEventArgs e)
         {
-            var timer1 = new Task(obj =>
+            var checkTask = new Task(obj =>
             {
                 parallelTask();
             }, 1000);
-            timer1.Start();
-            timer1.Wait();
+            checkTask.Start();
+            checkTask.Wait();
             timer.Stop();
             timer.Interval = ConfigClass.timerCount * 1000;
             timer.Start();
-            timer1.Dispose();
+            checkTask.Dispose();
         }
 
         /// <summary>

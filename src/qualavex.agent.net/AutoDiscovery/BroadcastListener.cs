@@ -447,23 +447,23 @@ namespace qualavex.agent.net.AutoDiscovery
 
         public AutoDiscoveryProgram()
         {
-            BackgroundWorker logWorkers = new BackgroundWorker();
+            BackgroundWorker discoveryWorker = new BackgroundWorker();
             // This must be set before the client constructor runs, because the constructor reports
             // progress immediately.
-            logWorkers.WorkerReportsProgress = true;
-            logWorkers.WorkerSupportsCancellation = true;
+            discoveryWorker.WorkerReportsProgress = true;
+            discoveryWorker.WorkerSupportsCancellation = true;
 
             // Start the UDP service. This application will automatically discover the 
             // server and try to connect via TCP.
-            svcAutoDiscoveryClient = new AutoDiscoveryClient(ref logWorkers);
-            logWorkers.DoWork += new DoWorkEventHandler(svcAutoDiscoveryClient.Start);
+            svcAutoDiscoveryClient = new AutoDiscoveryClient(ref discoveryWorker);
+            discoveryWorker.DoWork += new DoWorkEventHandler(svcAutoDiscoveryClient.Start);
             // Raised through the synchronization context captured by RunWorkerAsync. UserState is
             // always a string here.
-            logWorkers.ProgressChanged += new ProgressChangedEventHandler(logWorkers_ProgressChanged);
-            logWorkers.RunWorkerAsync();
+            discoveryWorker.ProgressChanged += new ProgressChangedEventHandler(discoveryWorker_ProgressChanged);
+            discoveryWorker.RunWorkerAsync();
         }
 
-        private void logWorkers_ProgressChanged(Object sender, ProgressChangedEventArgs e)
+        private void discoveryWorker_ProgressChanged(Object sender, ProgressChangedEventArgs e)
         {
             Console.WriteLine(e.UserState.ToString());
         }

@@ -53,24 +53,24 @@ namespace qualavex.agent.net.Broker
         /// spaces ignored) is logged and gives false. With saveToBroker set, the result is true
         /// only when both the set and the save succeed.
         /// </summary>
-        public static Boolean setConfigValue(String type, String sValue,Boolean saveToBroker)
+        public static Boolean setConfigValue(String type, String value,Boolean saveToBroker)
         {
             try
             {
-                Dictionary<String, String> dic = new Dictionary<string, string>();
-                dic.Add(type, sValue);
+                Dictionary<String, String> values = new Dictionary<string, string>();
+                values.Add(type, value);
 
-                Boolean actReply; 
-                string returnType = ConfigClass.client.requestReplyMessage("SetConfigKeyValue", dic).ToString();
+                Boolean valueSet; 
+                string reply = ConfigClass.client.requestReplyMessage("SetConfigKeyValue", values).ToString();
 
-                actReply = Boolean.Parse(returnType);
+                valueSet = Boolean.Parse(reply);
 
                 if (saveToBroker)
                 {
-                    return saveBrokerConfig() && actReply;
+                    return saveBrokerConfig() && valueSet;
                 }
 
-                return actReply;
+                return valueSet;
             }
             catch (Exception ex)
             {
@@ -84,14 +84,14 @@ namespace qualavex.agent.net.Broker
             try
             {
                 // A reply other than "True" or "False" throws into the catch and gives false.
-                string statusQ = ConfigClass.client.requestReplyMessage("SetConfigKeyValue", allConfig).ToString();
+                string reply = ConfigClass.client.requestReplyMessage("SetConfigKeyValue", allConfig).ToString();
 
                 if (saveToBroker)
                 {
-                    return saveBrokerConfig() && Boolean.Parse(statusQ);
+                    return saveBrokerConfig() && Boolean.Parse(reply);
                 }
 
-                return Boolean.Parse(statusQ);
+                return Boolean.Parse(reply);
             }
             catch (Exception e)
             {
@@ -109,17 +109,17 @@ namespace qualavex.agent.net.Broker
         {
             Boolean result;
             
-            string resM = ConfigClass.client.requestReplyMessage("SaveConfig", "").ToString();
-            result = Boolean.Parse(resM);
+            string reply = ConfigClass.client.requestReplyMessage("SaveConfig", "").ToString();
+            result = Boolean.Parse(reply);
 
             return result;
         }
         public static Boolean downloadResultFile(String filename, string fileId)
         {
-            Dictionary<string, string> dic = new Dictionary<string, string>();
-            dic.Add("filename", filename);
-            dic.Add("fileId", fileId);
-            object result = ConfigClass.client.requestReplyMessage("DownloadFiles", dic);
+            Dictionary<string, string> values = new Dictionary<string, string>();
+            values.Add("filename", filename);
+            values.Add("fileId", fileId);
+            object result = ConfigClass.client.requestReplyMessage("DownloadFiles", values);
             return Boolean.Parse(result.ToString());
         }
 

@@ -98,9 +98,9 @@ namespace qualavex.agent.net.BrowserHelper
             string indicatorDelimiter = "|";
             string folderStart = "<>";
             string folderEnd = "<end>";
-            bool FolderEnd = false;
-            bool FolderStart = false;
-            string[] pathCount = null;
+            bool afterFolderEnd = false;
+            bool afterFolderStart = false;
+            string[] pathSegments = null;
             string name = "";
 
             int numberOfTrees = 0;
@@ -114,17 +114,17 @@ namespace qualavex.agent.net.BrowserHelper
                 }
             }
 
-            int tempNumber = 0;
+            int treeNumber = 0;
             bool hasTrees = false;
 
-            int counter = 0;
+            int headersSeen = 0;
 
             // Pass i collects the (i+1)-th header and the entries after it, up to the next header.
             // Example: ["C:\|", "C:\a", "C:\b", "D:\|", "D:\x"] gives C: with a and b, then D:
             // with x. Entries before the first header go into no tree.
             for (int i = 0; i < numberOfTrees; i++)
             {
-                tempNumber++;
+                treeNumber++;
                 hasTrees = false;
                 TreeViewItem tvCurrent = new TreeViewItem();
 
@@ -133,28 +133,28 @@ namespace qualavex.agent.net.BrowserHelper
                     // The name is the last path segment. "C:\a" gives "a" and "C:\|" gives "C:".
                     // "C:\" loses its empty segment and falls through to the whole entry, giving
                     // "C:" once backslashes are stripped.
-                    pathCount = ServerPaths[j].Split(directoryDelimiter);
+                    pathSegments = ServerPaths[j].Split(directoryDelimiter);
 
-                    if (pathCount[pathCount.Length-1] == "")
+                    if (pathSegments[pathSegments.Length-1] == "")
                     {
                         //remove all empty entries
-                        pathCount = pathCount.Where(val => val != "").ToArray();
+                        pathSegments = pathSegments.Where(val => val != "").ToArray();
                     }
 
-                    if (pathCount.Length == 0)
+                    if (pathSegments.Length == 0)
                     {
-                        pathCount = ServerPaths[j].Split(':');
+                        pathSegments = ServerPaths[j].Split(':');
                     }
 
 
                     //get last value to get the folder name
-                    if (pathCount.Length > 1 && pathCount[pathCount.Length - 1] != "|")
+                    if (pathSegments.Length > 1 && pathSegments[pathSegments.Length - 1] != "|")
                     {
-                        name = pathCount[pathCount.Length - 1];
+                        name = pathSegments[pathSegments.Length - 1];
                     }
-                    else if (pathCount.Length > 1 && pathCount[pathCount.Length - 1] == "|")
+                    else if (pathSegments.Length > 1 && pathSegments[pathSegments.Length - 1] == "|")
                     {
-                        name = pathCount[pathCount.Length - 2];
+                        name = pathSegments[pathSegments.Length - 2];
                     }
                     else
                     {
@@ -168,11 +168,11 @@ namespace qualavex.agent.net.BrowserHelper
                     //if tree
                     if (ServerPaths[j].Substring(ServerPaths[j].Length - 1, 1) == indicatorDelimiter)
                     {
-                        counter++;
+                        headersSeen++;
 
                         // The first header matching this pass becomes the node. A later header
-                        // raises counter past tempNumber and ends collection.
-                        if (tempNumber == counter)
+                        // raises headersSeen past treeNumber and ends collection.
+                        if (treeNumber == headersSeen)
                         {
                             if (hasTrees == false)
                             {
@@ -185,7 +185,7 @@ namespace qualavex.agent.net.BrowserHelper
                         }
                     }
 
-                    if (tempNumber == counter)
+                    if (treeNumber == headersSeen)
                     {
                         if (hasTrees)
                         {
@@ -205,24 +205,24 @@ namespace qualavex.agent.net.BrowserHelper
 
                 LoTreeView.Add(tvCurrent);
                 // Reset so the next pass counts headers from the start again.
-                counter = 0;
+                headersSeen = 0;
             }
             
 
 
 
             //add the value in a stacking order - add l1 tree into l2 tree
-            FolderEnd = false;
-            FolderStart = false;
-            bool loop = true;
-            bool removedLoopback = false;
+            afterFolderEnd = false;
+            afterFolderStart = false;
+            bool scanning = true;
+            bool removedItem = false;
 
             List<TreeViewItem> loopBackTrees = new List<TreeViewItem>();
 
             List<TreeViewItem> masterTrees = new List<TreeViewItem>();
 
-            int loop2 = 0;
-            int counter2 = 0;
+            int itemsKept = 0;
+            int itemIndex = 0;
 
             // Walks from the last tree down, adding each tree as the last child of the one before
             // it. With T0, T1 and T2, T0 holds T1, which holds T2, and only T0 stays in
@@ -237,73 +237,73 @@ namespace qualavex.agent.net.BrowserHelper
                     // before any count check.
                     if (LoTreeView.Count-1 == i)
                     {
-                        loop2 = 0;
-                        loop = true;
-                        counter2 = 0;
-                        while (loop)
+                        itemsKept = 0;
+                        scanning = true;
+                        itemIndex = 0;
+                        while (scanning)
                         {
-                            removedLoopback = false;
+                            removedItem = false;
 
-                            if (((TreeViewItem)LoTreeView[i].Items[counter2]).Header.ToString() == folderStart)
+                            if (((TreeViewItem)LoTreeView[i].Items[itemIndex]).Header.ToString() == folderStart)
                             {
-                                FolderStart = true;
-                                FolderEnd = false;
+                                afterFolderStart = true;
+                                afterFolderEnd = false;
                             }
-                            if (((TreeViewItem)LoTreeView[i].Items[counter2]).Header.ToString() == folderEnd)
+                            if (((TreeViewItem)LoTreeView[i].Items[itemIndex]).Header.ToString() == folderEnd)
                             {
-                                FolderStart = false;
-                                FolderEnd = true;
+                                afterFolderStart = false;
+                                afterFolderEnd = true;
                             }
 
-                            if (FolderStart)
+                            if (afterFolderStart)
                             {
                                 if (LoTreeView[i].HasItems)
                                 {
-                                    if (((TreeViewItem)LoTreeView[i].Items[counter2]).Header.ToString() != folderStart)
+                                    if (((TreeViewItem)LoTreeView[i].Items[itemIndex]).Header.ToString() != folderStart)
                                     {
-                                        TreeViewItem cloneTree = LoTreeView[i];
-                                        loopBackTrees.Add(cloneTree.Items.GetItemAt(counter2) as TreeViewItem);
-                                        cloneTree.Items.RemoveAt(counter2);
-                                        removedLoopback = true;
+                                        TreeViewItem lastTree = LoTreeView[i];
+                                        loopBackTrees.Add(lastTree.Items.GetItemAt(itemIndex) as TreeViewItem);
+                                        lastTree.Items.RemoveAt(itemIndex);
+                                        removedItem = true;
                                     }
                                     else
                                     {
-                                        LoTreeView[i].Items.RemoveAt(counter2);
-                                        removedLoopback = true;
+                                        LoTreeView[i].Items.RemoveAt(itemIndex);
+                                        removedItem = true;
                                     }    
                                 }  
                             }
 
-                            if (FolderEnd)
+                            if (afterFolderEnd)
                             {
                                 if (LoTreeView[i].HasItems)
                                 {
-                                    if (((TreeViewItem)LoTreeView[i].Items[counter2]).Header.ToString() != folderEnd)
+                                    if (((TreeViewItem)LoTreeView[i].Items[itemIndex]).Header.ToString() != folderEnd)
                                     {
-                                        TreeViewItem cloneTree = LoTreeView[i];
-                                        masterTrees.Add(cloneTree.Items.GetItemAt(counter2) as TreeViewItem);
-                                        cloneTree.Items.RemoveAt(counter2);
-                                        removedLoopback = true;
+                                        TreeViewItem lastTree = LoTreeView[i];
+                                        masterTrees.Add(lastTree.Items.GetItemAt(itemIndex) as TreeViewItem);
+                                        lastTree.Items.RemoveAt(itemIndex);
+                                        removedItem = true;
                                     }
                                     else
                                     {
-                                        LoTreeView[i].Items.RemoveAt(counter2);
-                                        removedLoopback = true;
+                                        LoTreeView[i].Items.RemoveAt(itemIndex);
+                                        removedItem = true;
                                     }    
                                 }
                             }
 
                             // The index advances only when nothing was removed, because a removal
                             // shifts the next item into the current slot.
-                            if (removedLoopback == false)
+                            if (removedItem == false)
                             {
-                                loop2++;
-                                counter2++;
+                                itemsKept++;
+                                itemIndex++;
                             }
 
-                            if (loop2 >= LoTreeView[i].Items.Count)
+                            if (itemsKept >= LoTreeView[i].Items.Count)
                             {
-                                loop = false;
+                                scanning = false;
                             }
 
                             // The scan also ends as soon as one item remains, whether or not that
@@ -311,12 +311,12 @@ namespace qualavex.agent.net.BrowserHelper
                             if (LoTreeView[i].Items.Count == 1)
                             {
                                 //no need to keep looping if there is only number of item within cirtain limit
-                                loop = false;
+                                scanning = false;
                             }
                         }
 
-                        FolderEnd = false;
-                        FolderStart = false;
+                        afterFolderEnd = false;
+                        afterFolderStart = false;
 
                     }
 
@@ -329,9 +329,9 @@ namespace qualavex.agent.net.BrowserHelper
                     //remove the folder start and end, once is finished. Then it will need to add to the 
                     //layout as the rest will be declared as normal.
 
-                    FolderEnd = false;
-                    loop = true;
-                    removedLoopback = false;
+                    afterFolderEnd = false;
+                    scanning = true;
+                    removedItem = false;
 
 
                     // By now only tree 0 remains. Here items after "<end>" go to loopBackTrees,
@@ -341,53 +341,53 @@ namespace qualavex.agent.net.BrowserHelper
                         if (LoTreeView[j].HasItems)
                         {
                             
-                            int loop3 = 0;
-                            loop2 = 0;
-                            while (loop)
+                            int rootItemIndex = 0;
+                            itemsKept = 0;
+                            while (scanning)
                             {
-                                removedLoopback = false;
+                                removedItem = false;
 
-                                TreeViewItem itemInTree = LoTreeView[j].Items.GetItemAt(loop3) as TreeViewItem;
+                                TreeViewItem itemInTree = LoTreeView[j].Items.GetItemAt(rootItemIndex) as TreeViewItem;
 
                                 if (itemInTree.Header.ToString() == folderStart)
                                 {
-                                    LoTreeView[j].Items.RemoveAt(loop3);
-                                    removedLoopback = true;
+                                    LoTreeView[j].Items.RemoveAt(rootItemIndex);
+                                    removedItem = true;
                                 }
 
                                 // This is checked before the "<end>" test, so the marker itself is
                                 // removed rather than moved. Moving starts with the item after it.
-                                if (FolderEnd)
+                                if (afterFolderEnd)
                                 {
                                     loopBackTrees.Add(itemInTree);
-                                    LoTreeView[j].Items.RemoveAt(loop3);
-                                    removedLoopback = true;
+                                    LoTreeView[j].Items.RemoveAt(rootItemIndex);
+                                    removedItem = true;
                                 }
 
                                 if (itemInTree.Header.ToString() == folderEnd)
                                 {
-                                    LoTreeView[j].Items.RemoveAt(loop3);
-                                    FolderEnd = true;
+                                    LoTreeView[j].Items.RemoveAt(rootItemIndex);
+                                    afterFolderEnd = true;
 
 
-                                    removedLoopback = true;
+                                    removedItem = true;
                                 }
 
-                                if (removedLoopback == false)
+                                if (removedItem == false)
                                 {
-                                    loop2++;
-                                    loop3++;
+                                    itemsKept++;
+                                    rootItemIndex++;
                                 }
 
-                                if (loop2 >= LoTreeView[j].Items.Count)
+                                if (itemsKept >= LoTreeView[j].Items.Count)
                                 {
-                                    loop = false;
+                                    scanning = false;
                                 }
 
                                 if (LoTreeView[j].Items.Count == 1)
                                 {
                                     //no need to keep looping if there is only number of item within cirtain limit
-                                    loop = false;
+                                    scanning = false;
                                 }
                             }
 
@@ -450,25 +450,25 @@ namespace qualavex.agent.net.BrowserHelper
             xAttributes.XmlIgnore = true;
             xOverrides.Add(typeof(TreeViewItem), "System.Windows.Input.InputBinding.Command", xAttributes);
 
-            MemoryStream str = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
 
             // A serializer built with overrides generates an assembly each time, so one is kept.
             if (cloneSerializer == null)
                 cloneSerializer = new XmlSerializer(typeof(TreeViewItem), xOverrides);
-            XmlSerializer ser = cloneSerializer;
-            ser.Serialize(str, item);
-            str.Position = 0;
+            XmlSerializer serializer = cloneSerializer;
+            serializer.Serialize(stream, item);
+            stream.Position = 0;
 
-            object obj = ser.Deserialize(str);
-            str.Close();
+            object copy = serializer.Deserialize(stream);
+            stream.Close();
 
-            return obj;
+            return copy;
         }
 
-        public byte[] GetBytes(string str)
+        public byte[] GetBytes(string text)
         {
             // Non-ASCII characters become '?', and a null string throws.
-            return System.Text.Encoding.ASCII.GetBytes(str.ToCharArray());
+            return System.Text.Encoding.ASCII.GetBytes(text.ToCharArray());
         }
     }
 }

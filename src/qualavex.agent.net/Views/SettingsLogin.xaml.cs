@@ -46,8 +46,8 @@ namespace qualavex.agent.net.Views
                 WindowsHelper.SetupPageNo = 3;
                 // The main wizard must be SettingsWizardMain_Win8 here; any other type throws
                 // InvalidCastException.
-                SettingsWizard.SettingsWizardMain_Win8 Win8 = (SettingsWizard.SettingsWizardMain_Win8)WindowsHelper.SettingsWizardMain;
-                Win8.pageTransitionControl.ShowPage(WindowsHelper.SetupPages[3]);
+                SettingsWizard.SettingsWizardMain_Win8 wizardWindow = (SettingsWizard.SettingsWizardMain_Win8)WindowsHelper.SettingsWizardMain;
+                wizardWindow.pageTransitionControl.ShowPage(WindowsHelper.SetupPages[3]);
                 // close this popup
                 isOK = true;
                 // isOK must be set before Close, because Close raises Closing at once and would

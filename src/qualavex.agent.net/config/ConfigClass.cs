@@ -174,17 +174,17 @@ namespace qualavex.agent.net.config
                     ContextMenu cMenu = new ContextMenu();
                     cMenu.Name = "Menu";
 
-                    MenuItem item2 = new MenuItem();
-                    item2.Header = "Exit";
-                    item2.Click += menuItemExitEvent;
+                    MenuItem exitItem = new MenuItem();
+                    exitItem.Header = "Exit";
+                    exitItem.Click += menuItemExitEvent;
 
-                    MenuItem item1 = new MenuItem();
-                    item1.Header = "Show/Hide";
-                    item1.Click += showWindowEvent;
+                    MenuItem showHideItem = new MenuItem();
+                    showHideItem.Header = "Show/Hide";
+                    showHideItem.Click += showWindowEvent;
 
-                    cMenu.Items.Add(item1);
+                    cMenu.Items.Add(showHideItem);
                     cMenu.Items.Add(new Separator());
-                    cMenu.Items.Add(item2);
+                    cMenu.Items.Add(exitItem);
 
                     notificationIcon.ContextMenu = cMenu;
 

@@ -41,24 +41,24 @@ namespace qualavex.agent.net.logging
 
             try
             {
-                string selectedVal = parent.SelectedValue.ToString();
+                string selectedEntry = parent.SelectedValue.ToString();
 
                 // The first three space-separated tokens are the date, the rest the details: "A B
                 // C some text" gives date "A B C" and details "some text". Fewer than three
                 // tokens, or no selection, throws and the catch leaves the viewer closed.
-                string[] splitDate = selectedVal.Split(' ');
-                string date = splitDate[0] + " " + splitDate[1] + " " + splitDate[2];
+                string[] words = selectedEntry.Split(' ');
+                string date = words[0] + " " + words[1] + " " + words[2];
                 date = date.TrimStart(' ');
-                string details = selectedVal.Replace(date, "");
+                string details = selectedEntry.Replace(date, "");
                 details = details.TrimStart(' ');
 
                 if (!App.Metro)
                 {
-                    ViewLogDetails vld = (ViewLogDetails)WindowsHelper.LogDetailsWindow;
-                    vld.txtDetails.Text = details;
-                    vld.lblDate.Content = "Date: " + date;
-                    vld.Owner = WindowsHelper.statusWindow;
-                    vld.ShowDialog();
+                    ViewLogDetails detailsWindow = (ViewLogDetails)WindowsHelper.LogDetailsWindow;
+                    detailsWindow.txtDetails.Text = details;
+                    detailsWindow.lblDate.Content = "Date: " + date;
+                    detailsWindow.Owner = WindowsHelper.statusWindow;
+                    detailsWindow.ShowDialog();
                 }
                 else
                 {
@@ -79,19 +79,19 @@ namespace qualavex.agent.net.logging
             try
             {
                 System.IO.StreamWriter sw = null;
-                string fDir = AppDomain.CurrentDomain.BaseDirectory;
-                if (!Directory.Exists(fDir + @"\Logs\"))
+                string logDir = AppDomain.CurrentDomain.BaseDirectory;
+                if (!Directory.Exists(logDir + @"\Logs\"))
                 {
-                    Directory.CreateDirectory(fDir + @"\Logs\");
-                    fDir = fDir + @"\Logs\";
+                    Directory.CreateDirectory(logDir + @"\Logs\");
+                    logDir = logDir + @"\Logs\";
                 }
                 else
                 {
-                    fDir = fDir + @"\Logs\";
+                    logDir = logDir + @"\Logs\";
                 }
                 // One file per calendar month, opened for append. In the line format "/" is the
                 // culture's date separator, so the written separator depends on the machine.
-                sw = new StreamWriter(fDir + "Log_" + DateTime.Now.ToString("yyMM") + ".Log", true);
+                sw = new StreamWriter(logDir + "Log_" + DateTime.Now.ToString("yyMM") + ".Log", true);
                 sw.WriteLine(DateTime.Now.ToString("dd/MM/yy H:mm:ss") + " |" + type + "|" + logLevel + "|" + logLine);
                 sw.Flush();
                 sw.Close();
@@ -102,17 +102,17 @@ namespace qualavex.agent.net.logging
                 // If the application folder cannot be written, the same line goes to a folder
                 // under the user's temp path; a failure here propagates to the caller.
                 System.IO.StreamWriter sw = null;
-                String fKillDDir = System.IO.Path.GetTempPath();
-                if (!Directory.Exists(fKillDDir + @"\Contoso Lab Logs\"))
+                String tempLogDir = System.IO.Path.GetTempPath();
+                if (!Directory.Exists(tempLogDir + @"\Contoso Lab Logs\"))
                 {
-                    Directory.CreateDirectory(fKillDDir + @"\Contoso Lab Logs\");
-                    fKillDDir = fKillDDir + @"\Contoso Lab Logs\";
+                    Directory.CreateDirectory(tempLogDir + @"\Contoso Lab Logs\");
+                    tempLogDir = tempLogDir + @"\Contoso Lab Logs\";
                 }
                 else
                 {
-                    fKillDDir = fKillDDir + @"\Contoso Lab Logs\";
+                    tempLogDir = tempLogDir + @"\Contoso Lab Logs\";
                 }
-                sw = new StreamWriter(fKillDDir + "Log_" + DateTime.Now.ToString("yyMM") + ".Log", true);
+                sw = new StreamWriter(tempLogDir + "Log_" + DateTime.Now.ToString("yyMM") + ".Log", true);
                 sw.WriteLine(DateTime.Now.ToString("dd/MM/yy H:mm:ss") + " |" + type + "|" + logLevel + "|" + logLine);
                 sw.Flush();
                 sw.Close();

@@ -268,7 +268,7 @@ namespace qualavex.agent.net.messaging
             }));
         }
 
-        public static void ReceiveEnableButtons(bool flag)
+        public static void ReceiveEnableButtons(bool enabled)
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Action(()
             => {
@@ -276,15 +276,15 @@ namespace qualavex.agent.net.messaging
                 // its state.
                 if (App.Metro)
                 {
-                    WindowsHelper.win8.btnDownload.IsEnabled = flag;
-                    WindowsHelper.win8.btnSettings.IsEnabled = flag;
-                    WindowsHelper.win8.btnCollection.IsEnabled = flag;
+                    WindowsHelper.win8.btnDownload.IsEnabled = enabled;
+                    WindowsHelper.win8.btnSettings.IsEnabled = enabled;
+                    WindowsHelper.win8.btnCollection.IsEnabled = enabled;
                 }
                 else
                 {
-                    WindowsHelper.winNorm.btnDownload.IsEnabled = flag;
-                    WindowsHelper.winNorm.btnCollection.IsEnabled = flag;
-                    WindowsHelper.winNorm.btnSettings.IsEnabled = flag;
+                    WindowsHelper.winNorm.btnDownload.IsEnabled = enabled;
+                    WindowsHelper.winNorm.btnCollection.IsEnabled = enabled;
+                    WindowsHelper.winNorm.btnSettings.IsEnabled = enabled;
                 }
             }));
         }

@@ -45,51 +45,51 @@ namespace qualavex.agent.net.results
         {
             try
             {
-                var unReadList = new ObservableCollection<Patient>();
-                foreach (string listOfPatientResult in listOfPatientResults)
+                var patients = new ObservableCollection<Patient>();
+                foreach (string record in listOfPatientResults)
                 {
                     // A record that cannot be read is logged and skipped, and the others are kept.
                     try
                     {
-                        var sp = listOfPatientResult.Split('|');
-                        ImageSource readmd5;
+                        var fields = record.Split('|');
+                        ImageSource readIcon;
                         // "0" means unread, and any other value counts as read. The raw value is also
                         // kept as IsRead.
-                        if (sp[6] == "0")
+                        if (fields[6] == "0")
                         {
-                            readmd5 = getReadMessageIcon(false);
+                            readIcon = getReadMessageIcon(false);
                         }
                         else
                         {
-                            readmd5 = getReadMessageIcon(true);
+                            readIcon = getReadMessageIcon(true);
                         }
 
-                        DateTime dt = DateTime.ParseExact(sp[4], dateFormat, new System.Globalization.CultureInfo("en-AU"));
-                        var dtDOB = "";
-                        if (sp[7] != "N/A")
+                        DateTime receiveDate = DateTime.ParseExact(fields[4], dateFormat, new System.Globalization.CultureInfo("en-AU"));
+                        var dob = "";
+                        if (fields[7] != "N/A")
                         {
                             // Keeps the first 10 characters, so "01/02/1970 00:00:00" gives
                             // "01/02/1970". Shorter values throw.
-                            dtDOB = sp[7].Substring(0, 10);
+                            dob = fields[7].Substring(0, 10);
                         }
                         else
                         {
-                            dtDOB = "N/A";
+                            dob = "N/A";
                         }
 
                         // Field 11 gets a trailing space only when non-blank. Fields "A", "B", "C"
                         // give "A B C", and a blank field 11 gives "A C".
-                        if (sp[11].Trim() != "")
+                        if (fields[11].Trim() != "")
                         {
-                            sp[11] = sp[11] + " ";
+                            fields[11] = fields[11] + " ";
                         }
                         else
                         {
-                            sp[11] = sp[11].Trim();
+                            fields[11] = fields[11].Trim();
                         }
 
-                        unReadList.Add(new Patient(readmd5, sp[0] + " " + sp[11] + sp[1], sp[2], sp[3], dt, sp[5],
-                            dtDOB, int.Parse(sp[8]), int.Parse(sp[9]), sp[6],int.Parse(sp[10])));
+                        patients.Add(new Patient(readIcon, fields[0] + " " + fields[11] + fields[1], fields[2], fields[3], receiveDate, fields[5],
+                            dob, int.Parse(fields[8]), int.Parse(fields[9]), fields[6],int.Parse(fields[10])));
                     }
                     catch (Exception ex)
                     {
@@ -97,7 +97,7 @@ namespace qualavex.agent.net.results
                     }
                 }
 
-                return unReadList;
+                return patients;
             }
             catch (Exception)
             {
@@ -147,10 +147,10 @@ namespace qualavex.agent.net.results
         public String Name { get { return name; } }
         public String Description { get { return description; } }
 
-        public static ImageSource getReadMessageIcon(Boolean flag)
+        public static ImageSource getReadMessageIcon(Boolean read)
         {
             // Each call builds a new ImageSource; the GDI bitmap it is copied from is deleted.
-            System.Drawing.Bitmap image = flag ? Resources.msg_rd : Resources.msg_unrd;
+            System.Drawing.Bitmap image = read ? Resources.msg_rd : Resources.msg_unrd;
 
             System.IntPtr ptr = image.GetHbitmap(); //obtain the Hbitmap
 

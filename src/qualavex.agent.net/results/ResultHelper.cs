@@ -18,7 +18,7 @@ namespace qualavex.agent.net.results {
     public static class ResultHelper {
         public static void getResults()
         {
-            string strPath = "";
+            string noInternetMessage = "";
             WindowsHelper.winNorm.txtLastCheck.Text = "Checking ...";
             Helper.sleep(500);
             // Nothing is asked of the server while local internet status is false. The label then
@@ -38,10 +38,10 @@ namespace qualavex.agent.net.results {
             // must be tested before Count, or that entry would be treated as one file to download.
             if (listOfFiles.ContainsKey("-1"))
             {
-                strPath = "No internet on server side...check again later...";
-                WindowsHelper.winNorm.txtLastCheck.Text = strPath;
+                noInternetMessage = "No internet on server side...check again later...";
+                WindowsHelper.winNorm.txtLastCheck.Text = noInternetMessage;
                 Helper.setBalloonNotificationTip("No internet connection", "Unable to reach Contoso Diagnostics Server to check results. Check your server internet connection", BalloonIcon.Warning, false);
-                MessageListener.Instance.ReceiveRecentEventList(strPath);
+                MessageListener.Instance.ReceiveRecentEventList(noInternetMessage);
                 return;
             }
             
@@ -109,7 +109,7 @@ namespace qualavex.agent.net.results {
         /// </summary>
         public static void getResults_win8()
         {
-            string strPath = "";
+            string noInternetMessage = "";
             WindowsHelper.win8.txtLastCheck.Text = "Checking ...";
             Helper.sleep(500);
             if (ConfigClass.internetStatus == false)
@@ -127,10 +127,10 @@ namespace qualavex.agent.net.results {
             // getResults.
             if (listOfFiles.ContainsKey("-1"))
             {
-                strPath = "No internet on server side...check again later...";
-                WindowsHelper.win8.txtLastCheck.Text = strPath;
+                noInternetMessage = "No internet on server side...check again later...";
+                WindowsHelper.win8.txtLastCheck.Text = noInternetMessage;
                 Helper.setBalloonNotificationTip("No internet connection", "Unable to reach Contoso Diagnostics Server to check results. Check your server internet connection", BalloonIcon.Warning, false);
-                MessageListener.Instance.ReceiveRecentEventList(strPath);
+                MessageListener.Instance.ReceiveRecentEventList(noInternetMessage);
                 return;
             }
 

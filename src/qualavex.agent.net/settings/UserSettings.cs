@@ -87,9 +87,9 @@ namespace qualavex.agent.net.settings {
                 if (SettingsWindowListener.Instance.rdProxy) {
                     directInternetAccess    = false;
                     int port;
-                    bool test;
-                    test = int.TryParse(txtPort, out port);
-                    if (test == false) {
+                    bool validPort;
+                    validPort = int.TryParse(txtPort, out port);
+                    if (validPort == false) {
                         txtProxy            = "";
                         txtPort             = "";
                         MessageBox.Show("Invalid Proxy Port.");
@@ -220,10 +220,10 @@ namespace qualavex.agent.net.settings {
                 // An empty proxy host means direct internet access.
                 if (txtProxy == "") directInternetAccess = true; else directInternetAccess = false;
 
-                var downInt                 = config["downloadInterval"];
+                var downloadInterval        = config["downloadInterval"];
                 // Converts seconds back to a list index, the inverse of GetDownloadInterval:
                 // "3600" gives 3. An unknown value falls back to 0, which is 900 seconds.
-                switch (downInt) {
+                switch (downloadInterval) {
                     case "900":
                         cbSchedule          = 0;
                         break;
