@@ -107,12 +107,8 @@ namespace qualavex.agent.net.Broker
         /// </summary>
         public static Boolean saveBrokerConfig()
         {
-            Boolean result;
-            
             string reply = ConfigClass.client.requestReplyMessage("SaveConfig", "").ToString();
-            result = Boolean.Parse(reply);
-
-            return result;
+            return Boolean.Parse(reply);
         }
         public static Boolean downloadResultFile(String filename, string fileId)
         {
@@ -138,8 +134,7 @@ namespace qualavex.agent.net.Broker
             {
                 // Any request or JSON failure gives an empty dictionary, the same as having no
                 // files. A JSON null reply returns null.
-                Dictionary<string, object> obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(ConfigClass.client.requestReplyMessage("GetListOfFiles", null).ToString());
-                return obj as Dictionary<string, object>;
+                return JsonConvert.DeserializeObject<Dictionary<string, object>>(ConfigClass.client.requestReplyMessage("GetListOfFiles", null).ToString());
             }
             catch (Exception e)
             {

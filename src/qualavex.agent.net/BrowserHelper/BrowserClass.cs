@@ -70,7 +70,7 @@ namespace qualavex.agent.net.BrowserHelper
             {
                 ServerPaths =
                  JsonConvert.DeserializeObject<List<string>>
-                 (ConfigClass.client.requestReplyMessage("GetListOfDirectories", path).ToString()) as List<string>;
+                 (ConfigClass.client.requestReplyMessage("GetListOfDirectories", path).ToString());
             }
             catch (Exception e)
             {

@@ -279,13 +279,12 @@ namespace qualavex.agent.net.Converters
                 {
                     // Text is in RTF format
                     // Load the RTF text into the flow document
-                    String richTextFormat = DataFormats.Rtf;
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
                     Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(message);
                     ms.Write(bytes, 0, bytes.Length);
                     ms.Position = 0;
                     TextRange txt = new TextRange(flowDoc.ContentStart, flowDoc.ContentEnd);
-                    txt.Load(ms, richTextFormat);
+                    txt.Load(ms, DataFormats.Rtf);
                     ms.Close();
                     ViewResultListener.Instance.flowDocBlocks = flowDoc.Blocks;
                 }

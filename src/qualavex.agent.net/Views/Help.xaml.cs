@@ -15,8 +15,7 @@ namespace qualavex.agent.net.Views
 
             // The name is read once, here. Closing only hides this window, so a reused instance
             // keeps showing this name.
-            string user = WindowsIdentity.GetCurrent().Name;
-		    this.txtUserName.Text = user;
+		    this.txtUserName.Text = WindowsIdentity.GetCurrent().Name;
         }
 
         private void MetroWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)

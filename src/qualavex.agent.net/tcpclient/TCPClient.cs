@@ -64,9 +64,8 @@ namespace qualavex.agent.net.tcpclient
             ConfigClass.serverStatus = true;
             client.Connect();
 
-            String type = "[ACK]";
             // Sent straight after connecting without awaiting a reply.
-            sendMessage(type, "");
+            sendMessage("[ACK]", "");
 
             checkConnectionStat();
         }
@@ -134,7 +133,6 @@ namespace qualavex.agent.net.tcpclient
                             break;
 
                         case "CheckInternet":
-                           var boolean = packet["data"];
                             break;
 
                         case "HasConfig":
@@ -146,10 +144,9 @@ namespace qualavex.agent.net.tcpclient
                             break;
 
                         case "BroadCastSettings":
-                            Dictionary<string, string> settingsDict = new Dictionary<string, string>();
                             // Json.NET turns a nested object into a JObject whose ToString is JSON
                             // text again, parsed here into string pairs.
-                            settingsDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(packet["data"].ToString());
+                            Dictionary<string, string> settingsDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(packet["data"].ToString());
 
                             UserSettings.readConfigurationFromServer(settingsDict);
                             UserSettings.readOnce = false;
@@ -258,7 +255,6 @@ namespace qualavex.agent.net.tcpclient
             backworker.DoWork += new DoWorkEventHandler(backworker_DoWork);
             backworker.RunWorkerAsync();
 
-            object returnVal;
             try
             {
                 Dictionary<string, object> packet = new Dictionary<string, object>();
@@ -299,12 +295,10 @@ namespace qualavex.agent.net.tcpclient
             catch (Exception ex)
             {
                 // A send failure also returns -1.
-                EventLoggingClass.LogMsg("Network Disconnection error: " + ex.Message.ToString(), "F");
+                EventLoggingClass.LogMsg("Network Disconnection error: " + ex.Message, "F");
                 Console.WriteLine("Could not send requestReplyMessage");
-                returnVal = -1;
+                return -1;
             }
-
-            return returnVal;
         }
 
         private void backworker_DoWork(object sender, EventArgs e) { }
@@ -325,11 +319,10 @@ namespace qualavex.agent.net.tcpclient
                 // With an empty server list only serverIP is cleared.
                 if (ConfigClass.availableServers.Count > 0)
                 {
-                    ObservableCollection<string> temp = new ObservableCollection<string>();
                     // Replaced, not cleared, and the new instance handed to the view model. Of the
                     // steps below, the Normal-priority window changes and error box run ahead of
                     // the Background server-list update.
-                    ConfigClass.availableServers = temp;
+                    ConfigClass.availableServers = new ObservableCollection<string>();
                     ((ViewModelLocator)(Application.Current.Resources["Locator"])).connWinViewModel.ServerList = ConfigClass.availableServers;
                     ConfigClass.availableHosts = new Dictionary<string, string>();
                     DispatchInvokeHelper.showStatusWindow(false);

@@ -252,7 +252,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
             // otherwise the typed text alone is used.
             if (lbFoundServers_Selected != null)
             {
-                ConfigClass.fullServerIPandName = lbFoundServers_Selected.ToString();
+                ConfigClass.fullServerIPandName = lbFoundServers_Selected;
 
                 //to make sure aliases also available for connection.
                 if (!ConfigClass.fullServerIPandName.Contains(serverText))

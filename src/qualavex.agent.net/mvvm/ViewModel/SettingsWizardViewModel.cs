@@ -236,7 +236,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
 		private void changePage(int number)
 		{
-			SettingsWizardMain_Win8 wizardWindow = (SettingsWizardMain_Win8)(object)WindowsHelper.SettingsWizardMain;
+			SettingsWizardMain_Win8 wizardWindow = (SettingsWizardMain_Win8)WindowsHelper.SettingsWizardMain;
 			// Throws if number is outside 0 to SetupPages.Count - 1.
 			wizardWindow.pageTransitionControl.ShowPage(WindowsHelper.SetupPages[number]);
 		}
@@ -255,10 +255,10 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			{
 			// Opens the help window beside the wizard, 637 units right of its left edge.
 			case 2:
-				((Window)WindowsHelper.helpWin).Left = WindowsHelper.SettingsWizardMain.Left + 637.0;
-				((Window)WindowsHelper.helpWin).Top = WindowsHelper.SettingsWizardMain.Top;
-				((Window)WindowsHelper.helpWin).Show();
-				((UIElement)WindowsHelper.helpWin).Focus();
+				WindowsHelper.helpWin.Left = WindowsHelper.SettingsWizardMain.Left + 637.0;
+				WindowsHelper.helpWin.Top = WindowsHelper.SettingsWizardMain.Top;
+				WindowsHelper.helpWin.Show();
+				WindowsHelper.helpWin.Focus();
 				changePage(WindowsHelper.SetupPageNo);
 				break;
 			case 3:
@@ -376,7 +376,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 			// the process with exit code 1.
 			try
 			{
-				((Window)WindowsHelper.helpWin).Close();
+				WindowsHelper.helpWin.Close();
 				Helper.writeToAppConfig("cSetup", "false");
 				Helper.writeToAppConfig("cServerHost", ConfigClass.serverIP);
 				ConfigClass.client.sendMessage("FinishSetup", "");
@@ -448,8 +448,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
 				Mouse.OverrideCursor = Cursors.Arrow;
 				return;
 			}
-			Dictionary<string, string> siteConfig = new Dictionary<string, string>();
-			siteConfig = JsonConvert.DeserializeObject<Dictionary<string, string>>(reply.ToString());
+			Dictionary<string, string> siteConfig = JsonConvert.DeserializeObject<Dictionary<string, string>>(reply.ToString());
 			if (siteConfig == null)
 			{
 				MessageBox.Show("Unable to download site configurations. Please check internet or proxy settings.");

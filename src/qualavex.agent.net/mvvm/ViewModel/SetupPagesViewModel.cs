@@ -277,7 +277,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
                 }
                 if (fileLines[i].Contains("Install path  :"))
                 {
-                    fileLines[i] = "Install path  : " + AppDomain.CurrentDomain.BaseDirectory.ToString();
+                    fileLines[i] = "Install path  : " + AppDomain.CurrentDomain.BaseDirectory;
                 }
                 if (fileLines[i].Contains("Site code     :"))
                 {
@@ -323,7 +323,6 @@ namespace qualavex.agent.net.mvvm.ViewModel
             // and the padding of 72 and 50 is 0.75 inch at the sides and about 0.52 inch at top
             // and bottom.
             paginator.PageSize = new System.Windows.Size(816, 1056);
-             Thickness margin = new Thickness(72);
             doc.PagePadding = new Thickness(72, 50, 72, 50);
             // An infinite column width keeps the text in a single column across the page instead
             // of letting the FlowDocument split it into several.
@@ -491,7 +490,7 @@ namespace qualavex.agent.net.mvvm.ViewModel
                     }
                     if (line.Contains("Install path"))
                     {
-                        line = line + " " + AppDomain.CurrentDomain.BaseDirectory.ToString();
+                        line = line + " " + AppDomain.CurrentDomain.BaseDirectory;
                     }
                     if (line.Contains("Site code"))
                     {
