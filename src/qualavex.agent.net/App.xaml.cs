@@ -45,7 +45,7 @@ namespace qualavex.agent.net
         public static bool Metro = false;
         private static System.Timers.Timer timer;
         private static BackgroundWorker backworker;
-        public static AutoDiscoveryProgram adp;
+        public static AutoDiscoveryProgram autoDiscovery;
         /// <summary>
         /// Held for the life of the process. The static field keeps it reachable so its name stays
         /// taken.
@@ -164,7 +164,7 @@ namespace qualavex.agent.net
             Thread.Sleep(1000);
             //auto discovery
             DispatchInvokeHelper.setStatusWindowMessage("Auto discovery is on ...");
-            adp = new AutoDiscoveryProgram();
+            autoDiscovery = new AutoDiscoveryProgram();
             Thread.Sleep(1000);
             DispatchInvokeHelper.ReceiveIconMessage("server");
             DispatchInvokeHelper.ReceiveVersion();
@@ -230,13 +230,13 @@ namespace qualavex.agent.net
             SettingsWindowListener.Instance.MetroTheme = Metro;
 
             WindowsHelper.helpWin = new qualavex.agent.net.Views.Help();
-            IWindowsSwitcher ws;
+            IWindowsSwitcher windowSwitcher;
             if (Metro)
             {
                 WindowsHelper.connectionWindow = new ConnectionWindow();
                 WindowsHelper.win8 = new StatusWindow_Win8();
-                ws = WindowsHelper.win8;
-                WindowsHelper.statusWindow = ws.getWindow();
+                windowSwitcher = WindowsHelper.win8;
+                WindowsHelper.statusWindow = windowSwitcher.getWindow();
                 WindowsHelper.LogWindow = new ViewLog_Win8();
                 WindowsHelper.vprWin8 = new ViewPatientResults_Win8();
                 WindowsHelper.ViewResultsWindow = WindowsHelper.vprWin8;
@@ -246,8 +246,8 @@ namespace qualavex.agent.net
             {
                 WindowsHelper.connectionWindow = new ConnectionWindow_nonWin8();
                 WindowsHelper.winNorm = new StatusWindow();
-                ws = WindowsHelper.winNorm;
-                WindowsHelper.statusWindow = ws.getWindow();
+                windowSwitcher = WindowsHelper.winNorm;
+                WindowsHelper.statusWindow = windowSwitcher.getWindow();
                 WindowsHelper.LogWindow = new ViewLog();
                 WindowsHelper.vprNorm = new ViewPatientResults();
                 WindowsHelper.ViewResultsWindow = WindowsHelper.vprNorm;

@@ -416,8 +416,8 @@ namespace qualavex.agent.net.AutoDiscovery
                         // Only what has already arrived is read, so a server that replies and keeps
                         // the connection open does not hold Connect until its timeout.
                         byte[] reply = new byte[tcpclient.Available];
-                        string s = encoder.GetString(reply, 0, netStream.Read(reply, 0, reply.Length));
-                        Console.WriteLine("Message received: " + s);
+                        string receivedText = encoder.GetString(reply, 0, netStream.Read(reply, 0, reply.Length));
+                        Console.WriteLine("Message received: " + receivedText);
                     }
                     else
                     {

@@ -361,9 +361,9 @@ namespace qualavex.agent.net.helper
 
             foreach (FileInfo file in files)
             {
-                string truncFilename = qualavex.agent.net.Properties.Resources.ApplicationName + ".lnk";
-                if (file.Name.Equals(truncFilename, StringComparison.InvariantCultureIgnoreCase) &&
-                    truncFilename.EndsWith(targetExeName, StringComparison.InvariantCultureIgnoreCase))
+                string shortcutFileName = qualavex.agent.net.Properties.Resources.ApplicationName + ".lnk";
+                if (file.Name.Equals(shortcutFileName, StringComparison.InvariantCultureIgnoreCase) &&
+                    shortcutFileName.EndsWith(targetExeName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     File.Delete(file.FullName);
                 }

@@ -233,9 +233,9 @@ namespace qualavex.agent.net.mvvm.ViewModel
 
         private void readLogFile(SelectionChangedEventArgs rea)
         {
-            var lv = (ListView) rea.Source;
+            var listView = (ListView) rea.Source;
             // Each list item is a StackPanel whose first child is a Label holding the log name.
-            var stackPanel = (StackPanel)lv.SelectedItem;
+            var stackPanel = (StackPanel)listView.SelectedItem;
 
             // The selection is null when it has been cleared, and then nothing is requested.
             if (stackPanel == null)
