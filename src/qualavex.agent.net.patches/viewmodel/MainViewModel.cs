@@ -199,9 +199,6 @@ namespace qualavex.agent.net.patches.viewmodel
         /// <param name="e"></param>
         private void Completed(object sender, AsyncCompletedEventArgs e)
         {
-            //check MD5 here; a failed or cancelled download has no file to check.
-            string fileMd5 = e.Error == null && !e.Cancelled ? App.CalculateMD5Hash(App.getFileBinary(tmpFile)) : "";
-           
             //hide download diag
             App.mainWindow.lblPercent.Visibility = App.mainWindow.progressBar1.Visibility = Visibility.Hidden;
             App.mainWindow.lblPercent.Content = "";
@@ -212,6 +209,8 @@ namespace qualavex.agent.net.patches.viewmodel
                 App.updateModel(">> ERROR Downloading updates. " + (e.Error != null ? e.Error.Message : "The download was cancelled."));
                 return;
             }
+            //check MD5 here; a failed or cancelled download has returned above.
+            string fileMd5 = App.CalculateMD5Hash(App.getFileBinary(tmpFile));
             if (!agentMD5.Equals(fileMd5))
             {
                 App.updateModel(">> ERROR Downloading updates. Incorrect MD5 match! Please see administrator.");
